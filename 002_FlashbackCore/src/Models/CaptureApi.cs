@@ -1,0 +1,10 @@
+namespace Flashback.Core.Models;
+
+/// <summary>
+/// Capture backends a recording can be taken through.
+/// </summary>
+public enum CaptureApi
+{
+    WindowsGraphicsCapture,
+    DesktopDuplication
+}

@@ -1,0 +1,13 @@
+namespace Flashback.Core.Models;
+
+/// <summary>
+/// Sound played when a clip is saved; Custom needs a chosen sound.
+/// </summary>
+public enum ClipSoundPreset
+{
+    Pulse,
+    Soft,
+    Prism,
+    Minimal,
+    Custom
+}

@@ -1,0 +1,11 @@
+namespace Flashback.Core.Models;
+
+/// <summary>
+/// Kind of input a key in the overlay stands for.
+/// </summary>
+public enum InputOverlayKeyKind
+{
+    Key,
+    Mouse,
+    SpaceBar
+}

@@ -1,0 +1,13 @@
+namespace Flashback.Core.Models;
+
+/// <summary>
+/// Overlay placement; Custom means a position set by the user.
+/// </summary>
+public enum InputOverlayPosition
+{
+    BottomLeft,
+    BottomRight,
+    TopLeft,
+    TopRight,
+    Custom
+}

@@ -1,0 +1,145 @@
+using System;
+using Flashback.Core.Services;
+
+namespace Flashback.Core.Models;
+
+/// <summary>
+/// Immutable settings record set through init accessors; changes are made with a "with" expression,
+/// which produces a new instance and leaves the original untouched.
+/// </summary>
+public sealed record RecordingSettings
+{
+    /// <summary>
+    /// New instances are stamped with this value through the SchemaVersion default, so raising it
+    /// marks every freshly built settings object as the newer schema.
+    /// </summary>
+    public const int CurrentSchemaVersion = 22;
+    public const int MinimumClipSeconds = 15;
+    public const int MaximumClipSeconds = 86400;
+    public const int MaximumSegmentSeconds = 300;
+    public const int MaximumDeviceIdLength = 2048;
+    public const int MinimumStorageLimitGb = 1;
+    public const int MaximumStorageLimitGb = 2048;
+    public const string DefaultSaveHotkey = "Ctrl+Shift+F10";
+    public const string DefaultScreenshotHotkey = "Ctrl+Shift+F11";
+
+    public int SchemaVersion { get; init; } = CurrentSchemaVersion;
+    public bool ReplayBufferEnabled { get; init; } = true;
+    /// <summary>
+    /// The default of 30 lies inside the MinimumClipSeconds to MaximumClipSeconds range of 15 to
+    /// 86400 seconds declared above.
+    /// </summary>
+    public int ClipDurationSeconds { get; init; } = 30;
+    /// <summary>
+    /// The default of 30 stays under the MaximumSegmentSeconds cap of 300.
+    /// </summary>
+    public int SegmentDurationSeconds { get; init; } = 30;
+    public RecordingPreset Preset { get; init; } = RecordingPreset.Balanced;
+    public OutputResolution OutputResolution { get; init; } = OutputResolution.FullHd1080;
+    public int FramesPerSecond { get; init; } = 60;
+    public int BitrateMbps { get; init; } = 15;
+    public CaptureVideoCodecPreference VideoCodecPreference { get; init; } = CaptureVideoCodecPreference.Automatic;
+    public bool Av1OfferAnswered { get; init; }
+    public CaptureApi CaptureApi { get; init; } = CaptureApi.DesktopDuplication;
+    public string? DisplayDeviceName { get; init; }
+    public bool CaptureSystemAudio { get; init; } = true;
+    public string? AudioOutputDeviceId { get; init; }
+    public bool CaptureMicrophone { get; init; }
+    public bool SeparateAudioTracks { get; init; } = true;
+    public EditableAudioExclusion AudioExclusion { get; init; }
+    public bool ReduceMicrophoneNoise { get; init; }
+    public MicrophoneNoiseReductionStrength MicrophoneNoiseReductionStrength { get; init; }
+    public bool ExcludeDiscordAudio { get; init; }
+    public string? MicrophoneDeviceId { get; init; }
+    public int SystemAudioVolumePercent { get; init; } = 100;
+    public int MicrophoneVolumePercent { get; init; } = 100;
+    public bool VoiceCommandsEnabled { get; init; }
+    public string? VoiceMicrophoneDeviceId { get; init; }
+    public int VoiceCommandSensitivity { get; init; } = 55;
+    public bool CaptureCursor { get; init; } = true;
+    public bool EnableSounds { get; init; } = true;
+    public int SoundVolumePercent { get; init; } = 30;
+    public ClipSoundPreset ClipSoundPreset { get; init; }
+    public string? CustomClipSoundPath { get; init; }
+    public AppTheme Theme { get; init; }
+    public LibraryViewMode LibraryViewMode { get; init; }
+    public LibrarySortOrder LibrarySortOrder { get; init; }
+    /// <summary>
+    /// The default of 20 lies within the 1 to 2048 range set by MinimumStorageLimitGb and
+    /// MaximumStorageLimitGb.
+    /// </summary>
+    public int StorageLimitGb { get; init; } = 20;
+    public bool UnlimitedStorage { get; init; }
+    public bool WindowOutlineEnabled { get; init; }
+    /// <summary>
+    /// The eight-digit form carries an alpha channel, whereas InputOverlayPressedColor uses the
+    /// six-digit form; IsHexColor accepts both lengths.
+    /// </summary>
+    public string WindowOutlineColor { get; init; } = "#FFFFFFFF";
+    public bool StartWithWindows { get; init; }
+    public bool StartMinimized { get; init; }
+    public bool MinimizeToTrayOnClose { get; init; } = true;
+    public bool GhostModeEnabled { get; init; }
+    public bool DiscordRichPresenceEnabled { get; init; } = true;
+    public bool AnonymousUserCountEnabled { get; init; } = true;
+    public bool AutoInstallUpdates { get; init; } = true;
+    public bool InputOverlayEnabled { get; init; }
+    public InputOverlayPosition InputOverlayPosition { get; init; } = InputOverlayPosition.BottomCenter;
+    public int InputOverlayScalePercent { get; init; } = 100;
+    public InputOverlayPreset InputOverlayPreset { get; init; } = InputOverlayPreset.BattleRoyale;
+    public InputOverlayStyle InputOverlayStyle { get; init; } = InputOverlayStyle.FullRow;
+    public int InputOverlayOpacityPercent { get; init; } = 88;
+    public int InputOverlayMouseScalePercent { get; init; } = 100;
+    public int InputOverlayKeyboardX { get; init; } = 69;
+    public int InputOverlayKeyboardY { get; init; } = 869;
+    public int InputOverlayMouseX { get; init; } = 164;
+    public int InputOverlayMouseY { get; init; } = 881;
+    public string InputOverlayKeys { get; init; } = InputOverlayLayout.DefaultKeys;
+    public string InputOverlayPressedColor { get; init; } = "#FFFFFF";
+    public bool InputOverlayShowClicksPerSecond { get; init; } = true;
+    public bool GameRecognitionEnabled { get; init; } = true;
+    public bool SortClipsIntoGameFolders { get; init; } = true;
+    public bool SortClipsIntoMonthFolders { get; init; } = true;
+    public string DesktopName { get; init; } = "Desktop";
+    public string DesktopFolderName { get; init; } = "Desktop";
+    public string ClipFileNameTemplate { get; init; } = "{game} {date} {time}";
+    public string ScreenshotFileNameTemplate { get; init; } = "{game} screenshot {date} {time}";
+    public string GameNamingRules { get; init; } = string.Empty;
+    /// <summary>
+    /// Both hotkey defaults point at the constants above, so code comparing against
+    /// DefaultSaveHotkey or DefaultScreenshotHotkey matches a freshly built instance.
+    /// </summary>
+    public string SaveHotkey { get; init; } = DefaultSaveHotkey;
+    public string ScreenshotHotkey { get; init; } = DefaultScreenshotHotkey;
+    public string? ClipDirectory { get; init; }
+    /// <summary>
+    /// Nested settings objects get fresh instances by default, so these properties start out
+    /// non-null unless a caller sets them to null explicitly.
+    /// </summary>
+    public SmartClipLengthSettings SmartClipLengths { get; init; } = new();
+    public GameProfileSet GameProfiles { get; init; } = new();
+    public CloudSharingSettings CloudSharing { get; init; } = new();
+
+    private static bool IsHexColor(string? value)
+    {
+        // Accepts only "#" followed by 6 or 8 characters, so "#FFFFFF" and "#FFFFFFFF" pass while
+        // "#FFF" or "FFFFFF" fail; null, empty and whitespace-only input returns false before
+        // indexing value[0].
+        if (string.IsNullOrWhiteSpace(value) || value[0] != '#' || value.Length is not (7 or 9))
+        {
+            return false;
+        }
+
+        // Checks every character after the leading "#", so a right-length string such as "#GGGGGG"
+        // is still rejected; upper and lower case hex digits both pass.
+        foreach (var c in value.AsSpan(1))
+        {
+            if (!Uri.IsHexDigit(c))
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+}

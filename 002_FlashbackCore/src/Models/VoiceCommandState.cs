@@ -1,0 +1,13 @@
+namespace Flashback.Core.Models;
+
+/// <summary>
+/// Lifecycle of voice controls; Off is the default value.
+/// </summary>
+public enum VoiceCommandState
+{
+    Off,
+    Starting,
+    Listening,
+    Recovering,
+    Faulted
+}

@@ -1,0 +1,11 @@
+namespace Flashback.Infrastructure.Media;
+
+/// <summary>
+/// What to do when the microphone stops delivering audio.
+/// </summary>
+internal enum MicrophoneStallAction
+{
+    None,
+    ReopenMicrophone,
+    UseMixedAudio
+}

@@ -1,0 +1,1 @@
+namespace Flashback.App.ViewModels;

@@ -1,0 +1,13 @@
+using System.Windows;
+using Flashback.Core.Utilities;
+
+namespace Flashback.App.Windows;
+
+/// <summary>
+/// Outcome of a crop; dimensions are in pixels of the saved image.
+/// </summary>
+internal sealed record ScreenshotCropResult(
+    string SavedPath,
+    bool ReplacedOriginal,
+    int PixelWidth,
+    int PixelHeight);
