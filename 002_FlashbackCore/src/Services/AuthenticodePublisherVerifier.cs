@@ -276,6 +276,3 @@ public static class AuthenticodePublisherVerifier
 #pragma warning restore SYSLIB0057
     }
 }
-
-/// <summary>Indicates that an executable may be valid but cannot be authenticated while revocation status is unavailable.</summary>
-public sealed class UpdateRevocationUnavailableException(string message) : CryptographicException(message);
