@@ -24,7 +24,7 @@ public static class CaptureHealthEvaluator
         var cadenceState = duplicates > 0 || longGaps > 0
             ? CaptureHealthState.NeedsAttention
             : hasUsableFrameRate && frames >= 3 && evidence.CompleteCadenceScan
-                ? CaptureHealthState.Good
+                ? CaptureHealthState.Healthy
                 : CaptureHealthState.Unknown;
 
         var audioStreams = GetAudioStreams(evidence);
@@ -72,7 +72,7 @@ public static class CaptureHealthEvaluator
             audioState = strictlyMisalignedAudioStreamCount > 0
                 ? CaptureHealthState.NeedsAttention
                 : alignedStreamCount == audioStreams.Length
-                    ? CaptureHealthState.Good
+                    ? CaptureHealthState.Healthy
                     : CaptureHealthState.Unknown;
         }
 
@@ -119,20 +119,20 @@ public static class CaptureHealthEvaluator
             MaximumFrameGap: evidence.MaximumFrameGap,
             VideoDuration: evidence.VideoDuration,
             AudioDuration: audioStreams.Length == 0 ? null : worstStreamAlignment.Stream?.Duration,
-            AudioStartDifference: audioStreams.Length == 0 ? null : timelineAlignment.StartDifference,
-            AudioEndDifference: audioStreams.Length == 0 ? null : timelineAlignment.EndDifference,
-            WorstAudioTimelineDifference: audioStreams.Length == 0 ? null : timelineAlignment.MaximumDifference,
+            AudioVideoStartDifference: audioStreams.Length == 0 ? null : timelineAlignment.StartDifference,
+            AudioVideoEndDifference: audioStreams.Length == 0 ? null : timelineAlignment.EndDifference,
+            AudioVideoTimelineDifference: audioStreams.Length == 0 ? null : timelineAlignment.MaximumDifference,
             CadencePenalty: cadencePenalty,
-            AudioPenalty: audioPenalty,
+            AudioSyncPenalty: audioPenalty,
             AudioStreamCount: audioStreams.Length,
-            AlignedAudioStreamCount: alignedStreamCount,
-            StrictlyMisalignedAudioStreamCount: strictlyMisalignedAudioStreamCount,
-            WorstAudioTimelineStreamLabel: worstStreamAlignment.Stream is null ? null : GetStreamLabel(worstStreamAlignment.Stream));
+            AudioStreamsWithCompleteTiming: alignedStreamCount,
+            AudioStreamsOutsideTolerance: strictlyMisalignedAudioStreamCount,
+            MostDivergentAudioStream: worstStreamAlignment.Stream is null ? null : GetStreamLabel(worstStreamAlignment.Stream));
 
         return new CaptureHealthReport(
             OverallState: overall,
             CadenceState: cadenceState,
-            AudioState: audioState,
+            AudioSyncState: audioState,
             Score: score,
             Summary: GetSummary(overall, cadenceState, audioState, audioStreams.Length, audioContinuity),
             Metrics: metrics,

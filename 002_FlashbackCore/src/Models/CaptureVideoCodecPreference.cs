@@ -1,11 +1,11 @@
 namespace Flashback.Core.Models;
 
 /// <summary>
-/// Requested video codec; Auto is the default value.
+/// Requested video codec; Automatic is the default value.
 /// </summary>
 public enum CaptureVideoCodecPreference
 {
-    Auto,
+    Automatic,
     H264,
     Hevc,
     Av1

@@ -92,6 +92,20 @@ public sealed partial record CaptureHealthCache(
     /// Null means not measured and passes; a value must be finite and within (0, 1000], so 0 fails
     /// and 1000 passes.
     /// </summary>
+    private static bool IsValidReport(CaptureHealthReport? report) =>
+        report is { Summary: not null, Metrics: { } metrics } &&
+        report.Score is null or (>= 0 and <= 100) &&
+        report.OverallState == GetOverallState(report.CadenceState, report.AudioSyncState, report.AudioContinuity?.MicrophoneState) &&
+        IsValidRate(metrics.NominalFramesPerSecond) &&
+        metrics.InspectedVideoFrames >= 0 &&
+        metrics.DuplicateTimestampCount >= 0 &&
+        metrics.LongFrameGapCount >= 0 &&
+        metrics.EstimatedMissingFrameCount >= 0 &&
+        IsPositive(metrics.MaximumFrameGap) &&
+        IsNonNegative(metrics.VideoDuration) &&
+        IsNonNegative(metrics.AudioDuration) &&
+        IsNonNegative(metrics.AudioVideoTimelineDifference);
+
     private static bool IsValidRate(double? value) =>
         value is null || (value is > 0 and <= 1_000 && double.IsFinite(value.Value));
 

@@ -9,5 +9,6 @@ public enum InputOverlayPosition
     BottomRight,
     TopLeft,
     TopRight,
-    Custom
+    Custom,
+    BottomCenter
 }

@@ -8,5 +8,6 @@ public enum InputOverlayStyle
     Pulse,
     Minimal,
     HighContrast,
-    Neon
+    Neon,
+    FullRow
 }

@@ -20,6 +20,8 @@ public sealed record RecordingSettings
     public const int MaximumDeviceIdLength = 2048;
     public const int MinimumStorageLimitGb = 1;
     public const int MaximumStorageLimitGb = 2048;
+    public const int MinimumBitrateMbps = 4;
+    public const int MaximumBitrateMbps = 100;
     public const string DefaultSaveHotkey = "Ctrl+Shift+F10";
     public const string DefaultScreenshotHotkey = "Ctrl+Shift+F11";
 
@@ -119,6 +121,60 @@ public sealed record RecordingSettings
     public SmartClipLengthSettings SmartClipLengths { get; init; } = new();
     public GameProfileSet GameProfiles { get; init; } = new();
     public CloudSharingSettings CloudSharing { get; init; } = new();
+
+    /// <summary>
+    /// Returns every problem found rather than stopping at the first; an empty list means the
+    /// settings are valid.
+    /// </summary>
+    public IReadOnlyList<string> Validate()
+    {
+        var problems = new List<string>();
+        if (SchemaVersion is < 1 or > CurrentSchemaVersion)
+            problems.Add("The settings version is not supported.");
+        if (ClipDurationSeconds is < MinimumClipSeconds or > MaximumClipSeconds)
+            problems.Add($"The clip duration must be between {MinimumClipSeconds} and {MaximumClipSeconds} seconds.");
+        if (SegmentDurationSeconds is < 5 or > MaximumSegmentSeconds)
+            problems.Add($"The segment duration must be between 5 and {MaximumSegmentSeconds} seconds.");
+        else if (SegmentDurationSeconds > ClipDurationSeconds)
+            problems.Add("The segment duration cannot be longer than the clip duration.");
+        if (FramesPerSecond is not (30 or 60 or 120 or 240))
+            problems.Add("The frame rate must be 30, 60, 120, or 240 FPS.");
+        if (BitrateMbps is < MinimumBitrateMbps or > MaximumBitrateMbps)
+            problems.Add($"The bitrate must be between {MinimumBitrateMbps} and {MaximumBitrateMbps} Mbps.");
+        // Enum.IsDefined rejects numeric values read from JSON that match no named member.
+        if (!Enum.IsDefined(Preset) || !Enum.IsDefined(OutputResolution) || !Enum.IsDefined(VideoCodecPreference)
+            || !Enum.IsDefined(CaptureApi) || !Enum.IsDefined(AudioExclusion) || !Enum.IsDefined(MicrophoneNoiseReductionStrength)
+            || !Enum.IsDefined(ClipSoundPreset) || !Enum.IsDefined(Theme) || !Enum.IsDefined(LibraryViewMode)
+            || !Enum.IsDefined(LibrarySortOrder) || !Enum.IsDefined(InputOverlayPosition) || !Enum.IsDefined(InputOverlayPreset)
+            || !Enum.IsDefined(InputOverlayStyle))
+            problems.Add("A setting has a value this version does not support.");
+        if (new[] { DisplayDeviceName, AudioOutputDeviceId, MicrophoneDeviceId, VoiceMicrophoneDeviceId }
+            .Any(id => id?.Length > MaximumDeviceIdLength))
+            problems.Add("A device id is too long.");
+        if (!CaptureVolume.IsValidPercent(SystemAudioVolumePercent) || !CaptureVolume.IsValidPercent(MicrophoneVolumePercent))
+            problems.Add($"Capture volume must be between {CaptureVolume.MinimumPercent}% and {CaptureVolume.MaximumPercent}%.");
+        if (SoundVolumePercent is < 0 or > 100 || VoiceCommandSensitivity is < 0 or > 100 || InputOverlayOpacityPercent is < 0 or > 100)
+            problems.Add("Sound volume, voice sensitivity and overlay opacity must be between 0 and 100.");
+        if (StorageLimitGb is < MinimumStorageLimitGb or > MaximumStorageLimitGb)
+            problems.Add($"The storage limit must be between {MinimumStorageLimitGb} and {MaximumStorageLimitGb} GB.");
+        if (!IsHexColor(WindowOutlineColor) || !IsHexColor(InputOverlayPressedColor))
+            problems.Add("Colors must be written as #RRGGBB or #AARRGGBB.");
+        if (new[] { InputOverlayScalePercent, InputOverlayMouseScalePercent }
+            .Any(scale => scale is < InputOverlayGeometry.MinimumScalePercent or > InputOverlayGeometry.MaximumScalePercent))
+            problems.Add($"The overlay scale must be between {InputOverlayGeometry.MinimumScalePercent}% and {InputOverlayGeometry.MaximumScalePercent}%.");
+        if (new[] { InputOverlayKeyboardX, InputOverlayKeyboardY, InputOverlayMouseX, InputOverlayMouseY }
+            .Any(coordinate => coordinate is < 0 or > InputOverlayPlacement.CoordinateMaximum))
+            problems.Add("The overlay position is outside the frame.");
+        if (string.IsNullOrWhiteSpace(SaveHotkey) || string.IsNullOrWhiteSpace(ScreenshotHotkey))
+            problems.Add("Both shortcuts must be set.");
+        if (string.IsNullOrWhiteSpace(ClipFileNameTemplate) || string.IsNullOrWhiteSpace(ScreenshotFileNameTemplate))
+            problems.Add("File name templates cannot be empty.");
+        if (SmartClipLengths is null || GameProfiles is null || CloudSharing is null)
+            problems.Add("The settings file is missing a settings group.");
+        else
+            problems.AddRange(SmartClipLengths.Validate().Concat(GameProfiles.Validate()).Concat(CloudSharing.Validate()));
+        return problems;
+    }
 
     private static bool IsHexColor(string? value)
     {

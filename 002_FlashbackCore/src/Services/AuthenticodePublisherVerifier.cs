@@ -110,7 +110,7 @@ public static class AuthenticodePublisherVerifier
         {
             // A fingerprint that cannot be parsed becomes a CryptographicException, so callers
             // handle one failure type for all verification errors.
-            trust = PublisherTrust.ForCertificates(expectedCertificateSha256);
+            trust = PublisherTrust.ForCertificates([expectedCertificateSha256]);
         }
         catch (InvalidDataException exception)
         {

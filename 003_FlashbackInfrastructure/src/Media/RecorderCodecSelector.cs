@@ -59,19 +59,19 @@ public static class RecorderCodecSelector
                 preference,
                 fellBack: true,
                 "Windows cannot play HEVC locally on this PC, so Flashback is using H.264."),
-            CaptureVideoCodecPreference.Auto when exceedsH264Width && capabilities.HardwareHevcEncoding &&
+            CaptureVideoCodecPreference.Automatic when exceedsH264Width && capabilities.HardwareHevcEncoding &&
                    capabilities.LocalHevcDecoding => Hevc(
                 preference,
                 $"Auto selected hardware HEVC because this capture is wider than hardware H.264 allows ({H264MaximumWidth} pixels) and local HEVC playback is verified."),
-            CaptureVideoCodecPreference.Auto when exceedsH264Width && capabilities.HardwareH264Encoding => H264(
+            CaptureVideoCodecPreference.Automatic when exceedsH264Width && capabilities.HardwareH264Encoding => H264(
                 preference,
                 fellBack: false,
                 $"Auto selected hardware H.264, scaled to {H264MaximumWidth} pixels wide because H.264 encoders stop there."),
-            CaptureVideoCodecPreference.Auto when capabilities.HardwareH264Encoding => H264(
+            CaptureVideoCodecPreference.Automatic when capabilities.HardwareH264Encoding => H264(
                 preference,
                 fellBack: false,
                 "Auto selected hardware H.264 for Flashback's most-tested replay path and widest compatibility."),
-            CaptureVideoCodecPreference.Auto when capabilities.HardwareHevcEncoding && capabilities.LocalHevcDecoding => Hevc(
+            CaptureVideoCodecPreference.Automatic when capabilities.HardwareHevcEncoding && capabilities.LocalHevcDecoding => Hevc(
                 preference,
                 "Auto selected hardware HEVC because hardware H.264 is unavailable and local HEVC playback is verified."),
             _ => H264(

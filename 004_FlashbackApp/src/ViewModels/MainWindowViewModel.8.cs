@@ -392,7 +392,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         RecordingEncodingNow? recordingNow = null)
     {
         var codec = RecorderCodecSelector.DescribeCodec(selection.ActiveCodec);
-        var isAuto = recording.VideoCodecPreference == CaptureVideoCodecPreference.Auto;
+        var isAuto = recording.VideoCodecPreference == CaptureVideoCodecPreference.Automatic;
         var configured = $"{FormatResolution(recording.OutputResolution)} · {recording.FramesPerSecond} FPS · {recording.BitrateMbps} Mbps · {(isAuto ? $"Auto ({codec})" : codec)}";
 
         // Actual encoding is shown instead of the settings only when it runs on the CPU or uses
