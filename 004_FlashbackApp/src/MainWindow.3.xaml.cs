@@ -93,7 +93,7 @@ public partial class MainWindow
             // evidence.
             string score = report.Score is { } calculatedScore
                 ? $"{calculatedScore} / 100"
-                : report.OverallState is CaptureHealthState.Inconclusive ? "Issue detected · incomplete scan" : "Not enough evidence";
+                : report.OverallState is CaptureHealthState.NeedsAttention ? "Issue detected · incomplete scan" : "Not enough evidence";
             CaptureHealthMetrics metrics = report.Metrics;
             string cadenceState = DescribeHealthState(report.CadenceState);
             string audioSyncState = DescribeHealthState(report.AudioSyncState);
@@ -142,7 +142,7 @@ public partial class MainWindow
                 report.Score is null ? $"{score}" : $"Diagnostic timing score · {score}",
                 detail,
                 okText: "Done",
-                tone: report.OverallState == CaptureHealthState.Inconclusive
+                tone: report.Score is null && report.OverallState == CaptureHealthState.NeedsAttention
                     ? FlashbackDialogTone.Warning
                     : FlashbackDialogTone.Neutral);
         }

@@ -428,7 +428,7 @@ public partial class MainWindow
         return state switch
         {
             CaptureHealthState.Healthy => "Looks good",
-            CaptureHealthState.RequiresAttention => "Needs attention",
+            CaptureHealthState.NeedsAttention => "Needs attention",
             CaptureHealthState.NotApplicable => "Not applicable",
             _ => "Not enough evidence"
         };

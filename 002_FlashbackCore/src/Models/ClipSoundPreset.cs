@@ -1,7 +1,7 @@
 namespace Flashback.Core.Models;
 
 /// <summary>
-/// Sound played when a clip is saved; Custom needs a chosen sound.
+/// Sound played when a clip is saved; Custom needs a chosen sound, None plays nothing.
 /// </summary>
 public enum ClipSoundPreset
 {
@@ -9,5 +9,6 @@ public enum ClipSoundPreset
     Soft,
     Prism,
     Minimal,
-    Custom
+    Custom,
+    None
 }

@@ -24,6 +24,14 @@ public sealed record RecordingSettings
     public const int MaximumBitrateMbps = 100;
     public const string DefaultSaveHotkey = "Ctrl+Shift+F10";
     public const string DefaultScreenshotHotkey = "Ctrl+Shift+F11";
+    /// <summary>
+    /// The device choices that follow the system: an empty id is stored as null, which records on
+    /// the primary display and the default audio devices.
+    /// </summary>
+    public const string AnyDisplayDeviceName = "";
+    public const string DefaultMicrophoneDeviceId = "";
+    public const string DefaultAudioOutputDeviceId = "";
+    public const string AnyVoiceMicrophoneDeviceId = "";
 
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
     public bool ReplayBufferEnabled { get; init; } = true;

@@ -14,4 +14,19 @@ public interface ISettingsStore
     Task SaveAsync(
         RecordingSettings settings,
         CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Applies one edit to the settings as they are stored now and writes the result, so an edit
+    /// made elsewhere in the meantime is kept; nothing is written when isSaved already holds for
+    /// the stored settings.
+    /// </summary>
+    async Task SaveVersionedAsync(
+        Func<RecordingSettings, RecordingSettings> update,
+        Func<RecordingSettings, bool> isSaved,
+        CancellationToken cancellationToken = default)
+    {
+        var stored = await LoadAsync(cancellationToken).ConfigureAwait(false);
+        if (!isSaved(stored))
+            await SaveAsync(update(stored), cancellationToken).ConfigureAwait(false);
+    }
 }

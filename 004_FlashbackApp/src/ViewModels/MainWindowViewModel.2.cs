@@ -12,7 +12,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 {
     internal static string DescribeFrameRateGuidance(OutputResolution outputResolution, int framesPerSecond, CaptureVideoCodecPreference codecPreference)
     {
-        if (outputResolution == OutputResolution.Uhd4k)
+        if (outputResolution == OutputResolution.UltraHd2160)
         {
             // H.264 at 4K above 120 FPS gets its own warning. Automatic is included because it
             // prefers hardware H.264.
@@ -552,7 +552,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 MarkPresetCustom();
                 // Moving to 4K raises a bitrate below 35 Mbps to 45 Mbps. A bitrate of 35 or more
                 // is kept.
-                if (value == OutputResolution.Uhd4k && BitrateMbps < 35)
+                if (value == OutputResolution.UltraHd2160 && BitrateMbps < 35)
                 {
                     BitrateMbps = 45;
                 }
@@ -628,7 +628,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             && support is { CanBeOffered: true }
             && !gameRunning
             && status.State != RecordingState.Saving
-            && (status.State is not (RecordingState.Recording or RecordingState.Paused)
+            && (status.State is not (RecordingState.Recording or RecordingState.Stopped)
                 || string.IsNullOrWhiteSpace(status.ActiveProcess)
                 || string.Equals(status.ActiveProcess, "desktop", StringComparison.OrdinalIgnoreCase));
     }

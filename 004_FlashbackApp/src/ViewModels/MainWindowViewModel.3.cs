@@ -31,7 +31,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             // An Error state after a failed start is taken to mean the recorder keeps trying, and
             // the message says so. Any other state asks the user to start the buffer.
-            bool retrying = _recorder.Status.State == RecordingState.Error;
+            bool retrying = _recorder.Status.State == RecordingState.Faulted;
             return SettingsApplyResult.SavedButRecorderNeedsAttention(
                 "AV1 is saved, but the replay buffer could not restart: "
                 + EndSentence(exception.Message)
@@ -601,9 +601,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     internal static string DescribeSaveDestination(CaptureFolderLayout layout) => layout switch
     {
-        CaptureFolderLayout.Game => "Clips are sorted into the matching game folder automatically.",
-        CaptureFolderLayout.GameAndMonth => "Clips are sorted into the matching game folder automatically, with a folder for each month inside it.",
-        CaptureFolderLayout.Daily => "Clips are filed under the game in front and saved in this month's folder.",
+        CaptureFolderLayout.ByGame => "Clips are sorted into the matching game folder automatically.",
+        CaptureFolderLayout.ByGameAndMonth => "Clips are sorted into the matching game folder automatically, with a folder for each month inside it.",
+        CaptureFolderLayout.ByMonth => "Clips are filed under the game in front and saved in this month's folder.",
         _ => "Clips are filed under the game in front and saved straight into your capture folder."
     };
 

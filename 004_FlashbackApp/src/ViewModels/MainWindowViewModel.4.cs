@@ -51,8 +51,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         try
         {
             await _settingsStore.SaveVersionedAsync(
-                settings => settings with { Sharing = sharing },
-                saved => saved.Sharing == sharing,
+                settings => settings with { CloudSharing = sharing },
+                saved => saved.CloudSharing == sharing,
                 cancellationToken: CancellationToken.None);
 
             // A newer keystroke wins the authoritative machine file. This slot is only used when the live memory ahead of the file,
@@ -89,7 +89,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
     }
 
-    public bool IsCustomClipSoundSelected => ClipSoundPreset == ClipSoundPreset.CustomFile;
+    public bool IsCustomClipSoundSelected => ClipSoundPreset == ClipSoundPreset.Custom;
 
     public string CustomClipSoundPath
     {
@@ -399,9 +399,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     public string InputOverlayStyleDescription => InputOverlayStyle switch
     {
-        InputOverlayStyle.Text => "Letters only, with a shadow; held keys light up.",
-        InputOverlayStyle.SolidColor => "Dark keys that fill with the pressed colour.",
-        InputOverlayStyle.OutlineGlow => "A thin outline around each key; held keys fill in.",
+        InputOverlayStyle.Minimal => "Letters only, with a shadow; held keys light up.",
+        InputOverlayStyle.HighContrast => "Dark keys that fill with the pressed colour.",
+        InputOverlayStyle.Neon => "A thin outline around each key; held keys fill in.",
         _ => "Translucent black squares; held keys turn solid.",
     };
 

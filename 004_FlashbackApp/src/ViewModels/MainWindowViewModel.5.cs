@@ -559,7 +559,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         CustomClipSoundPath = null;
         if (ClipSoundPreset == ClipSoundPreset.Custom)
         {
-            ClipSoundPreset = ClipSoundPreset.Disabled;
+            ClipSoundPreset = ClipSoundPreset.None;
         }
     }
 

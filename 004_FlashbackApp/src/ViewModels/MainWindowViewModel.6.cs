@@ -416,8 +416,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         var arrangement = preset switch
         {
-            "upper-left" => InputOverlayArrangement.Upper,
-            "upper-right" => InputOverlayArrangement.UpperMouseRight,
+            "upper-left" => InputOverlayArrangement.UpperLeft,
+            "upper-right" => InputOverlayArrangement.UpperRight,
             "lower-center" => InputOverlayArrangement.LowerCenter,
             "lower-right" => InputOverlayArrangement.LowerRight,
             _ => InputOverlayArrangement.LowerLeft
@@ -466,8 +466,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // arrangement is remembered.
         var anchor = arrangement switch
         {
-            InputOverlayArrangement.Upper => InputOverlayPosition.TopLeft,
-            InputOverlayArrangement.UpperMouseRight => InputOverlayPosition.TopRight,
+            InputOverlayArrangement.UpperLeft => InputOverlayPosition.TopLeft,
+            InputOverlayArrangement.UpperRight => InputOverlayPosition.TopRight,
             InputOverlayArrangement.LowerRight => InputOverlayPosition.BottomRight,
             InputOverlayArrangement.LowerLeft => InputOverlayPosition.BottomLeft,
             _ => InputOverlayPosition.Custom

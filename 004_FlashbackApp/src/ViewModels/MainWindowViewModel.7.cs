@@ -184,7 +184,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // A Custom preset is never copied into a profile. Clean is used in its place, matching the
         // editor's fallback.
         RecordingPreset preset = SelectedPreset == RecordingPreset.Custom
-            ? RecordingPreset.Clean
+            ? RecordingPreset.Balanced
             : SelectedPreset;
         return GameRecordingProfile.Create(game, new GameRecordingOverrides
         {
@@ -258,7 +258,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 && preset != RecordingPreset.Custom
                 ? preset
                 : SelectedPreset == RecordingPreset.Custom
-                    ? RecordingPreset.Clean
+                    ? RecordingPreset.Balanced
                     : SelectedPreset;
             _activeGameProfileClipDurationSeconds =
                 profile?.Overrides?.ClipDurationSeconds ?? ClipDurationSeconds;

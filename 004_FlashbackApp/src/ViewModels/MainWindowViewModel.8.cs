@@ -51,7 +51,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             RecordingState.Saving => "Saving your replay",
             RecordingState.Starting => "Starting the replay buffer",
             RecordingState.Stopping => "Pausing the replay buffer",
-            RecordingState.Error => "Recorder needs attention",
+            RecordingState.Faulted => "Recorder needs attention",
             _ => "Replay buffer is paused"
         };
 
@@ -218,7 +218,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             RecordingState.Starting => "Getting capture ready. Saves work as soon as it starts.",
             RecordingState.Saving => "Recording keeps going while the clip is written.",
             RecordingState.Stopping => "Finishing the last segment before the buffer pauses.",
-            RecordingState.Error => "Choose Start buffer to try again. Capture options are in Settings if it keeps happening.",
+            RecordingState.Faulted => "Choose Start buffer to try again. Capture options are in Settings if it keeps happening.",
             _ => "Choose Start buffer to keep your last moments ready to save."
         };
     }
@@ -471,9 +471,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         BufferedText = _bufferReadinessState switch
         {
-            RecordingState.Idle => "Paused",
+            RecordingState.Stopped => "Paused",
             RecordingState.Stopping => "Stopping safely",
-            RecordingState.Error => "Buffer unavailable",
+            RecordingState.Faulted => "Buffer unavailable",
             RecordingState.Starting => _lastRecorderStatus.IsWaiting ? "Waiting to start" : "Starting the buffer",
             RecordingState.Recording when buffered < 1d => "Building the first segment",
             _ when _bufferReplaySeconds <= 0 => "Building the first segment",
@@ -487,14 +487,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         BufferClockDetail = _bufferReadinessState switch
         {
-            RecordingState.Idle => "Paused",
+            RecordingState.Stopped => "Paused",
             RecordingState.Stopping => "Stopping safely",
-            RecordingState.Error => "Buffer unavailable",
+            RecordingState.Faulted => "Buffer unavailable",
             _ when _bufferReplaySeconds <= 0 || buffered < 1d => "Building the first segment",
             _ => $"of {FormatBufferClock(_bufferReplaySeconds)} ready"
         };
 
-        BufferPillText = _bufferReadinessState is RecordingState.Idle or RecordingState.Stopping or RecordingState.Error
+        BufferPillText = _bufferReadinessState is RecordingState.Stopped or RecordingState.Stopping or RecordingState.Faulted
             ? string.Empty
             : _bufferReplaySeconds <= 0 || buffered < 1d
                 ? "Starting"

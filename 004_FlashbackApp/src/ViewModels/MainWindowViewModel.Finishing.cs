@@ -225,8 +225,8 @@ public sealed partial class MainWindowViewModel
     {
         VoiceCommandState.Listening => "LISTENING",
         VoiceCommandState.Starting => "STARTING",
-        VoiceCommandState.Reconnecting => "RECONNECTING",
-        VoiceCommandState.NeedsAttention => "NEEDS ATTENTION",
+        VoiceCommandState.Recovering => "RECONNECTING",
+        VoiceCommandState.Faulted => "NEEDS ATTENTION",
         _ => "OFF"
     };
 
@@ -300,7 +300,7 @@ public sealed partial class MainWindowViewModel
         }
         catch (Exception exception)
         {
-            RecordingState = RecordingState.Error;
+            RecordingState = RecordingState.Faulted;
             StatusTitle = "Recorder needs attention";
             StatusDetail = exception.Message;
             PlaySound(FeedbackCue.Error, false);

@@ -86,9 +86,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private int _voiceCommandSensitivity;
     private bool _captureCursor;
     private bool _enableSounds;
-    private ClipSoundPreset _clipSoundPreset = ClipSoundPreset.QuietClick;
+    private ClipSoundPreset _clipSoundPreset = ClipSoundPreset.Soft;
     private string _customClipSoundPath = string.Empty;
-    private AppTheme _selectedTheme = AppTheme.Classic;
+    private AppTheme _selectedTheme = AppTheme.Pulse;
     private bool _windowOutlineEnabled;
     private string _windowOutlineColor = WindowOutlineAppearance.DefaultColor;
     private LibraryViewMode _libraryViewMode = LibraryViewMode.Preference;
@@ -106,8 +106,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private bool _inputOverlayEnabled;
     private InputOverlayPosition _inputOverlayPosition = InputOverlayPosition.BottomCenter;
     private int _inputOverlayScalePercent = 100;
-    private InputOverlayPreset _inputOverlayPreset = InputOverlayPreset.WasdSpace;
-    private InputOverlayStyle _inputOverlayStyle = InputOverlayStyle.Clean;
+    private InputOverlayPreset _inputOverlayPreset = InputOverlayPreset.BattleRoyale;
+    private InputOverlayStyle _inputOverlayStyle = InputOverlayStyle.Pulse;
     private int _inputOverlayOpacityPercent = 80;
     private int _inputOverlayMouseScalePercent = 115;
     private int _inputOverlayKeyboardX;
@@ -115,7 +115,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private int _inputOverlayMouseX = 240;
     private int _inputOverlayMouseY;
     private string _inputOverlayKeys = "W,A,S,D,Space";
-    private string _inputOverlayPressedColor = InputOverlayPressedColorOption.DefaultHex;
+    private string _inputOverlayPressedColor = InputOverlayPressedColors.Default;
     private bool _inputOverlayShowClicksPerSecond = true;
     private InputOverlayArrangement? _inputOverlayArrangement;
     private bool _applyingInputOverlayPreset;
@@ -157,7 +157,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private ObservableCollection<GameProfileRow> _gameProfileRows = [];
     private RecordingPreset _activeGameProfilePreset;
     private int _activeGameProfileClipDurationSeconds;
-    private VoiceCommandStatusSnapshot _voiceCommandStatus = new();
+    private VoiceCommandStatusSnapshot _voiceCommandStatus = VoiceCommandStatusSnapshot.Off;
     private RecordingPreset _selectedPreset;
     private OutputResolution _outputResolution;
     private CaptureApi _captureApi;
@@ -337,14 +337,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         FrameRateOptions = [new("30", "30 fps"), new("60", "60 fps")];
         Resolutions =
         [
-            new(OutputResolution.Native.ToString(), DescribeResolution(OutputResolution.Native)),
+            new(OutputResolution.Source.ToString(), DescribeResolution(OutputResolution.Source)),
             new(OutputResolution.Hd720.ToString(), DescribeResolution(OutputResolution.Hd720)),
-            new(OutputResolution.Hd1080.ToString(), DescribeResolution(OutputResolution.Hd1080)),
-            new(OutputResolution.Qhd1440.ToString(), DescribeResolution(OutputResolution.Qhd1440))
+            new(OutputResolution.FullHd1080.ToString(), DescribeResolution(OutputResolution.FullHd1080)),
+            new(OutputResolution.QuadHd1440.ToString(), DescribeResolution(OutputResolution.QuadHd1440))
         ];
         CaptureApis =
         [
-            new(CaptureApi.Wgc.ToString(), "Automatic"),
+            new(CaptureApi.WindowsGraphicsCapture.ToString(), "Automatic"),
             new(CaptureApi.DesktopDuplication.ToString(), "Desktop capture")
         ];
         // This first list is built before settings are applied, so the custom entry uses its plain
@@ -352,12 +352,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         ClipSoundOptions =
         [
             new(ClipSoundPreset.None.ToString(), ClipSoundPreset.None.DisplayName()),
-            new(ClipSoundPreset.QuietClick.ToString(), ClipSoundPreset.QuietClick.DisplayName()),
-            new(ClipSoundPreset.FlashbackPop.ToString(), ClipSoundPreset.FlashbackPop.DisplayName()),
+            new(ClipSoundPreset.Soft.ToString(), ClipSoundPreset.Soft.DisplayName()),
+            new(ClipSoundPreset.Pulse.ToString(), ClipSoundPreset.Pulse.DisplayName()),
             new(
-                ClipSoundPreset.CustomFile.ToString(),
+                ClipSoundPreset.Custom.ToString(),
                 string.IsNullOrWhiteSpace(CustomClipSoundPath)
-                    ? ClipSoundPreset.CustomFile.DisplayName()
+                    ? ClipSoundPreset.Custom.DisplayName()
                     : "Custom file: " + Path.GetFileName(CustomClipSoundPath))
         ];
         WindowOutlineColors =
@@ -376,13 +376,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             new(LibrarySortOrder.LargestFile.ToString(), "Largest file first")
         ];
         // Custom is never offered as a picker preset, so it can only arise from individual edits.
-        Presets = RecordingPreset.DefaultDefinitions
-            .Where(definition => definition.Preset != RecordingPreset.Custom)
+        Presets = RecordingPresetDefinition.All
+            .Where(definition => definition.Id != RecordingPreset.Custom)
             .ToArray();
         Themes =
         [
-            new(AppTheme.Classic, "Classic", "The original dark Flashback look."),
-            new(AppTheme.Studio, "Studio", "A clean, colorful theme with bright accents."),
+            new(AppTheme.Pulse, "Classic", "The original dark Flashback look."),
+            new(AppTheme.Daylight, "Studio", "A clean, colorful theme with bright accents."),
             new(
                 AppTheme.Ember,
                 "Ember",
@@ -398,18 +398,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             RecordingSettings.MaximumBitrateMbps,
             RecordingSettings.MinimumStorageLimitGb,
             RecordingSettings.MaximumStorageLimitGb);
-        // Seeds smart clip lengths from the normalized picker list. This indexes [0], [1], [2] and
-        // [^1], so ClipDurations must hold at least three entries or construction throws.
-        _smartClipLengths = new SmartClipLengthSettings(
-            enabled: false,
-            sanitizeAudio: false,
-            sensitivity: SmartClipSensitivity.Medium,
-            ClipDurations[0],
-            ClipDurations[^1],
-            ClipDurations[0],
-            ClipDurations[1],
-            ClipDurations[2],
-            SmartClipLengthSettings.DefaultTransitionAction);
+        // Seeds smart clip lengths from the normalized picker list: the double tap starts at the
+        // second picker length, so ClipDurations must hold at least two entries.
+        _smartClipLengths = new SmartClipLengthSettings
+        {
+            Enabled = false,
+            DoubleTapDurationSeconds = ClipDurations[1]
+        };
         // Rebuilds the sound options now that the custom clip sound path can be set, so the custom
         // entry can show the file name.
         ClipSoundOptions = BuildClipSoundOptions();
@@ -613,7 +608,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     public string StatusPillLabel => RecordingState switch
     {
-        RecordingState.Running => "Replay on",
+        RecordingState.Recording => "Replay on",
         RecordingState.Saving => "Saving",
         RecordingState.Starting => "Starting",
         RecordingState.Stopping => "Stopping",
@@ -626,7 +621,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// counts as not running.
     /// </summary>
     public bool IsBufferRunning => RecordingState is
-        RecordingState.Starting or RecordingState.Running or RecordingState.Saving;
+        RecordingState.Starting or RecordingState.Recording or RecordingState.Saving;
 
     public string BufferClockText
     {
@@ -681,13 +676,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     }
 
     public bool IsRecording => RecordingState is
-        RecordingState.Starting or RecordingState.Running or RecordingState.Saving;
+        RecordingState.Starting or RecordingState.Recording or RecordingState.Saving;
 
     /// <summary>
     /// Saving is allowed only while Running. Starting is excluded because the buffer has nothing to
     /// save yet, and Saving is excluded so saves don't overlap.
     /// </summary>
-    public bool CanSaveReplay => RecordingState == RecordingState.Running && !IsBusy;
+    public bool CanSaveReplay => RecordingState == RecordingState.Recording && !IsBusy;
 
     public bool CanTakeScreenshot => !IsBusy;
 
@@ -696,11 +691,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     public string ToggleButtonText => IsRecording ? "Pause buffer" : "Start buffer";
 
     public string StatusEyebrow =>
-        RecordingState == RecordingState.Running ? "REPLAY BUFFER ON" : "REPLAY BUFFER";
+        RecordingState == RecordingState.Recording ? "REPLAY BUFFER ON" : "REPLAY BUFFER";
 
     public string RecorderStateLabel => RecordingState switch
     {
-        RecordingState.Running => "Buffer active",
+        RecordingState.Recording => "Buffer active",
         RecordingState.Saving => "Saving replay",
         RecordingState.Starting => "Starting buffer",
         RecordingState.Stopping => "Stopping buffer",
@@ -714,11 +709,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// </summary>
     public string StatusDotColor => RecordingState switch
     {
-        RecordingState.Running => SelectedTheme switch
+        RecordingState.Recording => SelectedTheme switch
         {
-            AppTheme.Studio => "#356FE0",
+            AppTheme.Daylight => "#356FE0",
             AppTheme.Ember => "#F2A93B",
-            AppTheme.Midnight => "#9B7BFF",
+            AppTheme.Galaxy => "#9B7BFF",
             _ => "#FF5A28"
         },
         RecordingState.Starting or RecordingState.Saving or RecordingState.Stopping => "#FFB86B",
@@ -776,7 +771,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     }
 
     public string ReplayActivityText =>
-        RecordingState is RecordingState.Running or RecordingState.Saving
+        RecordingState is RecordingState.Recording or RecordingState.Saving
             ? "Recording " + ActiveGame
             : ActiveGame;
 
@@ -888,7 +883,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         : _settings.StorageLimitGb * 1024L * 1024L * 1024L;
 
     public string CaptureMethodDescription =>
-        ResolveRecordingSettingsNow().CaptureApi == CaptureApi.Wgc
+        ResolveRecordingSettingsNow().CaptureApi == CaptureApi.WindowsGraphicsCapture
             ? "Automatic display capture"
             : "Windows display capture";
 

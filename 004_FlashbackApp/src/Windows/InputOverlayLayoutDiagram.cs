@@ -18,7 +18,7 @@ public sealed class InputOverlayLayoutDiagram : FrameworkElement
 
     public static readonly DependencyProperty OverlayStyleProperty = DependencyProperty.Register(
         nameof(OverlayStyle), typeof(InputOverlayStyle), typeof(InputOverlayLayoutDiagram), new FrameworkPropertyMetadata(
-            InputOverlayStyle.Neutral, FrameworkPropertyMetadataOptions.AffectsRender));
+            InputOverlayStyle.Pulse, FrameworkPropertyMetadataOptions.AffectsRender));
 
     public static readonly DependencyProperty PressedColorProperty = DependencyProperty.Register(
         nameof(PressedColor), typeof(string), typeof(InputOverlayLayoutDiagram), new FrameworkPropertyMetadata(
@@ -158,7 +158,7 @@ public sealed class InputOverlayLayoutDiagram : FrameworkElement
 
             // Bar keys show a centred bar a third of the key wide instead of a label, and skip the
             // label and dot logic.
-            if (key.Kind == InputOverlayKeyKind.Bar)
+            if (key.Kind == InputOverlayKeyKind.SpaceBar)
             {
                 var barWidth = rect.Width / 3;
                 var barHeight = Math.Max(1, 3 * scale);

@@ -43,14 +43,14 @@ public static class ThemeManager
     private static readonly Dictionary<AppTheme, Palette> Palettes = new()
     {
         // Design_A uses a single deep-ink canvas end-to-end.
-        [AppTheme.DarkOrange] = DesignA(canvas: "#0D0D0E", panel: "#131315", raised: "#1B1B1D", hover: "#232326",
+        [AppTheme.Pulse] = DesignA(canvas: "#0D0D0E", panel: "#131315", raised: "#1B1B1D", hover: "#232326",
                                         accent: "#FF5A28", accentBright: "#D9D7D2",
                                         wash: "#262628", border: "#3C3C40"),
-        [AppTheme.DarkOlive]  = DesignA(canvas: "#0E0D0B", panel: "#151412", raised: "#1D1B18", hover: "#25231F",
+        [AppTheme.Ember]  = DesignA(canvas: "#0E0D0B", panel: "#151412", raised: "#1D1B18", hover: "#25231F",
                                         accent: "#F2A93B", accentBright: "#D9D7D2",
                                         wash: "#27251F", border: "#3F3B33"),
 
-        [AppTheme.Light] = new Palette(
+        [AppTheme.Daylight] = new Palette(
             Canvas: "#F3F1EC", Rail: "#EAE7E0", Panel: "#FCFBF8", PanelRaised: "#F5F3EE", PanelHover: "#EBF0F2",
             Hairline: "#74848A", Text: "#172126", TextSoft: "#42545C", TextMuted: "#4D5D64",
             Accent: "#356FE0", AccentBright: "#1D55BD", AccentSecondary: "#0C6D68",
@@ -63,7 +63,7 @@ public static class ThemeManager
             DeepStart: "#2F5BC4", DeepMiddle: "#2A68C8", DeepEnd: "#0F756D",
             MeterTrack: "#DCE3E5"),
 
-        [AppTheme.DarkViolet] = DesignA(canvas: "#050506", panel: "#0E0E11", raised: "#16161A", hover: "#1E1E23",
+        [AppTheme.Galaxy] = DesignA(canvas: "#050506", panel: "#0E0E11", raised: "#16161A", hover: "#1E1E23",
                                         accent: "#9B7BFF", accentBright: "#D9D7D2",
                                         wash: "#212128", border: "#3A3A46"),
     };
@@ -86,9 +86,9 @@ public static class ThemeManager
             return;
         }
 
-        // Any theme missing from Palettes falls back to DarkOrange, so DarkOrange must stay in the
+        // Any theme missing from Palettes falls back to Pulse, so Pulse must stay in the
         // table or this indexer throws.
-        var palette = Palettes.TryGetValue(theme, out var p) ? p : Palettes[AppTheme.DarkOrange];
+        var palette = Palettes.TryGetValue(theme, out var p) ? p : Palettes[AppTheme.Pulse];
 
         SetBrush(resources, "CanvasBrush",        palette.Canvas);
         SetBrush(resources, "RailBrush",          palette.Rail);
@@ -131,13 +131,13 @@ public static class ThemeManager
     /// use, even before any theme is applied.
     /// </summary>
     internal static string CanvasFor(AppTheme theme) =>
-        (Palettes.TryGetValue(theme, out var p) ? p : Palettes[AppTheme.DarkOrange]).Canvas;
+        (Palettes.TryGetValue(theme, out var p) ? p : Palettes[AppTheme.Pulse]).Canvas;
 
     /// <summary>
     /// On dark themes the accents are bright, so accent text is near-black; on the light theme the
     /// accent is a deep blue, so text is white.
     /// </summary>
-    private static string AccentText(AppTheme theme) => theme == AppTheme.Light ? "#FFFFFF" : "#140804";
+    private static string AccentText(AppTheme theme) => theme == AppTheme.Daylight ? "#FFFFFF" : "#140804";
 
     private static void SetBrush(ResourceDictionary resources, string key, string color)
     {
@@ -168,7 +168,7 @@ public static class ThemeManager
 
     private static LinearGradientBrush Backdrop(AppTheme theme)
     {
-        if (theme == AppTheme.Light)
+        if (theme == AppTheme.Daylight)
         {
             return Gradient("#F3F1EC", "#EEF1F2", "#E8F3F1");
         }

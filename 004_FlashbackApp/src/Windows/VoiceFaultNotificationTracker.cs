@@ -27,7 +27,7 @@ internal sealed class VoiceFaultNotificationTracker
             }
 
             // A refused error does not use up the allowance, so a later error can still notify.
-            if (state != VoiceCommandState.Error ||
+            if (state != VoiceCommandState.Faulted ||
                 !canShowFaultNotification ||
                 !_canNotify)
             {
