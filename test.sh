@@ -5,3 +5,10 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 dotnet test tests/Flashback.Tests/Flashback.Tests.csproj
+
+# net48 parts (001_Device, FlashBack): built with dotnet, tests run under Mono with the xunit
+# console runner, in a virtual X display for the WinForms forms.
+dotnet build tests/Legacy.Tests/Legacy.Tests.csproj
+packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')"
+xvfb-run -a mono "${packages%/}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
+  tests/Legacy.Tests/bin/Debug/net48/Legacy.Tests.dll
