@@ -45,6 +45,40 @@ public sealed record GameProfileSet
         };
     }
 
+    /// <summary>
+    /// The stored set brought inside the bounds the main settings use: missing profiles are dropped,
+    /// at most MaximumProfiles are kept, and each override's replay length and bitrate are clamped.
+    /// </summary>
+    public static GameProfileSet Normalize(
+        GameProfileSet? stored,
+        IReadOnlyList<int> clipDurations,
+        int maximumClipDurationSeconds,
+        int minimumBitrateMbps,
+        int maximumBitrateMbps)
+    {
+        var set = Migrate(stored);
+        var shortest = clipDurations.Count > 0 ? clipDurations.Min() : RecordingSettings.MinimumClipSeconds;
+        return set with
+        {
+            Profiles = set.Profiles
+                .Where(profile => profile is not null)
+                .Take(MaximumProfiles)
+                .Select(profile => profile.Overrides is not { } overrides ? profile : profile with
+                {
+                    Overrides = overrides with
+                    {
+                        ClipDurationSeconds = overrides.ClipDurationSeconds is { } seconds
+                            ? Math.Clamp(seconds, shortest, maximumClipDurationSeconds)
+                            : null,
+                        BitrateMbps = overrides.BitrateMbps is { } bitrate
+                            ? Math.Clamp(bitrate, minimumBitrateMbps, maximumBitrateMbps)
+                            : null
+                    }
+                })
+                .ToArray()
+        };
+    }
+
     public IReadOnlyList<string> Validate()
     {
         var errors = new List<string>();

@@ -110,10 +110,10 @@ public sealed record RecordingSettings
     public bool GameRecognitionEnabled { get; init; } = true;
     public bool SortClipsIntoGameFolders { get; init; } = true;
     public bool SortClipsIntoMonthFolders { get; init; } = true;
-    public string DesktopName { get; init; } = "Desktop";
-    public string DesktopFolderName { get; init; } = "Desktop";
-    public string ClipFileNameTemplate { get; init; } = "{game} {date} {time}";
-    public string ScreenshotFileNameTemplate { get; init; } = "{game} screenshot {date} {time}";
+    public string DesktopName { get; init; } = NamingPatternSettings.DefaultDesktopName;
+    public string DesktopFolderName { get; init; } = NamingPatternSettings.DefaultDesktopFolderName;
+    public string ClipFileNameTemplate { get; init; } = NamingPatternSettings.DefaultClipFilePattern;
+    public string ScreenshotFileNameTemplate { get; init; } = NamingPatternSettings.DefaultScreenshotFilePattern;
     public string GameNamingRules { get; init; } = string.Empty;
     /// <summary>
     /// Both hotkey defaults point at the constants above, so code comparing against

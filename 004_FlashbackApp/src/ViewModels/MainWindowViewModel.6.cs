@@ -56,6 +56,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         if (_voiceCommandService != null)
         {
             _voiceCommandService.StatusChanged -= OnVoiceCommandStatusChanged;
+            _voiceCommandService.CommandRecognized -= OnVoiceClipRequested;
         }
         if (_bufferReadinessTimer != null)
         {

@@ -18,6 +18,7 @@ using Flashback.Infrastructure.Settings;
 using Flashback.Infrastructure.Startup;
 using Flashback.Infrastructure.Storage;
 using Flashback.Infrastructure.Updates;
+using Flashback.App.Services;
 using Flashback.App.Windows;
 using System.IO;
 using System.Collections.ObjectModel;
@@ -296,8 +297,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             new VoiceCommandService(_voiceDeviceCatalog, _paths);
         // These subscriptions live as long as the voice service does, so they are expected to be
         // removed on dispose.
-        _voiceCommandService.VoiceClipRequested += OnVoiceClipRequested;
+        _voiceCommandService.CommandRecognized += OnVoiceClipRequested;
         _voiceCommandService.StatusChanged += OnVoiceCommandStatusChanged;
+        // The recorder's status and saves reach the window through these; Dispose removes them.
+        _recorder.StatusChanged += OnRecorderStatusChanged;
+        _recorder.ClipSaved += OnClipSaved;
+        _recorder.ScreenshotSaved += OnScreenshotSaved;
+        _av1Probe.Changed += OnAv1ProbeChanged;
         _clips = [];
         RecentClips = [];
         FilteredClips = new ReadOnlyObservableCollection<ClipItem>(_filteredClips);
@@ -317,49 +323,39 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         _videoCodecOptions = new ObservableCollection<SettingOption<CaptureVideoCodecPreference>>(
         [
             new(
-                CaptureVideoCodecPreference.Automatic.ToString(),
+                CaptureVideoCodecPreference.Automatic,
                 RecorderCodecCapabilityService.DescribeCodec(
                     CaptureVideoCodecPreference.Automatic,
                     _codecCapabilities)),
             new(
-                CaptureVideoCodecPreference.H264.ToString(),
+                CaptureVideoCodecPreference.H264,
                 RecorderCodecCapabilityService.DescribeCodec(
                     CaptureVideoCodecPreference.H264,
                     _codecCapabilities)),
             new(
-                CaptureVideoCodecPreference.Av1.ToString(),
+                CaptureVideoCodecPreference.Av1,
                 RecorderCodecCapabilityService.DescribeCodec(
                     CaptureVideoCodecPreference.Av1,
                     _codecCapabilities))
         ]);
         // Frame rates are limited to 30 and 60, and the option labels must match these values.
         FrameRates = [30, 60];
-        FrameRateOptions = [new("30", "30 fps"), new("60", "60 fps")];
+        FrameRateOptions = [new(30, "30 fps"), new(60, "60 fps")];
         Resolutions =
         [
-            new(OutputResolution.Source.ToString(), DescribeResolution(OutputResolution.Source)),
-            new(OutputResolution.Hd720.ToString(), DescribeResolution(OutputResolution.Hd720)),
-            new(OutputResolution.FullHd1080.ToString(), DescribeResolution(OutputResolution.FullHd1080)),
-            new(OutputResolution.QuadHd1440.ToString(), DescribeResolution(OutputResolution.QuadHd1440))
+            new(OutputResolution.Source, DescribeResolution(OutputResolution.Source)),
+            new(OutputResolution.Hd720, DescribeResolution(OutputResolution.Hd720)),
+            new(OutputResolution.FullHd1080, DescribeResolution(OutputResolution.FullHd1080)),
+            new(OutputResolution.QuadHd1440, DescribeResolution(OutputResolution.QuadHd1440))
         ];
         CaptureApis =
         [
-            new(CaptureApi.WindowsGraphicsCapture.ToString(), "Automatic"),
-            new(CaptureApi.DesktopDuplication.ToString(), "Desktop capture")
+            new(CaptureApi.WindowsGraphicsCapture, "Automatic"),
+            new(CaptureApi.DesktopDuplication, "Desktop capture")
         ];
         // This first list is built before settings are applied, so the custom entry uses its plain
         // name here. It is rebuilt further down once a custom path may be known.
-        ClipSoundOptions =
-        [
-            new(ClipSoundPreset.None.ToString(), ClipSoundPreset.None.DisplayName()),
-            new(ClipSoundPreset.Soft.ToString(), ClipSoundPreset.Soft.DisplayName()),
-            new(ClipSoundPreset.Pulse.ToString(), ClipSoundPreset.Pulse.DisplayName()),
-            new(
-                ClipSoundPreset.Custom.ToString(),
-                string.IsNullOrWhiteSpace(CustomClipSoundPath)
-                    ? ClipSoundPreset.Custom.DisplayName()
-                    : "Custom file: " + Path.GetFileName(CustomClipSoundPath))
-        ];
+        ClipSoundOptions = BuildClipSoundOptions();
         WindowOutlineColors =
         [
             new(WindowOutlineAppearance.BlueHex, "Blue"),
@@ -381,23 +377,21 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             .ToArray();
         Themes =
         [
-            new(AppTheme.Pulse, "Classic", "The original dark Flashback look."),
-            new(AppTheme.Daylight, "Studio", "A clean, colorful theme with bright accents."),
-            new(
+            ThemeManager.Describe(AppTheme.Pulse, "Classic", "The original dark Flashback look."),
+            ThemeManager.Describe(AppTheme.Daylight, "Studio", "A clean, colorful theme with bright accents."),
+            ThemeManager.Describe(
                 AppTheme.Ember,
                 "Ember",
                 "Paprika red, pepper orange, and pomegranate purple on a dark coal base.")
         ];
-        // Profiles are clamped against the same duration, bitrate and storage bounds the main
-        // settings use. A profile can therefore never hold a value the pickers can't show.
+        // Profiles are clamped against the same duration and bitrate bounds the main settings
+        // use. A profile can therefore never hold a value the pickers can't show.
         _gameProfiles = GameProfileSet.Normalize(
             _settings.GameProfiles,
             ClipDurations,
             ClipDurationOptionPolicy.MaximumClipDurationSeconds,
             RecordingSettings.MinimumBitrateMbps,
-            RecordingSettings.MaximumBitrateMbps,
-            RecordingSettings.MinimumStorageLimitGb,
-            RecordingSettings.MaximumStorageLimitGb);
+            RecordingSettings.MaximumBitrateMbps);
         // Seeds smart clip lengths from the normalized picker list: the double tap starts at the
         // second picker length, so ClipDurations must hold at least two entries.
         _smartClipLengths = new SmartClipLengthSettings
@@ -419,7 +413,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // recorder start or stop that holds the same gate.
         SelectPresetCommand = new AsyncRelayCommand<RecordingPreset>(
             preset => SelectPresetAsync(preset, validateCurrentSelection: false, _recorderLifecycleGate));
-        ClearCustomSoundCommand = new RelayCommand(ClearCustomClipSound);
+        ClearCustomSoundCommand = new RelayCommand(RemoveCustomClipSound);
         ResetInputOverlayCommand = new RelayCommand(() => ApplyInputOverlayPreset(InputOverlayPreset));
         EditInputOverlayCustomKeysCommand =
             new RelayCommand(EditInputOverlayCustomKeys, () => InputOverlayUsesCustomKeys);
@@ -483,7 +477,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // which means their lists fill in later.
         _ = RefreshAudioDevicesAsync();
         _ = RefreshVoiceMicrophonesAsync();
-        PopulateTargetsFromLiveDevices();
+        RefreshDisplays();
         // Shortcut state is reconciled last, after settings have set both hotkeys.
         ReconcileSaveHotkeyState();
         ReconcileScreenshotHotkeyState();

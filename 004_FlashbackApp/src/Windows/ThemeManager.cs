@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
+using Flashback.App.ViewModels;
 using Flashback.Core.Models;
 
 namespace Flashback.App.Windows;
@@ -132,6 +133,15 @@ public static class ThemeManager
     /// </summary>
     internal static string CanvasFor(AppTheme theme) =>
         (Palettes.TryGetValue(theme, out var p) ? p : Palettes[AppTheme.Pulse]).Canvas;
+
+    /// <summary>
+    /// A theme choice for the picker, with the swatch colours of its palette.
+    /// </summary>
+    internal static ThemeOption Describe(AppTheme theme, string name, string description)
+    {
+        var palette = Palettes.TryGetValue(theme, out var p) ? p : Palettes[AppTheme.Pulse];
+        return new ThemeOption(theme, name, description, palette.Canvas, palette.Accent, palette.AccentSecondary);
+    }
 
     /// <summary>
     /// On dark themes the accents are bright, so accent text is near-black; on the light theme the
