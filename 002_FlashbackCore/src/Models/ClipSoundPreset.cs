@@ -9,5 +9,7 @@ public enum ClipSoundPreset
     Soft,
     Prism,
     Minimal,
-    Custom
+    Custom,
+    /// <summary>No sound is played when a clip is saved.</summary>
+    None
 }

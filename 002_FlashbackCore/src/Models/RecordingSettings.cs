@@ -52,6 +52,11 @@ public sealed record RecordingSettings
     public bool ReduceMicrophoneNoise { get; init; }
     public MicrophoneNoiseReductionStrength MicrophoneNoiseReductionStrength { get; init; }
     public bool ExcludeDiscordAudio { get; init; }
+    /// <summary>
+    /// The schema 20 audio exception, read only so that loading can migrate it to AudioExclusion.
+    /// </summary>
+    [Obsolete("Schema 20 only; use AudioExclusion.")]
+    public AudioExceptionType AudioException { get; init; }
     public string? MicrophoneDeviceId { get; init; }
     public int SystemAudioVolumePercent { get; init; } = 100;
     public int MicrophoneVolumePercent { get; init; } = 100;

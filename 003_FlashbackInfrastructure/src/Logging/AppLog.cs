@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Flashback.Infrastructure.Settings;
 
 namespace Flashback.Infrastructure.Logging;
 

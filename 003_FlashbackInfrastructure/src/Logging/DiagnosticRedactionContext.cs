@@ -1,5 +1,3 @@
-using Flashback.Infrastructure.Settings;
-
 namespace Flashback.Infrastructure.Logging;
 
 /// <summary>

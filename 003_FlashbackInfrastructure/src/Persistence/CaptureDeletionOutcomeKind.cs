@@ -14,5 +14,7 @@ public enum CaptureDeletionOutcomeKind
     /// </summary>
     Locked,
     /// <summary>Windows denied participation in the file operation.</summary>
-    AccessDenied
+    AccessDenied,
+    /// <summary>The operation failed for another reason, so the file was left in place.</summary>
+    Failed
 }

@@ -157,12 +157,12 @@ public sealed partial class JsonSettingsStore : ISettingsStore, IDisposable
             return (current, loadedSchemaVersion);
         }
 
-        // Only the exact old default combination is detected. For example, HighQuality, Quality,
+        // Only the exact old default combination is detected. For example, Quality, 1440p,
         // 60 fps and 30 Mbps becomes 21 Mbps, while any user-tuned value is kept.
         var migratedFromLegacyDefault =
             loadedSchemaVersion < 13
-            && loaded.Preset == RecordingPreset.HighQuality
-            && loaded.OutputResolution == OutputResolution.Quality
+            && loaded.Preset == RecordingPreset.Quality
+            && loaded.OutputResolution == OutputResolution.QuadHd1440
             && loaded.FramesPerSecond == 60
             && loaded.BitrateMbps == 30;
         var overlayPlacement = loadedSchemaVersion < 16
@@ -231,7 +231,7 @@ public sealed partial class JsonSettingsStore : ISettingsStore, IDisposable
             ClipSoundPreset = loadedSchemaVersion < 20
                 ? string.IsNullOrWhiteSpace(loaded.CustomClipSoundPath)
                     ? ClipSoundPreset.None
-                    : ClipSoundPreset.CustomFile
+                    : ClipSoundPreset.Custom
                 : loaded.ClipSoundPreset,
             SmartClipLengths = smartClipLengths,
             GameProfiles = gameProfiles,
@@ -244,9 +244,9 @@ public sealed partial class JsonSettingsStore : ISettingsStore, IDisposable
             migrated = migrated with
             {
                 Preset = RecordingPreset.Balanced,
-                OutputResolution = OutputResolution.Balanced,
+                OutputResolution = OutputResolution.FullHd1080,
                 BitrateMbps = 15,
-                CaptureApi = CaptureApi.Wgc,
+                CaptureApi = CaptureApi.WindowsGraphicsCapture,
                 SegmentDurationSeconds = Math.Min(loaded.ClipDurationSeconds, 300)
             };
         }
@@ -285,10 +285,10 @@ public sealed partial class JsonSettingsStore : ISettingsStore, IDisposable
     /// </summary>
     private static int GetEfficientPresetBitrate(RecordingSettings settings) => (settings.Preset, settings.BitrateMbps) switch
     {
-        (RecordingPreset.Light, 12) => 10,
+        (RecordingPreset.Competitive, 12) => 10,
         (RecordingPreset.Balanced, 18) => 15,
-        (RecordingPreset.HighQuality, 24) => 21,
-        (RecordingPreset.DeviceProfile, 28) => 24,
+        (RecordingPreset.Quality, 24) => 21,
+        (RecordingPreset.HighMotion, 28) => 24,
         _ => settings.BitrateMbps
     };
 

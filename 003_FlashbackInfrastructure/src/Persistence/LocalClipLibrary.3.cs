@@ -6,9 +6,7 @@ using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Flashback.Core.Input;
 using Flashback.Core.Models;
-using Flashback.Core.Performance;
 using Flashback.Core.Services;
 
 namespace Flashback.Infrastructure.Persistence;
@@ -779,7 +777,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
         return new CaptureDeletionOutcome(
             target,
             exception is UnauthorizedAccessException or System.Security.SecurityException
-                ? CaptureDeletionOutcomeKind.Protected
+                ? CaptureDeletionOutcomeKind.AccessDenied
                 : CaptureDeletionOutcomeKind.Failed,
             exception.Message);
     }
@@ -788,7 +786,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
     {
         return new CaptureDeletionPlanningFailure(
             exception is UnauthorizedAccessException or System.Security.SecurityException
-                ? CaptureDeletionOutcomeKind.Protected
+                ? CaptureDeletionOutcomeKind.AccessDenied
                 : CaptureDeletionOutcomeKind.Failed,
             exception.Message);
     }

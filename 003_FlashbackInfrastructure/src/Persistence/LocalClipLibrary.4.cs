@@ -44,7 +44,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
         internal long SizeBytes => Math.Max(0, DeletionTarget?.SizeBytes ?? ObservedSizeBytes);
     }
 
-    private sealed record CleanupEstimate(
+    private sealed partial record CleanupEstimate(
         string Root,
         long LimitBytes,
         long OwnedBytes,

@@ -1,9 +1,6 @@
 using System.IO.Enumeration;
-using Flashback.Core.Hotkeys;
 using Flashback.Core.Models;
-using Flashback.Core.Replay;
 using Flashback.Core.Services;
-using Flashback.Infrastructure.Diagnostics;
 using Microsoft.Win32;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -16,7 +13,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
     /// <summary>
     /// Length and LastWriteUtc decide whether the cached metadata still matches the file.
     /// </summary>
-    private sealed record CachedMetadataFile(long Length, DateTime LastWriteUtc, ClipItem Metadata);
+    private sealed partial record CachedMetadataFile;
     /// <summary>
     /// Cached result of an ownership check. FileLength and LastWriteUtc let a cached entry be
     /// reused only while the marker file is unchanged.

@@ -95,7 +95,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
         }
     }
 
-    public async Task<ClipItem?> RenameAsync(ClipItem clip, string displayName, CancellationToken cancellationToken)
+    public async Task<ClipItem?> RenameAsync(ClipItem clip, string displayName, CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -123,7 +123,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
             // Stored tags, cloud copy state and the renamed flag come from the sidecar, so the
             // rewritten metadata keeps them and does not fall back to whatever the caller's copy
             // holds.
-            ClipItem? storedMetadata = await ReadStoredMetadataAsync(clip.FilePath, cancellationToken: cancellationToken).ConfigureAwait(false);
+            ClipItem? storedMetadata = await ReadStoredMetadataAsync(clip.FilePath, null, cancellationToken).ConfigureAwait(false);
             ClipItem normalized = clip with
             {
                 Tags = ClipTags.NormalizeStored(storedMetadata?.Tags),

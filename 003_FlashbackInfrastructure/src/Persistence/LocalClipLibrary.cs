@@ -44,7 +44,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
                     if (GetDeleteConfirmationState(
                             candidate.Clip.FilePath,
                             candidate.SizeBytes,
-                            candidate.Clip.CaptureStartedAtTicks) == CaptureDeleteConfirmationState.Confirmed
+                            candidate.Clip.CreatedAt.UtcTicks) == CaptureDeleteConfirmationState.Confirmed
                         ||
                         candidate.DeletionTarget is null)
                     {
@@ -81,7 +81,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
                 // sidecar it names must still exist. Otherwise the candidate is left for a later
                 // pass.
                 if (!AreSameCaptureMedia(plan.Capture, storedPlan.Capture)
-                    || plan.Sidecars.Any(sidecar => !File.Exists(sidecar.Path)))
+                    || plan.Sidecars.Any(sidecar => !File.Exists(sidecar.FilePath)))
                 {
                     continue;
                 }
@@ -199,7 +199,11 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
         }
     }
 
-    public Task<StorageCleanupPreview> PreviewStorageLimitAsync(
+    /// <summary>
+    /// Another version's storage pass: it enforces the limit in one folder and reports the owned
+    /// bytes it knows of, or unknown. EnforceStorageLimitAsync is the pass the program runs.
+    /// </summary>
+    private Task<(bool Known, long? OwnedBytes, long? OverageBytes)> EnforceStorageLimitAndMeasureAsync(
         long limitBytes,
         string? clipDirectory,
         CancellationToken cancellationToken = default)
@@ -210,10 +214,8 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
         // Resolve the final video folder immediately so a concurrent config
         // change cannot preview one folder and execute cleanup in another.
         string configuredRoot = clipDirectory ?? acw();
-        return Task.Run(async () =>
+        return Task.Run<(bool Known, long? OwnedBytes, long? OverageBytes)>(async () =>
         {
-            await ApplyPendingLibraryMoveCommitAsync(configuredRoot, cancellationToken)
-                .ConfigureAwait(false);
             // The scan is skipped only when a fresh cached estimate for this limit already fits
             // under it.
             if (!CanSkipCleanupScan(limitBytes))
@@ -272,7 +274,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
                 {
                     // The overage is never negative. For example, 12 GB owned under a 10 GB limit
                     // reports 2 GB to reclaim, and 8 GB owned reports 0.
-                    return new StorageCleanupPreview(
+                    return (
                         true,
                         estimate.OwnedBytes,
                         Math.Max(0, estimate.OwnedBytes - limitBytes));
@@ -282,7 +284,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
                 _cleanupEstimate = null;
                 // Without a fresh matching estimate the preview reports unknown usage rather than
                 // a guessed figure.
-                return new StorageCleanupPreview(false, null, null);
+                return (false, null, null);
             }
         }, cancellationToken);
     }
@@ -439,7 +441,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
                     MediaReading reading = await ReadMediaWithOwnershipAsync(
                             root,
                             canonicalPath,
-                            knownMediaFingerprint: null,
+                            seenMetadataPaths: null,
                             cancellationToken,
                             info,
                             listing)
@@ -469,7 +471,8 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
                         : IsOwnedByFlashback(
                             canonicalPath,
                             fingerprint.Value,
-                            reading.ReplaySizeBytes);
+                            reading.ReplaySizeBytes,
+                            hasMarker: false);
 
                     string folder = Path.TrimEndingDirectorySeparator(
                         Path.GetDirectoryName(canonicalPath) ?? root);
@@ -774,7 +777,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
             if (!health.IsCurrentFor(media))
                 return false;
 
-            var item = await ReadMediaAsync(root, fullPath, cancellationToken: cancellationToken).ConfigureAwait(false);
+            var item = await ReadMediaAsync(root, fullPath, null, cancellationToken).ConfigureAwait(false);
             media.Refresh();
             if (!health.IsCurrentFor(media))
                 return false;
@@ -822,7 +825,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
                 return null;
 
             var item = await ReadMediaAsync(
-                root, fullPath, cancellationToken: cancellationToken).ConfigureAwait(false);
+                root, fullPath, null, cancellationToken).ConfigureAwait(false);
             return item.CloudCopy;
         }
         finally
@@ -871,7 +874,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
                     fullPath);
 
             var item = await ReadMediaAsync(
-                root, fullPath, cancellationToken: cancellationToken).ConfigureAwait(false);
+                root, fullPath, null, cancellationToken).ConfigureAwait(false);
             var updated = update(item);
             // A screenshot left with no tags, cloud copy, rename or non-inferred game has its
             // metadata removed instead of rewritten.

@@ -127,7 +127,7 @@ public sealed class StorageIntelligenceService : IStorageIntelligenceService
         {
             cancellationToken.ThrowIfCancellationRequested();
             scanned++;
-            progress?.Report(new StorageScanProgress(StorageScanPhase.ReadingLibrary, scanned, clips.Count));
+            progress?.Report(new StorageScanProgress(StorageScanPhase.Inventory, scanned, clips.Count));
 
             if (string.IsNullOrWhiteSpace(clip.FilePath))
             {
@@ -245,7 +245,7 @@ public sealed class StorageIntelligenceService : IStorageIntelligenceService
                 var sample = await TryGetSampleHashAsync(candidate, cancellationToken).ConfigureAwait(false);
                 sampled++;
                 progress?.Report(
-                    new StorageScanProgress(StorageScanPhase.EstimatingDuplicates, sampled, candidateTotal));
+                    new StorageScanProgress(StorageScanPhase.DuplicateSamples, sampled, candidateTotal));
                 if (sample is null)
                 {
                     unavailable++;
@@ -277,7 +277,7 @@ public sealed class StorageIntelligenceService : IStorageIntelligenceService
                 cancellationToken.ThrowIfCancellationRequested();
                 var exactHash = await TryGetFullHashAsync(candidate, cancellationToken).ConfigureAwait(false);
                 hashed++;
-                progress?.Report(new StorageScanProgress(StorageScanPhase.VerifyingDuplicates, hashed, hashTotal));
+                progress?.Report(new StorageScanProgress(StorageScanPhase.DuplicateHashes, hashed, hashTotal));
                 if (exactHash is null)
                 {
                     unavailable++;
