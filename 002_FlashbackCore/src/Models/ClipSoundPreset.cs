@@ -1,7 +1,7 @@
 namespace Flashback.Core.Models;
 
 /// <summary>
-/// Sound played when a clip is saved; Custom needs a chosen sound.
+/// Sound played when a clip is saved; Custom needs a chosen sound, None plays nothing.
 /// </summary>
 public enum ClipSoundPreset
 {
@@ -10,6 +10,5 @@ public enum ClipSoundPreset
     Prism,
     Minimal,
     Custom,
-    /// <summary>No sound is played when a clip is saved.</summary>
     None
 }
