@@ -179,7 +179,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
     }
 
     public Task EnforceStorageLimitAsync(long limitBytes, CancellationToken cancellationToken = default)
-        => EnforceStorageLimitAsync(limitBytes, null!, cancellationToken);
+        => EnforceStorageLimitAsync(limitBytes, string.Empty, cancellationToken);
 
     /// <summary>
     /// Removes Flashback's own captures, oldest first, until they fit under the limit (0 means
@@ -201,9 +201,18 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
         await _storageCleanupGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            // A fresh estimate that fits means no capture can be due; the last summary stands.
-            if (CanSkipCleanupScan(limitBytes) && LastStorageCleanup?.LimitBytes == limitBytes)
+            // A fresh estimate that fits means no capture can be due: the last summary stands,
+            // with the captures saved since then counted in.
+            if (CanSkipCleanupScan(limitBytes) && LastStorageCleanup is { } last && last.LimitBytes == limitBytes)
+            {
+                lock (_cleanupEstimateLock)
+                {
+                    if (_cleanupEstimate is { } estimate)
+                        LastStorageCleanup = last with { FlashbackBytes = estimate.OwnedBytes, RemovedCount = 0, LimitReached = false };
+                }
+
                 return;
+            }
 
             lock (_cleanupEstimateLock)
             {

@@ -118,6 +118,10 @@ public sealed class LocalClipLibraryTests : IDisposable
         await _library.SetTagsAsync(tagged, ["keep"]);
         using var lease = _library.ProtectFromAutomaticCleanup(paths["leased"]);
 
+        var preview = await _library.PreviewStorageLimitAsync(4500, null);
+        Assert.Equal((2, 2000L), (preview.CaptureCount, preview.Bytes));
+        Assert.All(paths.Values, path => Assert.True(File.Exists(path)));
+
         await _library.EnforceStorageLimitAsync(4500);
 
         var remaining = paths.Where(pair => File.Exists(pair.Value)).Select(pair => pair.Key).ToArray();
