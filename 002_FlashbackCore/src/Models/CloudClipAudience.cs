@@ -8,5 +8,6 @@ public enum CloudClipAudience
     Private,
     Friends,
     Unlisted,
-    Public
+    Public,
+    Password
 }

@@ -94,7 +94,7 @@ public sealed record CloudClip(
             {
                 "ready" when Restricted && AudienceValue is not null =>
                     $"This {Noun} is under review and can't be shared right now.",
-                "ready" when AudienceValue == CloudClipAudience.Me =>
+                "ready" when AudienceValue == CloudClipAudience.Private =>
                     $"Only you can see this {Noun}, so it has no share link.",
                 "ready" when AudienceValue == CloudClipAudience.Friends =>
                     $"Only your friends can open this {Noun}. It has no share link.",

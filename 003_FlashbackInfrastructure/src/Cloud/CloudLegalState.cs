@@ -14,4 +14,8 @@ public sealed record CloudLegalState(
     string TermsVersion,
     string PrivacyVersion,
     bool Current,
-    DateTimeOffset? AcceptedAt);
+    DateTimeOffset? AcceptedAt,
+    string? Version = null,
+    string? PrivacyContentHash = null,
+    string? TermsContentHash = null,
+    int AgeMinimum = 0);

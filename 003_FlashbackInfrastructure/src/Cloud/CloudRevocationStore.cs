@@ -43,6 +43,57 @@ internal sealed class CloudRevocationStore
     }
 
     /// <summary>
+    /// The sealed refresh token still to revoke, or null when none is pending or it can't be read
+    /// here. An unreadable file is kept: only a revocation removes it.
+    /// </summary>
+    public string? Load()
+    {
+        byte[]? protectedBytes;
+        try
+        {
+            if (!File.Exists(paths.CloudPendingRevocationFile))
+            {
+                return null;
+            }
+
+            protectedBytes = CloudDurableFile.ReadBounded(paths.CloudPendingRevocationFile, 16384);
+        }
+        catch (Exception exception) when (exception is IOException or
+                                          UnauthorizedAccessException)
+        {
+            return null;
+        }
+
+        if (protectedBytes is null)
+        {
+            return null;
+        }
+
+        byte[] bytes;
+        try
+        {
+            bytes = ProtectedData.Unprotect(
+                protectedBytes,
+                Entropy,
+                DataProtectionScope.CurrentUser);
+        }
+        catch (CryptographicException)
+        {
+            return null;
+        }
+
+        try
+        {
+            var refreshToken = Encoding.UTF8.GetString(bytes);
+            return refreshToken.Length == 0 ? null : refreshToken;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(bytes);
+        }
+    }
+
+    /// <summary>
     /// Called only after the exact token has been revoked or the server has established
     /// that the session is invalid. File presence never infers either fact by itself.
     /// </summary>

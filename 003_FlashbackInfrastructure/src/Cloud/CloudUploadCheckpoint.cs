@@ -40,10 +40,20 @@ internal sealed record CloudUploadCheckpoint(
     string? AccountId = null,
     string? Audience = null,
     IReadOnlyList<string>? Tags = null,
-    string? Origin = null)
+    string? Origin = null,
+    DateTimeOffset StartedAt = default)
 {
     [JsonIgnore]
     public bool IsImage => string.Equals(MediaType, "image", StringComparison.Ordinal);
+
+    /// <summary>
+    /// Each stored part with the Content-MD5 its bytes had, so a resume reuses a part only when the
+    /// new plan signs the same bytes.
+    /// </summary>
+    [JsonIgnore]
+    public IEnumerable<(int PartNumber, string? ContentMd5, string ETag)> CompletedParts =>
+        (UploadedParts ?? new Dictionary<int, string>()).Select(part =>
+            (part.Key, PartMd5Base64?.GetValueOrDefault(part.Key), part.Value));
 }
 
 internal sealed partial class CloudUploadCheckpointStore(ApplicationPaths paths)
@@ -77,6 +87,37 @@ internal sealed partial class CloudUploadCheckpointStore(ApplicationPaths paths)
                 // is kept rather than treated as empty.
                 return true;
             }
+        }
+    }
+
+    private const int MaximumQueueFileBytes = 4 * 1024 * 1024;
+
+    /// <summary>
+    /// The stored upload, or null when there is none or it can't be read. An unreadable file is left
+    /// in place: <see cref="HasPendingState"/> still reports it, so the user can discard it.
+    /// </summary>
+    public CloudUploadCheckpoint? Load()
+    {
+        try
+        {
+            byte[]? bytes = CloudDurableFile.ReadBounded(paths.CloudQueueFile, MaximumQueueFileBytes);
+            var checkpoint = bytes is null
+                ? null
+                : JsonSerializer.Deserialize<CloudUploadCheckpoint>(bytes, SerializerOptions);
+            // A record whose cleanup could touch files outside the cache is not trusted.
+            if (checkpoint is null || !IsSafeForCleanup(checkpoint))
+            {
+                return null;
+            }
+
+            using (_gate.EnterScope())
+            {
+                return WithRenames(checkpoint);
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
         }
     }
 

@@ -38,7 +38,7 @@ public sealed partial class FlashbackCloudClient : IDisposable
             await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write,
                 FileShare.None, MaximumErrorResponseBytes, FileOptions.WriteThrough | FileOptions.Asynchronous))
             {
-                if (!await TryCopyResponseAsync(response, output, MaximumAccountExportBytes, operation.Token)
+                if (!await TryCopyBoundedAsync(response, output, MaximumAccountExportBytes, operation.Token)
                     .ConfigureAwait(false))
                 {
                     throw new InvalidOperationException("Your Cloud account export is larger than Flashback can save right now.");
@@ -49,7 +49,7 @@ public sealed partial class FlashbackCloudClient : IDisposable
             // Two bytes is the size of "{}"; anything that size or smaller is refused before the
             // full JSON parse.
             if (new FileInfo(temporary).Length <= 2
-                || !await IsCompleteJsonFileAsync(temporary, operation.Token).ConfigureAwait(false))
+                || !await JsonBodyEndedAsync(temporary, operation.Token).ConfigureAwait(false))
             {
                 throw new InvalidOperationException("Flashback Cloud returned an invalid account export.");
             }
@@ -418,7 +418,7 @@ public sealed partial class FlashbackCloudClient : IDisposable
         {
             prepared = await _imagePreparer.PrepareAsync(
                 path, AvatarPreparationPlan, AvatarPreparationPolicy,
-                operationCoordinator: null, cancellationToken).ConfigureAwait(false);
+                progress: null, cancellationToken).ConfigureAwait(false);
         }
         catch (FileNotFoundException exception)
         {
@@ -452,7 +452,7 @@ public sealed partial class FlashbackCloudClient : IDisposable
                 .ConfigureAwait(false);
 
             AvatarResponse response = await ExecuteControlPlaneAsync(
-                token => SendAvatarUploadAsync(accepted, prepared.MimeType, token),
+                token => UploadAvatarAsync(accepted, prepared.MimeType, token),
                 cancellationToken).ConfigureAwait(false);
             return ValidateOptionalMediaUrl(response.AvatarUrl)
                 ?? throw new InvalidDataException("Flashback Cloud returned no picture address.");

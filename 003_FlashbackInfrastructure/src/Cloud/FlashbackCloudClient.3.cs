@@ -278,12 +278,12 @@ public sealed partial class FlashbackCloudClient : IDisposable
             {
                 // The session is read inside the operation, so each attempt that
                 // ExecuteControlPlaneAsync makes uses the session current at that moment.
-                using var request = CreateAuthorizedRequest(_session!, method, ApiUri(path));
+                using var request = CreateAuthorizedRequest(_session!, method, BuildUri(path));
                 if (body is not null)
                 {
                     request.Content = JsonContent(body);
                 }
-                using var response = await _httpClient.SendAsync(
+                using var response = await _http.SendAsync(
                     request,
                     HttpCompletionOption.ResponseHeadersRead,
                     operationToken).ConfigureAwait(false);
@@ -532,18 +532,18 @@ public sealed partial class FlashbackCloudClient : IDisposable
                 IdempotencyKey: Guid.NewGuid().ToString("N"),
                 Title: title,
                 SourcePath: prepared.SourcePath,
-                PreparedPath: prepared.VideoPath,
-                PreparedIsTemporary: prepared.VideoIsTemporary,
+                VideoPath: prepared.VideoPath,
+                VideoIsTemporary: prepared.VideoIsTemporary,
                 PosterPath: prepared.PosterPath,
-                SizeBytes: prepared.VideoSizeBytes,
+                VideoSizeBytes: prepared.VideoSizeBytes,
                 PosterSizeBytes: prepared.PosterSizeBytes,
-                Sha256: prepared.VideoSha256,
+                VideoSha256: prepared.VideoSha256,
                 PosterSha256: prepared.PosterSha256,
-                Md5Base64: prepared.VideoMd5Base64,
+                VideoMd5Base64: prepared.VideoMd5Base64,
                 PosterMd5Base64: prepared.PosterMd5Base64,
                 PartMd5Base64: prepared.VideoPartMd5Base64,
                 PartDigestBytes: prepared.PartDigestBytes,
-                DurationMilliseconds: (long)Math.Round(prepared.Duration.TotalMilliseconds),
+                DurationMs: (long)Math.Round(prepared.Duration.TotalMilliseconds),
                 Width: prepared.Width,
                 Height: prepared.Height,
                 FramesPerSecond: prepared.FramesPerSecond,
@@ -555,8 +555,8 @@ public sealed partial class FlashbackCloudClient : IDisposable
                 UploadedParts: null,
                 StartedAt: DateTimeOffset.UtcNow,
                 Game: options.Game,
-                Kind: "video",
-                ImageMimeType: null,
+                MediaType: "video",
+                MimeType: null,
                 AccountId: accountId,
                 Audience: audience,
                 Tags: tags,
@@ -643,18 +643,18 @@ public sealed partial class FlashbackCloudClient : IDisposable
                 IdempotencyKey: Guid.NewGuid().ToString("N"),
                 Title: title,
                 SourcePath: prepared.SourcePath,
-                PreparedPath: prepared.ImagePath,
-                PreparedIsTemporary: true,
+                VideoPath: prepared.ImagePath,
+                VideoIsTemporary: true,
                 PosterPath: string.Empty,
-                SizeBytes: prepared.SizeBytes,
+                VideoSizeBytes: prepared.SizeBytes,
                 PosterSizeBytes: 0,
-                Sha256: prepared.Sha256,
+                VideoSha256: prepared.Sha256,
                 PosterSha256: string.Empty,
-                Md5Base64: prepared.Md5Base64,
+                VideoMd5Base64: prepared.Md5Base64,
                 PosterMd5Base64: string.Empty,
                 PartMd5Base64: null,
                 PartDigestBytes: 0,
-                DurationMilliseconds: 0,
+                DurationMs: 0,
                 Width: prepared.Width,
                 Height: prepared.Height,
                 FramesPerSecond: 0,
@@ -666,8 +666,8 @@ public sealed partial class FlashbackCloudClient : IDisposable
                 UploadedParts: null,
                 StartedAt: DateTimeOffset.UtcNow,
                 Game: options.Game,
-                Kind: "image",
-                ImageMimeType: prepared.MimeType,
+                MediaType: "image",
+                MimeType: prepared.MimeType,
                 AccountId: accountId,
                 Audience: audience,
                 Tags: tags,
@@ -780,8 +780,8 @@ public sealed partial class FlashbackCloudClient : IDisposable
                     using var request = CreateAuthorizedRequest(
                         _session!,
                         HttpMethod.Delete,
-                        ApiUri("/v1/clips/uploads/" + Uri.EscapeDataString(uploadId)));
-                    using var response = await _httpClient.SendAsync(
+                        BuildUri("/v1/clips/uploads/" + Uri.EscapeDataString(uploadId)));
+                    using var response = await _http.SendAsync(
                         request,
                         HttpCompletionOption.ResponseHeadersRead,
                         operationToken).ConfigureAwait(false);

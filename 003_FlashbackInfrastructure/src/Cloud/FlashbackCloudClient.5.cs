@@ -39,7 +39,9 @@ public sealed partial class FlashbackCloudClient : IDisposable
         string PartsEndpoint,
         SignedUpload Video,
         SignedUpload Poster,
-        SignedUpload Image = null);
+        SignedUpload Image = null,
+        string? UploadId = null,
+        IReadOnlyList<SignedPart>? SignedParts = null);
 
     internal sealed record SignedUpload(
         string Url,
@@ -49,7 +51,7 @@ public sealed partial class FlashbackCloudClient : IDisposable
         int PartBytes,
         IReadOnlyList<SignedPart> Parts);
 
-    private sealed record SignedPart(
+    internal sealed record SignedPart(
         int PartNumber,
         string Url,
         IReadOnlyDictionary<string, string> Headers);
@@ -59,7 +61,7 @@ public sealed partial class FlashbackCloudClient : IDisposable
     /// <summary>
     /// Field and RetryAfter default to null when the error omits them.
     /// </summary>
-    private sealed record CloudError(
+    private sealed partial record CloudError(
         string Code,
         string Message,
         string RequestId,

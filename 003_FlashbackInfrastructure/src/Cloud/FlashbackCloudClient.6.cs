@@ -6,11 +6,6 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Flashback.Core.Cloud;
-using Flashback.Core.Controls;
-using Flashback.Core.Recording;
-using Flashback.Core.Settings;
-using Flashback.Core.Sharing;
 
 namespace Flashback.Infrastructure.Cloud;
 

@@ -6,7 +6,7 @@ namespace Flashback.Infrastructure.Cloud;
 
 public sealed partial class FlashbackCloudClient : IDisposable
 {
-    public async Task<AvatarResponse> GetAvatarAsync(
+    private async Task<AvatarResponse> GetAvatarAsync(
         CancellationToken cancellationToken = default
     )
     {
@@ -75,7 +75,7 @@ public sealed partial class FlashbackCloudClient : IDisposable
         return result;
     }
 
-    public async Task<CloudClip> CompleteUploadAsync(
+    internal async Task<CloudClip> CompleteUploadAsync(
         UploadInstructions instructions,
         IProgress<CloudUploadProgress>? progress = null,
         CancellationToken cancellationToken = default
@@ -91,7 +91,7 @@ public sealed partial class FlashbackCloudClient : IDisposable
                 part => part.PartNumber,
                 part => part.Headers
                     .FirstOrDefault(header =>
-                        header.Name.Equals(
+                        header.Key.Equals(
                             "Content-MD5",
                             StringComparison.OrdinalIgnoreCase))
                     .Value);
@@ -152,7 +152,7 @@ public sealed partial class FlashbackCloudClient : IDisposable
             completed.Keys.Sum(part => PartLength(
                 part, instructions.PartBytes,
                 checkpoint.VideoSizeBytes));
-        var reports = new TransferProgressGate();
+        var reports = new TransferProgressGate(TransferProgressInterval);
         if (completed.Count > 0) progress?.Report(new CloudUploadProgress(
             CloudUploadStage.UploadingVideo,
             (double)completedBytes / checkpoint!.VideoSizeBytes,

@@ -4,10 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Web;
-using Flashback.Core.Cloud;
-using Flashback.Core.Controls;
-using Flashback.Core.Recording;
-using Flashback.Core.Sharing;
 
 namespace Flashback.Infrastructure.Cloud;
 

@@ -6,8 +6,6 @@ using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Text.Json;
-using Flashback.Core.Contracts;
-using CoreStoredClip = Flashback.Core.Contracts.StoredClip;
 
 namespace Flashback.Infrastructure.Cloud;
 
@@ -64,7 +62,7 @@ public sealed partial class FlashbackCloudClient
     /// Accepts browser connections until a handler completes the shared source with the sign-in
     /// code, or the token cancels.
     /// </summary>
-    private static async Task<string> ReceiveLoopbackCodeAsync(
+    internal static async Task<string> ReceiveLoopbackCodeAsync(
         TcpListener listener,
         string expectedState,
         CancellationToken cancellationToken)

@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Threading;
-using Flashback.Core.Contracts;
 
 namespace Flashback.Infrastructure.Cloud;
 
@@ -20,7 +19,7 @@ public sealed partial class FlashbackCloudClient
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
             RequireSession(expectedSessionIdentity);
-            RetryDeferredSessionSave(throwOnFailure: false);
+            RetryDeferredSessionSave();
             var session = _session ?? throw new InvalidOperationException("Sign in to Flashback Cloud first.");
             if (!forceRefresh && session.AccessExpiresAt > DateTimeOffset.UtcNow.AddMinutes(1))
             {

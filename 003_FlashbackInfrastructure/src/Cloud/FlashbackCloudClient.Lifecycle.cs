@@ -1,7 +1,4 @@
 using System.Net.Http.Json;
-using Flashback.Core.Cloud;
-using Flashback.Core.Recording;
-using Flashback.Core.Settings;
 
 namespace Flashback.Infrastructure.Cloud;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Flashback.Core.Contracts;
 
 namespace Flashback.Infrastructure.Cloud;
 

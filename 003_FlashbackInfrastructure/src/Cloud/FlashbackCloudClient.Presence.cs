@@ -4,8 +4,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Flashback.Core.Cloud;
-using Flashback.Core.Recording;
 
 namespace Flashback.Infrastructure.Cloud;
 

@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Flashback.Core.Cloud;
 
 namespace Flashback.Infrastructure.Cloud;
 
@@ -21,7 +20,7 @@ public sealed partial class FlashbackCloudClient
         // body, before EnsureSuccessAsync could throw.
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
-            return new CloudUserSummary(null, 3);
+            return new CloudUserSummary(string.Empty, string.Empty, string.Empty, null, string.Empty, true);
         }
 
         await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
@@ -29,7 +28,7 @@ public sealed partial class FlashbackCloudClient
             JsonOptions,
             cancellationToken).ConfigureAwait(false);
         // A null body falls back to that placeholder too, so this never returns null in practice.
-        return payload?.User ?? new CloudUserSummary(null, 3);
+        return payload?.User ?? new CloudUserSummary(string.Empty, string.Empty, string.Empty, null, string.Empty, true);
     }
 
     private async Task<AvatarResponse> UploadAvatarAsync(
@@ -100,10 +99,10 @@ public sealed partial class FlashbackCloudClient
     /// </summary>
     public async Task<CloudLegalState?> GetLegalAsync(CancellationToken cancellationToken)
     {
-        using var response = await SendAsync(
+        using var response = await _http.SendAsync(
             new HttpRequestMessage(
                 HttpMethod.Get,
-                Options.ApiBaseUri.GetLeftPart(UriPartial.Authority) + "/legal"),
+                _apiOrigin.GetLeftPart(UriPartial.Authority) + "/legal"),
             cancellationToken).ConfigureAwait(false);
 
         await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);

@@ -1,4 +1,3 @@
-using Flashback.Core.Cloud;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;

@@ -295,7 +295,7 @@ small{color:#7f92a4;font-size:12px;animation:up .6s .6s var(--ease) both}
         string flashbackCode;
         try
         {
-            flashbackCode = await ReceiveLoopbackCallbackAsync(listener, clientState, operation.Token).ConfigureAwait(false);
+            flashbackCode = await ReceiveLoopbackCodeAsync(listener, clientState, operation.Token).ConfigureAwait(false);
         } catch (OperationCanceledException exception) when (timeout.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
         {
             throw new TimeoutException("Sign-in timed out. Try again.", exception);
@@ -451,7 +451,7 @@ small{color:#7f92a4;font-size:12px;animation:up .6s .6s var(--ease) both}
         Guid? identity = _session?.SessionIdentity;
         CloudAccount account = SanitizeAccount(await SendAuthorizedJsonAsync<CloudAccount>(HttpMethod.Get, "/v1/me", null, cancellationToken).ConfigureAwait(false));
         // With no session at the start, nothing is recorded, though the request itself still runs.
-        if (identity is { } id) await RememberAccountAsync(id, account.Id).ConfigureAwait(false);
+        if (identity is { } id) await RememberAccountIdAsync(id, account.Id).ConfigureAwait(false);
         return account;
     }
 
@@ -465,7 +465,7 @@ small{color:#7f92a4;font-size:12px;animation:up .6s .6s var(--ease) both}
             expectedSessionIdentity: expectedSessionIdentity).ConfigureAwait(false));
         // The expected identity is checked inside the request as well as here, so an answer for a
         // session that was replaced is refused instead of recorded.
-        await RememberAccountAsync(expectedSessionIdentity, account.Id).ConfigureAwait(false);
+        await RememberAccountIdAsync(expectedSessionIdentity, account.Id).ConfigureAwait(false);
         return account;
     }
 
