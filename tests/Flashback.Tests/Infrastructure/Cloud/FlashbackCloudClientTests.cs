@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using Flashback.Core.Models;
-using Flashback.Infrastructure;
 using Flashback.Infrastructure.Cloud;
 
 namespace Flashback.Tests.Infrastructure.Cloud;
@@ -20,9 +19,9 @@ public sealed class FlashbackCloudClientTests : IDisposable
 {
     private static readonly Uri Origin = new("https://cloud.test/");
     private const string Storage = "https://ACCOUNT_ID.r2.cloudflarestorage.com/flashback-uploads/incoming/c1/";
-    private readonly string _root = Directory.CreateTempSubdirectory("flashback-cloud-").FullName;
+    private readonly TempFolder _folder = new();
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose() => _folder.Dispose();
 
     [Fact]
     public async Task SignInKeepsTheAuthorizeUrlOnTheApiOriginAndTakesOnlyItsOwnCallback()
@@ -122,7 +121,7 @@ public sealed class FlashbackCloudClientTests : IDisposable
     [Fact]
     public async Task MultipartUploadRecordsEachPartAndResumesFromTheCheckpoint()
     {
-        string video = Path.Combine(_root, "clip.mp4");
+        string video = Path.Combine(_folder.Captures, "clip.mp4");
         Run("ffmpeg", $"-v error -f lavfi -i testsrc=size=160x120:rate=30 -f lavfi -i sine=frequency=440 -t 1 -c:v libx264 -pix_fmt yuv420p -c:a aac -movflags +faststart -shortest {video}");
         int partBytes = (int)((new FileInfo(video).Length + 2) / 3);
         var media = new CloudMediaPolicy("mp4", "h264", ["h264"], "aac", ["aac"], 1920, 1080, 60, true,
@@ -209,7 +208,7 @@ public sealed class FlashbackCloudClientTests : IDisposable
 
     private FlashbackCloudClient SignedIn(Peer peer)
     {
-        var client = new FlashbackCloudClient(new ApplicationPaths(Path.Combine(_root, "data"), Path.Combine(_root, "videos")), Origin, peer);
+        var client = new FlashbackCloudClient(_folder.Paths, Origin, peer);
         // Sign-in seals the session with Windows data protection, which this machine lacks; the
         // test hands the client the session sign-in would have stored.
         typeof(FlashbackCloudClient).GetField("_session", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client,
