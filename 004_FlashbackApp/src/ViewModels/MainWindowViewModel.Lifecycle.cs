@@ -6,6 +6,7 @@ using Flashback.App.Windows;
 using Flashback.Core.Models;
 using Flashback.Core.Services;
 using Flashback.Infrastructure.Integrations;
+using Flashback.Infrastructure.Media;
 using Flashback.Infrastructure.Persistence;
 
 namespace Flashback.App.ViewModels;

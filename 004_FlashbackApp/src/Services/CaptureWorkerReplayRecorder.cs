@@ -1,0 +1,627 @@
+using System.Diagnostics;
+using System.Globalization;
+using Flashback.Core.Models;
+using Flashback.Core.Services;
+using Flashback.Infrastructure;
+using Flashback.Infrastructure.Media;
+using Flashback.Infrastructure.Persistence;
+using Drawing = System.Drawing;
+using FormsScreen = System.Windows.Forms.Screen;
+
+namespace Flashback.App.Services;
+
+/// <summary>
+/// The replay buffer. Recording runs in the capture worker (this program started again, driven over
+/// CaptureWorkerClient): the worker writes the buffer as short segments, one after another, into the
+/// buffer folder. A save closes the segment being written, joins the newest segments with ffmpeg
+/// into one clip of the replay length (their separate system and microphone tracks mixed into the
+/// clip's sound), names and files it by the naming rules and folder layout, and records it in the
+/// library. Segments older than the longest replay that can be asked for are deleted.
+/// </summary>
+public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
+{
+    private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan RotateTimeout = ScreenRecorderReplayService.StopRunTimeout + TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan StatusInterval = TimeSpan.FromSeconds(2);
+
+    private readonly ApplicationPaths _paths;
+    private readonly LocalClipLibrary _library;
+    private readonly IActiveGameDetector _gameDetector;
+    private readonly string _ffmpegPath;
+    private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly List<RecordingSegment> _segments = [];
+    private Session? _session;
+    private bool _disposed;
+
+    /// <param name="ffmpegPath">The ffmpeg program that joins segments; by default the one on the PATH.</param>
+    public CaptureWorkerReplayRecorder(
+        ApplicationPaths paths,
+        LocalClipLibrary library,
+        IActiveGameDetector gameDetector,
+        string? ffmpegPath = null)
+    {
+        _paths = paths;
+        _library = library;
+        _gameDetector = gameDetector;
+        _ffmpegPath = string.IsNullOrWhiteSpace(ffmpegPath) ? "ffmpeg" : ffmpegPath;
+    }
+
+    public RecorderStatusSnapshot Status { get; private set; } = RecorderStatusSnapshot.Stopped;
+
+    public event EventHandler<RecorderStatusSnapshot>? StatusChanged;
+    public event EventHandler<ClipItem>? ClipSaved;
+    public event EventHandler<ClipItem>? ScreenshotSaved;
+
+    public async Task StartAsync(RecordingSettings settings, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (_session is not null)
+                await StopSessionAsync(cancellationToken).ConfigureAwait(false);
+            Publish(new RecorderStatusSnapshot(RecordingState.Starting, Message: "Starting the capture worker."));
+            try
+            {
+                _session = await StartSessionAsync(settings, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is not OutOfMemoryException and not OperationCanceledException)
+            {
+                Publish(new RecorderStatusSnapshot(RecordingState.Faulted, Message: "The replay buffer could not start: " + exception.Message));
+                throw;
+            }
+
+            PublishRecording(_session);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    public async Task StopAsync(CancellationToken cancellationToken = default)
+    {
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            if (_session is null)
+            {
+                Publish(RecorderStatusSnapshot.Stopped);
+                return;
+            }
+
+            Publish(Status with { State = RecordingState.Stopping });
+            await StopSessionAsync(cancellationToken).ConfigureAwait(false);
+            Publish(RecorderStatusSnapshot.Stopped);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    public Task<ReplaySaveResult> SaveReplayAsync(CancellationToken cancellationToken = default) =>
+        SaveReplayAsync(new ClipLengthRequest(ClipLengthGesture.Tap), cancellationToken);
+
+    /// <summary>
+    /// Saves the replay the request asks for: a tap saves the replay length (a game profile's when
+    /// the game in front has one), a double tap the smart double-tap length.
+    /// </summary>
+    public async Task<ReplaySaveResult> SaveReplayAsync(ClipLengthRequest request, CancellationToken cancellationToken = default)
+    {
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            if (_session is not { } session)
+                return ReplaySaveResult.Failed("The replay buffer is off. Start it to save replays.");
+
+            Publish(Status with { State = RecordingState.Saving, Message = "Saving your replay." });
+            try
+            {
+                await RotateAsync(session, cancellationToken).ConfigureAwait(false);
+                var game = ReadGame(session);
+                var settings = GameProfileResolver.Resolve(session.Settings, session.Settings.GameProfiles, game).EffectiveSettings;
+                var joinable = SegmentWindow.SelectLatestContinuityGeneration(_segments);
+                var history = joinable.Count == 0 ? TimeSpan.Zero : joinable[^1].EndedAt - joinable[0].StartedAt;
+                var decision = SmartClipLengthResolver.Resolve(request, settings.ClipDurationSeconds, settings.SmartClipLengths, history);
+                if (!decision.CanSave)
+                    return ReplaySaveResult.Failed("Nothing has been recorded yet.");
+
+                var segments = SegmentWindow.SelectForReplay(joinable, decision.SaveDuration);
+                var clip = await WriteClipAsync(session, settings, game, segments, decision.SaveDuration, cancellationToken).ConfigureAwait(false);
+                ClipSaved?.Invoke(this, clip);
+                return decision.WasLimitedByAvailableHistory
+                    ? ReplaySaveResult.Recovered(clip, $"Saved the {Math.Round(clip.Duration.TotalSeconds)} seconds recorded so far.")
+                    : ReplaySaveResult.Saved(clip);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException
+                                                  or TimeoutException or System.ComponentModel.Win32Exception)
+            {
+                return ReplaySaveResult.Failed("The replay could not be saved: " + exception.Message);
+            }
+            finally
+            {
+                if (_session is not null)
+                    PublishRecording(_session);
+            }
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// A picture of the display the settings record, saved as PNG by the naming rules and folder
+    /// layout, whether or not the buffer runs.
+    /// </summary>
+    public async Task<ScreenshotSaveResult> SaveScreenshotAsync(RecordingSettings settings, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        if (!OperatingSystem.IsWindows())
+            return ScreenshotSaveResult.Failed("Screenshots are taken on Windows.");
+        try
+        {
+            var game = RecordingContextSampler.ReadGame(
+                _gameDetector, settings, SafeNamingRules(settings)) ?? GameContext.Desktop(DateTimeOffset.Now);
+            var createdAt = DateTimeOffset.Now;
+            var screen = FormsScreen.AllScreens.FirstOrDefault(candidate => string.Equals(
+                             candidate.DeviceName, settings.DisplayDeviceName?.Trim(), StringComparison.OrdinalIgnoreCase))
+                         ?? FormsScreen.PrimaryScreen
+                         ?? throw new InvalidOperationException("No display is connected.");
+            var root = ClipRoot(settings);
+            var path = UniquePath(
+                ClipOrganization.GetCaptureDirectory(root, settings, game, createdAt),
+                ClipNaming.FormatFileName(settings.ScreenshotFileNameTemplate, game, createdAt, TimeSpan.Zero),
+                ".png");
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await Task.Run(() =>
+            {
+                using var bitmap = new Drawing.Bitmap(screen.Bounds.Width, screen.Bounds.Height);
+                using (var graphics = Drawing.Graphics.FromImage(bitmap))
+                    graphics.CopyFromScreen(screen.Bounds.Location, Drawing.Point.Empty, screen.Bounds.Size);
+                bitmap.Save(path, Drawing.Imaging.ImageFormat.Png);
+            }, cancellationToken).ConfigureAwait(false);
+
+            var shot = new ClipItem(
+                Path.GetFileNameWithoutExtension(path), path, createdAt, TimeSpan.Zero, new FileInfo(path).Length,
+                Path.GetFileNameWithoutExtension(path), game.Name, CaptureMediaKind.Screenshot);
+            await _library.MarkScreenshotCapturedByFlashbackAsync(shot, root, cancellationToken).ConfigureAwait(false);
+            ScreenshotSaved?.Invoke(this, shot);
+            return ScreenshotSaveResult.Saved(path, game.Name);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException
+                                              or ArgumentException or System.ComponentModel.Win32Exception)
+        {
+            return ScreenshotSaveResult.Failed("The screenshot could not be saved: " + exception.Message);
+        }
+    }
+
+    /// <summary>
+    /// Capture levels, game recognition and naming take effect without a restart.
+    /// </summary>
+    public async Task<bool> TryApplyLiveSettingsAsync(RecordingSettings settings, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            if (_session is not { } session)
+                return false;
+            await session.Client.RequestAsync<CaptureWorkerVolumeRequest, EmptyBody>(
+                "volume",
+                new CaptureWorkerVolumeRequest(settings.SystemAudioVolumePercent, settings.MicrophoneVolumePercent),
+                RotateTimeout,
+                cancellationToken).ConfigureAwait(false);
+            session.Settings = RecorderLiveSettings.Copy(session.Settings, settings);
+            session.Sampler.UpdateLiveSettings(settings);
+            return true;
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _gate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (_disposed)
+                return;
+            _disposed = true;
+            if (_session is not null)
+                await StopSessionAsync(CancellationToken.None).ConfigureAwait(false);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    private async Task<Session> StartSessionAsync(RecordingSettings settings, CancellationToken cancellationToken)
+    {
+        var separateAudio = settings.CaptureSystemAudio;
+        RecorderCodecCapabilities capabilities;
+        try
+        {
+            capabilities = RecorderCodecCapabilities.ProbeRecording();
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            capabilities = RecorderCodecCapabilities.Conservative(exception.Message);
+        }
+
+        var codec = RecorderCodecSelector.Select(settings.VideoCodecPreference, capabilities).ActiveCodec;
+        var folder = Path.Combine(_paths.BufferDirectory, DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(folder);
+        var clipRoot = ClipRoot(settings);
+        Directory.CreateDirectory(clipRoot);
+        var client = await CaptureWorkerClient.StartAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var session = new Session(client, settings, folder, new RecordingContextSampler(_gameDetector, settings, null));
+            var started = await client.RequestAsync<CaptureWorkerStartRequest, CaptureWorkerStartResult>(
+                "start",
+                new CaptureWorkerStartRequest(
+                    CaptureWorkerSettings.FromRecordingSettings(settings, separateAudioRequested: separateAudio),
+                    codec,
+                    session.NextSegmentPath(),
+                    _paths.BufferDirectory,
+                    clipRoot,
+                    separateAudio,
+                    TrackEncodedFrames: false,
+                    RequireHardwareEncoder: false,
+                    SoftwareEncoder: !capabilities.HardwareH264Encoding),
+                StartTimeout,
+                cancellationToken).ConfigureAwait(false);
+            session.StartedAt = DateTimeOffset.Now;
+            session.Format = started.VideoFormat ?? new SegmentVideoFormat(RecorderCodecSelector.DescribeCodec(codec), codec.ToString(), false, 0, 0);
+            session.Notice = started.Warning;
+            session.Game = ReadGame(session);
+            session.Rotation = Task.Run(() => RunSessionAsync(session));
+            return session;
+        }
+        catch
+        {
+            await client.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// While the session lasts: a new segment every segment length, the game in front and the
+    /// buffer length reported every few seconds, and a fault when the worker's recording ends by
+    /// itself.
+    /// </summary>
+    private async Task RunSessionAsync(Session session)
+    {
+        var segmentLength = TimeSpan.FromSeconds(Math.Clamp(session.Settings.SegmentDurationSeconds, 5, RecordingSettings.MaximumSegmentSeconds));
+        using var timer = new PeriodicTimer(StatusInterval);
+        var lastRotation = Stopwatch.GetTimestamp();
+        try
+        {
+            while (await timer.WaitForNextTickAsync(session.Lifetime.Token).ConfigureAwait(false))
+            {
+                await _gate.WaitAsync(session.Lifetime.Token).ConfigureAwait(false);
+                try
+                {
+                    if (!ReferenceEquals(_session, session))
+                        return;
+                    if (session.Client.SessionCompletion.IsCompleted)
+                    {
+                        var reason = session.Client.SessionCompletion.Exception?.GetBaseException().Message ?? "The capture worker stopped recording.";
+                        await StopSessionAsync(CancellationToken.None).ConfigureAwait(false);
+                        Publish(new RecorderStatusSnapshot(RecordingState.Faulted, Message: reason));
+                        return;
+                    }
+
+                    if (Stopwatch.GetElapsedTime(lastRotation) >= segmentLength)
+                    {
+                        await RotateAsync(session, session.Lifetime.Token).ConfigureAwait(false);
+                        lastRotation = Stopwatch.GetTimestamp();
+                    }
+
+                    session.Game = ReadGame(session);
+                    PublishRecording(session);
+                }
+                finally
+                {
+                    _gate.Release();
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or TimeoutException)
+        {
+            await _gate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                if (ReferenceEquals(_session, session))
+                {
+                    await StopSessionAsync(CancellationToken.None).ConfigureAwait(false);
+                    Publish(new RecorderStatusSnapshot(RecordingState.Faulted, Message: "The replay buffer stopped: " + exception.Message));
+                }
+            }
+            finally
+            {
+                _gate.Release();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Closes the segment being written, starts the next, and deletes segments no replay can reach.
+    /// Runs under the gate.
+    /// </summary>
+    private async Task RotateAsync(Session session, CancellationToken cancellationToken)
+    {
+        var rotation = await session.Client.RequestAsync<CaptureWorkerPathRequest, CaptureWorkerRotationResult>(
+            "rotate", new CaptureWorkerPathRequest(session.NextSegmentPath()), RotateTimeout, cancellationToken).ConfigureAwait(false);
+        AddSegment(session, rotation.Completion.Path, rotation.Completion.StartedAt, rotation.Completion.CompletedAt, rotation.SeparateAudio);
+        var retention = TimeSpan.FromSeconds(SmartClipLengthResolver.GetRequiredHistorySeconds(
+            session.Settings.ClipDurationSeconds, session.Settings.SmartClipLengths, session.Settings.GameProfiles)
+            + session.Settings.SegmentDurationSeconds);
+        foreach (var expired in SegmentWindow.SelectExpired(_segments, retention, DateTimeOffset.Now))
+        {
+            _segments.Remove(expired);
+            DeleteSegmentFiles(expired);
+        }
+    }
+
+    private void AddSegment(Session session, string path, DateTimeOffset startedAt, DateTimeOffset endedAt, SeparateAudioSegmentTracks? audio)
+    {
+        if (!File.Exists(path))
+            return;
+        _segments.Add(new RecordingSegment(path, startedAt, endedAt, new FileInfo(path).Length, audio, session.Generation)
+        {
+            VideoFormat = session.Format,
+            RecordedEditableTracks = audio is not null
+        });
+    }
+
+    /// <summary>
+    /// Ends the session: the worker finishes the last segment and exits. The buffer's segments go
+    /// with it. Runs under the gate.
+    /// </summary>
+    private async Task StopSessionAsync(CancellationToken cancellationToken)
+    {
+        if (_session is not { } session)
+            return;
+        _session = null;
+        session.Lifetime.Cancel();
+        try
+        {
+            await session.Client.RequestAsync<EmptyBody, CaptureWorkerStopResult>(
+                "stop", new EmptyBody(), ScreenRecorderReplayService.CaptureShutdownTimeout, cancellationToken).ConfigureAwait(false);
+            await session.Client.ShutdownAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or TimeoutException)
+        {
+            // A worker that failed is ended when the client is disposed.
+        }
+        finally
+        {
+            await session.Client.DisposeAsync().ConfigureAwait(false);
+        }
+
+        foreach (var segment in _segments)
+            DeleteSegmentFiles(segment);
+        _segments.Clear();
+        try
+        {
+            Directory.Delete(session.Folder, recursive: true);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Joins the segments into the clip: their video copied, cut to the replay length at the start,
+    /// the system and microphone tracks mixed into the clip's sound, and with separate tracks asked
+    /// for, kept beside it as their own tracks.
+    /// </summary>
+    private async Task<ClipItem> WriteClipAsync(
+        Session session,
+        RecordingSettings settings,
+        GameContext game,
+        IReadOnlyList<RecordingSegment> segments,
+        TimeSpan length,
+        CancellationToken cancellationToken)
+    {
+        if (segments.Count == 0)
+            throw new InvalidOperationException("Nothing has been recorded yet.");
+        var createdAt = DateTimeOffset.Now;
+        var total = segments[^1].EndedAt - segments[0].StartedAt;
+        var duration = total < length ? total : length;
+        var root = ClipRoot(settings);
+        var path = UniquePath(
+            ClipOrganization.GetCaptureDirectory(root, settings, game, createdAt),
+            ClipNaming.FormatFileName(settings.ClipFileNameTemplate, game, createdAt, duration),
+            ".mp4");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(_paths.TemporaryWorkDirectory);
+        var work = Path.Combine(_paths.TemporaryWorkDirectory, "replay-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(work);
+        try
+        {
+            var skip = (total - duration).TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture);
+            var arguments = new List<string> { "-hide_banner", "-loglevel", "error", "-y" };
+            void AddInput(string name, IEnumerable<string> lines)
+            {
+                var list = Path.Combine(work, name);
+                File.WriteAllLines(list, lines);
+                arguments.AddRange(["-ss", skip, "-f", "concat", "-safe", "0", "-i", list]);
+            }
+
+            AddInput("video.txt", segments.Select(segment => "file " + Quote(segment.Path)));
+            var tracks = new List<string>();
+            if (segments.All(segment => segment.SeparateAudio?.FilesAreUsable == true))
+            {
+                AddInput("system.txt", segments.SelectMany(segment => AudioLines(
+                    segment, segment.SeparateAudio!.MixSystemAudioPath, segment.SeparateAudio.SystemAudioStartedAt)));
+                tracks.Add("System audio");
+                if (segments.All(segment => segment.SeparateAudio!.MicrophonePath is not null))
+                {
+                    AddInput("microphone.txt", segments.SelectMany(segment => AudioLines(
+                        segment, segment.SeparateAudio!.MicrophonePath!, segment.SeparateAudio.MicrophoneStartedAt!.Value)));
+                    tracks.Add("Microphone");
+                }
+            }
+
+            arguments.AddRange(["-map", "0:v", "-c:v", "copy"]);
+            if (tracks.Count > 0)
+            {
+                var inputs = string.Concat(tracks.Select((_, index) => $"[{index + 1}:a]"));
+                arguments.AddRange(["-filter_complex", $"{inputs}amix=inputs={tracks.Count}:duration=first:normalize=0[mix]", "-map", "[mix]"]);
+                if (settings.SeparateAudioTracks)
+                {
+                    for (var index = 0; index < tracks.Count; index++)
+                        arguments.AddRange(["-map", $"{index + 1}:a", $"-metadata:s:a:{index + 1}", "handler_name=" + tracks[index]]);
+                }
+
+                arguments.AddRange(["-c:a", "aac", "-b:a", "192k", "-metadata:s:a:0", "handler_name=Mix", "-disposition:a:0", "default"]);
+            }
+
+            var joined = Path.Combine(work, "replay.mp4");
+            arguments.AddRange(["-t", duration.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture),
+                "-map_metadata", "-1", "-movflags", "+faststart", joined]);
+            await RunFfmpegAsync(arguments, cancellationToken).ConfigureAwait(false);
+            File.Move(joined, path);
+        }
+        finally
+        {
+            Directory.Delete(work, recursive: true);
+        }
+
+        var clip = new ClipItem(
+            Path.GetFileNameWithoutExtension(path), path, createdAt, duration, new FileInfo(path).Length,
+            Path.GetFileNameWithoutExtension(path), game.Name, CaptureMediaKind.Video);
+        await _library.WriteMetadataAsync(clip, root, cancellationToken).ConfigureAwait(false);
+        return clip;
+    }
+
+    /// <summary>
+    /// One segment's audio file in a concat list, started where the segment's video starts and as
+    /// long as the video.
+    /// </summary>
+    private static IEnumerable<string> AudioLines(RecordingSegment segment, string path, DateTimeOffset startedAt)
+    {
+        var inpoint = Math.Max(0, (segment.StartedAt - startedAt).TotalSeconds);
+        yield return "file " + Quote(path);
+        yield return "inpoint " + inpoint.ToString("0.###", CultureInfo.InvariantCulture);
+        yield return "outpoint " + (inpoint + segment.Duration.TotalSeconds).ToString("0.###", CultureInfo.InvariantCulture);
+    }
+
+    private static string Quote(string path) => "'" + path.Replace("'", @"'\''", StringComparison.Ordinal) + "'";
+
+    private async Task RunFfmpegAsync(IEnumerable<string> arguments, CancellationToken cancellationToken)
+    {
+        var start = new ProcessStartInfo(_ffmpegPath)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            RedirectStandardError = true
+        };
+        foreach (var argument in arguments)
+            start.ArgumentList.Add(argument);
+        using var process = Process.Start(start) ?? throw new InvalidOperationException("ffmpeg did not start.");
+        var errors = process.StandardError.ReadToEndAsync(cancellationToken);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
+
+        if (process.ExitCode != 0)
+            throw new IOException("ffmpeg could not join the replay: " + (await errors.ConfigureAwait(false)).Trim());
+    }
+
+    private GameContext ReadGame(Session session) =>
+        session.Sampler.ReadGame() ?? GameContext.Desktop(DateTimeOffset.Now);
+
+    private static IReadOnlyDictionary<string, GameNamingRule> SafeNamingRules(RecordingSettings settings) =>
+        ClipNaming.ValidateGameNamingRules(settings.GameNamingRules).Count == 0
+            ? ClipNaming.ParseGameNamingRules(settings.GameNamingRules)
+            : new Dictionary<string, GameNamingRule>();
+
+    private string ClipRoot(RecordingSettings settings) =>
+        Path.GetFullPath(string.IsNullOrWhiteSpace(settings.ClipDirectory) ? _paths.DefaultClipDirectory : settings.ClipDirectory);
+
+    /// <summary>
+    /// The file name in the folder, numbered " (2)", " (3)"... when taken.
+    /// </summary>
+    internal static string UniquePath(string directory, string name, string extension)
+    {
+        var path = Path.Combine(directory, name + extension);
+        for (var number = 2; File.Exists(path); number++)
+            path = Path.Combine(directory, $"{name} ({number}){extension}");
+        return path;
+    }
+
+    private static void DeleteSegmentFiles(RecordingSegment segment)
+    {
+        foreach (var file in (segment.SeparateAudio?.Paths ?? []).Prepend(segment.Path))
+        {
+            try
+            {
+                File.Delete(file);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+    }
+
+    private void PublishRecording(Session session)
+    {
+        var buffered = _segments.Count == 0
+            ? DateTimeOffset.Now - session.StartedAt
+            : DateTimeOffset.Now - _segments.Min(segment => segment.StartedAt);
+        Publish(new RecorderStatusSnapshot(
+            RecordingState.Recording,
+            session.StartedAt,
+            buffered,
+            session.Notice,
+            ActiveDisplay: session.Settings.DisplayDeviceName,
+            ActiveGame: ScreenRecorderReplayService.IsDetectedGame(session.Game) ? session.Game!.Name : null,
+            ActiveProcess: session.Game?.ProcessName,
+            AudioNotice: session.Notice));
+    }
+
+    private void Publish(RecorderStatusSnapshot status)
+    {
+        Status = status;
+        StatusChanged?.Invoke(this, status);
+    }
+
+    private sealed class Session(CaptureWorkerClient client, RecordingSettings settings, string folder, RecordingContextSampler sampler)
+    {
+        private static long _generations;
+        private int _segmentNumber;
+
+        public CaptureWorkerClient Client { get; } = client;
+        public RecordingSettings Settings { get; set; } = settings;
+        public string Folder { get; } = folder;
+        public RecordingContextSampler Sampler { get; } = sampler;
+        public long Generation { get; } = Interlocked.Increment(ref _generations);
+        public CancellationTokenSource Lifetime { get; } = new();
+        public DateTimeOffset StartedAt { get; set; }
+        public SegmentVideoFormat Format { get; set; } = null!;
+        public GameContext? Game { get; set; }
+        public string? Notice { get; set; }
+        public Task? Rotation { get; set; }
+
+        public string NextSegmentPath() =>
+            Path.Combine(Folder, $"segment-{++_segmentNumber:D6}.mp4");
+    }
+}
