@@ -41,7 +41,7 @@ public sealed record Av1ProbeReport(
         InAppPlayerVerified,
         EncoderName,
         Detail,
-        NvidiaTarget: AdapterVendorId == NvidiaVendorId,
-        BitrateTarget: (RateControlApplied & RateControlMode | RateControlApplied & RateControlMeanBitrate) ==
+        SizeVerified: AdapterVendorId == NvidiaVendorId,
+        RateControlVerified: (RateControlApplied & RateControlMode | RateControlApplied & RateControlMeanBitrate) ==
                         (RateControlMode | RateControlMeanBitrate));
 }

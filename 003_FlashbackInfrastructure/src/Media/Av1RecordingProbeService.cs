@@ -164,7 +164,7 @@ public sealed class Av1RecordingProbeService
         return request.Preference switch
         {
             // Without an explicit AV1 choice a check runs only when asked for and only on an NVIDIA adapter.
-            CaptureVideoCodecPreference.Automatic or CaptureVideoCodecPreference.CaptureDefault =>
+            CaptureVideoCodecPreference.Automatic =>
                 request.OfferOpen && HasHardwareAv1Encoder
                 && ResolveFingerprint(request.Key).VendorId == 0x10DE
                 && FindDriverBlock(request.Key) is null,

@@ -313,7 +313,7 @@ internal sealed class CaptureWorkerClient : IAsyncDisposable
                 response.Task,
                 deadline.Token,
                 cancellationToken).ConfigureAwait(false);
-            if (!result.Ok)
+            if (!result.Success)
             {
                 throw new CaptureWorkerException(
                     result.Error ?? "The capture worker rejected the request.",

@@ -42,6 +42,8 @@ internal sealed record CaptureWorkerResponse(
             code,
             error,
             JsonSerializer.SerializeToElement(new EmptyBody(), CaptureWorkerProtocol.JsonOptions));
+
+    public T ReadPayload<T>() => CaptureWorkerProtocol.ReadPayload<T>(Body);
 }
 
 internal sealed record CaptureWorkerStartRequest(

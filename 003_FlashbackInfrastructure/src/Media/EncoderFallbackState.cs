@@ -284,7 +284,7 @@ internal sealed class EncoderFallbackState
     /// </summary>
     public static Flashback.Core.Models.RecordingSettings ApplySoftwareLimits(Flashback.Core.Models.RecordingSettings settings) => settings with
     {
-        OutputResolution = settings.OutputResolution is Flashback.Core.Models.OutputResolution.Smaller or Flashback.Core.Models.OutputResolution.Smallest ? settings.OutputResolution : Flashback.Core.Models.OutputResolution.OneBelow1080p,
+        OutputResolution = Flashback.Core.Models.OutputResolution.Hd720,
         FramesPerSecond = Math.Min(settings.FramesPerSecond, SoftwareMaximumFramesPerSecond),
         BitrateMbps = Math.Min(settings.BitrateMbps, SoftwareMaximumBitrateMbps),
     };

@@ -1,5 +1,4 @@
 using Flashback.Core.Models;
-using Flashback.Infrastructure.Services;
 
 namespace Flashback.Infrastructure.Media;
 

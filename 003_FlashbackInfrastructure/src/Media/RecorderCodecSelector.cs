@@ -195,7 +195,7 @@ public static class RecorderCodecSelector
         return new RecorderCodecSelection(
             preference,
             CaptureVideoCodec.Hevc,
-            fellBack: false,
+            FellBack: false,
             summary,
             "Better quality per bit at the selected bitrate. Sharing sites may transcode HEVC, and some browsers do not play it directly.");
     }
@@ -207,7 +207,7 @@ public static class RecorderCodecSelector
         return new RecorderCodecSelection(
             preference,
             CaptureVideoCodec.Av1,
-            fellBack: false,
+            FellBack: false,
             summary,
             "Clips about a third smaller at the same quality. Discord's in-chat player, iPhones before the 15 Pro and Premiere can't play AV1 files directly. Discord copies made in Flashback are always H.264.");
     }

@@ -129,7 +129,7 @@ internal sealed class RecordingContextSampler
                 gameNamingRules,
                 detected.ProcessName,
                 detected.Name,
-                allowProcessName: !detected.IsTitledSharedHostGame);
+                plainRuleApplies: !detected.IsTitledSharedHostGame);
             if (matchedRule is null)
             {
                 return detected;

@@ -234,7 +234,7 @@ public sealed partial class SeparateAudioSegmentCapture : IAsyncDisposable, ILiv
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(bufferVideoPath);
         ArgumentNullException.ThrowIfNull(request);
-        EditableAudioExclusion audioExclusion = request.AudioExclusion;
+        EditableAudioExclusion audioExclusion = request.AudioExclusion ?? EditableAudioExclusion.None;
         string? directory = Path.GetDirectoryName(bufferVideoPath)
             ?? throw new ArgumentException("The buffer path needs a parent folder.", nameof(bufferVideoPath));
         string stem = Path.Combine(directory, Path.GetFileNameWithoutExtension(bufferVideoPath)),
@@ -1416,7 +1416,7 @@ public sealed partial class SeparateAudioSegmentCapture : IAsyncDisposable, ILiv
 
         public static WaveCaptureFile StartSilence(string path)
         {
-            var capture = new SilentWaveCapture(new WaveFormat(48_000, 16, 2));
+            var capture = new SilentWaveCapture { WaveFormat = new WaveFormat(48_000, 16, 2) };
             return new(path, capture);
         }
 
