@@ -29,7 +29,7 @@ public sealed class RecorderOptions
     public int KeyframeInterval { get; set; }
 }
 
-/// <summary>The encoder a recording uses.</summary>
+/// <summary>The encoder a recording uses; like a screen recorder's low-latency encoders, none uses B-frames.</summary>
 public abstract class VideoEncoder
 {
     internal abstract string[] FfmpegArguments(RecorderOptions options);
@@ -38,13 +38,13 @@ public abstract class VideoEncoder
 public sealed class H264VideoEncoder : VideoEncoder
 {
     internal override string[] FfmpegArguments(RecorderOptions options) =>
-        ["-c:v", "libx264", "-preset", "veryfast", "-b:v", options.Bitrate.ToString(), "-pix_fmt", "yuv420p"];
+        ["-c:v", "libx264", "-preset", "veryfast", "-bf", "0", "-b:v", options.Bitrate.ToString(), "-pix_fmt", "yuv420p"];
 }
 
 public sealed class H265VideoEncoder : VideoEncoder
 {
     internal override string[] FfmpegArguments(RecorderOptions options) =>
-        ["-c:v", "libx265", "-preset", "veryfast", "-b:v", options.Bitrate.ToString(), "-pix_fmt", "yuv420p", "-tag:v", "hvc1"];
+        ["-c:v", "libx265", "-preset", "veryfast", "-bf", "0", "-b:v", options.Bitrate.ToString(), "-pix_fmt", "yuv420p", "-tag:v", "hvc1"];
 }
 
 /// <summary>AV1 with a constant quantizer no finer than <see cref="MinimumQp"/>, capped at <see cref="PeakBitrate"/>.</summary>

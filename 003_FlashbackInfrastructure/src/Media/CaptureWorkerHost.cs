@@ -19,6 +19,7 @@ internal sealed class CaptureWorkerHost : IAsyncDisposable
     private readonly LiveCaptureVolume _volume = new();
     private readonly List<Task> _handlers = [];
     private ScreenRecorderReplayService.WorkerRecording? _recording;
+    private string? _bufferRoot;
     private CaptureWorkerOperationState _lastOperation = new(null, 0, true, true, null);
     private long _heartbeatSequence;
     private int _terminationRequired;
@@ -225,8 +226,6 @@ internal sealed class CaptureWorkerHost : IAsyncDisposable
                 throw new CaptureWorkerException("The capture worker does not know the command " + envelope.Type + ".", "unknown-command");
         }
     }
-
-    private string? _bufferRoot;
 
     private async Task<CaptureWorkerStopResult> StopRecordingAsync()
     {
