@@ -7,8 +7,12 @@ cd "$(dirname "$0")"
 dotnet test tests/Flashback.Tests/Flashback.Tests.csproj
 
 # net48 parts (001_Device, FlashBack): built with dotnet, tests run under Mono with the xunit
-# console runner, in a virtual X display for the WinForms forms.
+# console runner, in a virtual X display for the WinForms forms. FlashBack's Windows paths need
+# MONO_IOMAP=all; the tests get a HOME of their own, so their trial is a new user's.
 dotnet build tests/Legacy.Tests/Legacy.Tests.csproj
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')"
-xvfb-run -a mono "${packages%/}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
-  tests/Legacy.Tests/bin/Debug/net48/Legacy.Tests.dll
+test_home="$(mktemp -d)"
+HOME="$test_home" MONO_IOMAP=all timeout 600 xvfb-run -a mono \
+  "${packages%/}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
+  tests/Legacy.Tests/bin/Debug/net48/Legacy.Tests.dll -noshadow
+rm -rf "$test_home"
