@@ -24,6 +24,14 @@ public sealed record RecordingSettings
     public const int MaximumBitrateMbps = 100;
     public const string DefaultSaveHotkey = "Ctrl+Shift+F10";
     public const string DefaultScreenshotHotkey = "Ctrl+Shift+F11";
+    /// <summary>
+    /// The device choices that follow the system: an empty id is stored as null, which records on
+    /// the primary display and the default audio devices.
+    /// </summary>
+    public const string AnyDisplayDeviceName = "";
+    public const string DefaultMicrophoneDeviceId = "";
+    public const string DefaultAudioOutputDeviceId = "";
+    public const string AnyVoiceMicrophoneDeviceId = "";
 
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
     public bool ReplayBufferEnabled { get; init; } = true;
@@ -52,6 +60,11 @@ public sealed record RecordingSettings
     public bool ReduceMicrophoneNoise { get; init; }
     public MicrophoneNoiseReductionStrength MicrophoneNoiseReductionStrength { get; init; }
     public bool ExcludeDiscordAudio { get; init; }
+    /// <summary>
+    /// The schema 20 audio exception, read only so that loading can migrate it to AudioExclusion.
+    /// </summary>
+    [Obsolete("Schema 20 only; use AudioExclusion.")]
+    public AudioExceptionType AudioException { get; init; }
     public string? MicrophoneDeviceId { get; init; }
     public int SystemAudioVolumePercent { get; init; } = 100;
     public int MicrophoneVolumePercent { get; init; } = 100;
@@ -102,10 +115,10 @@ public sealed record RecordingSettings
     public bool GameRecognitionEnabled { get; init; } = true;
     public bool SortClipsIntoGameFolders { get; init; } = true;
     public bool SortClipsIntoMonthFolders { get; init; } = true;
-    public string DesktopName { get; init; } = "Desktop";
-    public string DesktopFolderName { get; init; } = "Desktop";
-    public string ClipFileNameTemplate { get; init; } = "{game} {date} {time}";
-    public string ScreenshotFileNameTemplate { get; init; } = "{game} screenshot {date} {time}";
+    public string DesktopName { get; init; } = NamingPatternSettings.DefaultDesktopName;
+    public string DesktopFolderName { get; init; } = NamingPatternSettings.DefaultDesktopFolderName;
+    public string ClipFileNameTemplate { get; init; } = NamingPatternSettings.DefaultClipFilePattern;
+    public string ScreenshotFileNameTemplate { get; init; } = NamingPatternSettings.DefaultScreenshotFilePattern;
     public string GameNamingRules { get; init; } = string.Empty;
     /// <summary>
     /// Both hotkey defaults point at the constants above, so code comparing against
