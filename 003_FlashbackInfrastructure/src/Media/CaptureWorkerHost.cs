@@ -187,11 +187,12 @@ internal sealed class CaptureWorkerHost : IAsyncDisposable
 
     private async Task<object> ExecuteAsync(CaptureWorkerEnvelope envelope)
     {
-        switch (envelope.Type)
+        var command = new CaptureWorkerRequest(envelope.Type, envelope.Payload);
+        switch (command.Command)
         {
             case "start":
             {
-                var request = CaptureWorkerProtocol.ReadPayload<CaptureWorkerStartRequest>(envelope);
+                var request = CaptureWorkerProtocol.ReadPayload<CaptureWorkerStartRequest>(command.Body);
                 if (_recording is not null)
                 {
                     throw new CaptureWorkerException("A recording is already running.", "already-recording");
@@ -207,7 +208,7 @@ internal sealed class CaptureWorkerHost : IAsyncDisposable
             }
             case "rotate":
             {
-                var request = CaptureWorkerProtocol.ReadPayload<CaptureWorkerPathRequest>(envelope);
+                var request = CaptureWorkerProtocol.ReadPayload<CaptureWorkerPathRequest>(command.Body);
                 var recording = _recording ?? throw new CaptureWorkerException("Nothing is being recorded.", "not-recording");
                 RequireUnder(request.Path, _bufferRoot);
                 return await recording.RotateAsync(request.Path!, _lifetime.Token).ConfigureAwait(false);
@@ -217,13 +218,13 @@ internal sealed class CaptureWorkerHost : IAsyncDisposable
                 return await StopRecordingAsync().ConfigureAwait(false);
             case "volume":
             {
-                var request = CaptureWorkerProtocol.ReadPayload<CaptureWorkerVolumeRequest>(envelope);
+                var request = CaptureWorkerProtocol.ReadPayload<CaptureWorkerVolumeRequest>(command.Body);
                 request.Validate();
                 _volume.Set(request.SystemAudioVolumePercent, request.MicrophoneVolumePercent);
                 return new EmptyBody();
             }
             default:
-                throw new CaptureWorkerException("The capture worker does not know the command " + envelope.Type + ".", "unknown-command");
+                throw new CaptureWorkerException("The capture worker does not know the command " + command.Command + ".", "unknown-command");
         }
     }
 

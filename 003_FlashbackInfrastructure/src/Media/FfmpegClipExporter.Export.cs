@@ -24,16 +24,17 @@ public sealed partial class FfmpegClipExporter
     /// <summary>One frame of the video track: when it is shown, and whether decoding may start at it.</summary>
     internal readonly record struct VideoPacketOffset(TimeSpan Time, bool Sync);
 
-    /// <summary>The clip's length: from its MP4 index when it has one, else as ffmpeg reads it; null when neither can.</summary>
-    public async Task<TimeSpan?> ProbeVideoLengthAsync(string path, CancellationToken cancellationToken)
-    {
-        if (Mp4VideoIndex.TryReadMovieDuration(path) is { } duration)
-        {
-            return duration;
-        }
-
-        return (await ProbeAsync(path, cancellationToken).ConfigureAwait(false)).Duration;
-    }
+    /// <summary>
+    /// The clip's length: from its MP4 index when it has one, else as ffmpeg reads it; null when
+    /// neither can. Known lengths are kept until the file changes.
+    /// </summary>
+    public Task<TimeSpan?> ProbeVideoLengthAsync(string path, CancellationToken cancellationToken) =>
+        MediaProbeCache.GetOrProbeAsync(
+            "video-length",
+            path,
+            async () => Mp4VideoIndex.TryReadMovieDuration(path)
+                ?? (await ProbeAsync(path, cancellationToken).ConfigureAwait(false)).Duration,
+            length => length is not null);
 
     /// <summary>
     /// Saves the part of <paramref name="sourcePath"/> from <paramref name="start"/> to

@@ -44,59 +44,45 @@ public class AudioRulesTests
     [Fact]
     public void GainAndSubtractionRewriteTheDesktopTrack()
     {
-        var folder = Directory.CreateTempSubdirectory("flashback-audio-").FullName;
-        try
-        {
-            short Game(int frame) => (short)(3000 * Math.Sin(frame * 2 * Math.PI * 440 / Rate));
-            short Chat(int frame) => (short)(2000 * Math.Sin(frame * 2 * Math.PI * 1000 / Rate));
-            var started = new DateTimeOffset(2024, 5, 1, 12, 0, 0, TimeSpan.Zero);
-            // The chat app began a quarter second after the desktop track and is heard in it.
-            var track = Write(Path.Combine(folder, "seg.system.wav"), Rate,
-                frame => (short)(Game(frame) + (frame >= Rate / 4 ? Chat(frame - Rate / 4) : 0)));
-            var chat = Write(Path.Combine(folder, "seg.exclude-discord-7.wav"), Rate * 3 / 4, Chat);
-            var mix = Path.Combine(folder, "seg.system-mix.wav");
+        using var media = new SampleMedia();
+        short Game(int frame) => (short)(3000 * Math.Sin(frame * 2 * Math.PI * 440 / Rate));
+        short Chat(int frame) => (short)(2000 * Math.Sin(frame * 2 * Math.PI * 1000 / Rate));
+        var started = new DateTimeOffset(2024, 5, 1, 12, 0, 0, TimeSpan.Zero);
+        // The chat app began a quarter second after the desktop track and is heard in it.
+        var track = Write(media.Path("seg.system.wav"), Rate,
+            frame => (short)(Game(frame) + (frame >= Rate / 4 ? Chat(frame - Rate / 4) : 0)));
+        var chat = Write(media.Path("seg.exclude-discord-7.wav"), Rate * 3 / 4, Chat);
+        var mix = media.Path("seg.system-mix.wav");
 
-            var result = PcmWaveSubtractor.SubtractInPlace(track, started,
-                [new TimedWaveSource(chat, started.AddSeconds(0.25), [new(started.AddSeconds(0.5), started.AddSeconds(0.6))])],
-                [new(started.AddSeconds(0.9), DateTimeOffset.MaxValue)], mix);
+        var result = PcmWaveSubtractor.SubtractInPlace(track, started,
+            [new TimedWaveSource(chat, started.AddSeconds(0.25), [new(started.AddSeconds(0.5), started.AddSeconds(0.6))])],
+            [new(started.AddSeconds(0.9), DateTimeOffset.MaxValue)], mix);
 
-            var samples = Read(track);
-            Assert.Equal(new PcmWaveSubtractionResult(Rate / 10, Rate), result);
-            Assert.Equal(Game(Rate * 7 / 10 + 7), samples[Rate * 7 / 10 + 7]);
-            // Where the app played only elsewhere it is not subtracted, and unsafe time is silent.
-            Assert.Equal(Read(mix)[Rate * 11 / 20 + 7], samples[Rate * 11 / 20 + 7]);
-            Assert.NotEqual(Game(Rate * 11 / 20 + 7), samples[Rate * 11 / 20 + 7]);
-            Assert.All(samples[(Rate * 9 / 10)..], sample => Assert.Equal(0, sample));
+        var samples = Read(track);
+        Assert.Equal(new PcmWaveSubtractionResult(Rate / 10, Rate), result);
+        Assert.Equal(Game(Rate * 7 / 10 + 7), samples[Rate * 7 / 10 + 7]);
+        // Where the app played only elsewhere it is not subtracted, and unsafe time is silent.
+        Assert.Equal(Read(mix)[Rate * 11 / 20 + 7], samples[Rate * 11 / 20 + 7]);
+        Assert.NotEqual(Game(Rate * 11 / 20 + 7), samples[Rate * 11 / 20 + 7]);
+        Assert.All(samples[(Rate * 9 / 10)..], sample => Assert.Equal(0, sample));
 
-            Assert.True(PcmWaveGain.ApplyInPlace(track, [new CaptureVolumeChange(0, 50)]));
-            Assert.Equal(Game(Rate * 7 / 10 + 7) * CaptureVolume.ToGain(50), Read(track)[Rate * 7 / 10 + 7], 1.0);
-        }
-        finally
-        {
-            Directory.Delete(folder, recursive: true);
-        }
+        Assert.True(PcmWaveGain.ApplyInPlace(track, [new CaptureVolumeChange(0, 50)]));
+        Assert.Equal(Game(Rate * 7 / 10 + 7) * CaptureVolume.ToGain(50), Read(track)[Rate * 7 / 10 + 7], 1.0);
     }
 
     [Fact]
     public void JoinAlignerFindsHowFarTheNextSegmentIsShifted()
     {
-        var folder = Directory.CreateTempSubdirectory("flashback-join-").FullName;
-        try
-        {
-            var random = new Random(1);
-            var noise = Enumerable.Range(0, Rate * 2).Select(_ => (short)random.Next(-5000, 5000)).ToArray();
-            var previous = Write(Path.Combine(folder, "a.wav"), Rate, frame => noise[frame]);
-            // The next segment's join frame 4800 holds what the previous one has 100 frames after its join.
-            var next = Write(Path.Combine(folder, "b.wav"), Rate / 2, frame => noise[40_100 - 4_800 + frame]);
+        using var media = new SampleMedia();
+        var random = new Random(1);
+        var noise = Enumerable.Range(0, Rate * 2).Select(_ => (short)random.Next(-5000, 5000)).ToArray();
+        var previous = Write(media.Path("a.wav"), Rate, frame => noise[frame]);
+        // The next segment's join frame 4800 holds what the previous one has 100 frames after its join.
+        var next = Write(media.Path("b.wav"), Rate / 2, frame => noise[40_100 - 4_800 + frame]);
 
-            Assert.Equal(100, SeparateAudioJoinAligner.FindJoinShiftFrames(previous, 40_000, next, 4_800));
-            Assert.Null(SeparateAudioJoinAligner.FindJoinShiftFrames(previous, 40_000, Write(Path.Combine(folder, "c.wav"), Rate / 2,
-                _ => (short)random.Next(-5000, 5000)), 4_800));
-        }
-        finally
-        {
-            Directory.Delete(folder, recursive: true);
-        }
+        Assert.Equal(100, SeparateAudioJoinAligner.FindJoinShiftFrames(previous, 40_000, next, 4_800));
+        Assert.Null(SeparateAudioJoinAligner.FindJoinShiftFrames(previous, 40_000, Write(media.Path("c.wav"), Rate / 2,
+            _ => (short)random.Next(-5000, 5000)), 4_800));
     }
 
     /// <summary>A 48 kHz 16-bit track of <paramref name="frames"/> frames, the same on both channels.</summary>

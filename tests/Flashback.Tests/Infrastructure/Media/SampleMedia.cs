@@ -2,10 +2,12 @@ using System.Diagnostics;
 
 namespace Flashback.Tests.Infrastructure.Media;
 
-/// <summary>Makes sample media for the media tests with ffmpeg (Debian's, on the PATH).</summary>
+/// <summary>Makes sample media for the media tests with ffmpeg (Debian's, on the PATH), in a <see cref="TempFolder"/>.</summary>
 internal sealed class SampleMedia : IDisposable
 {
-    public string Folder { get; } = Directory.CreateTempSubdirectory("flashback-media-").FullName;
+    private readonly TempFolder _temp = new();
+
+    public string Folder => _temp.Captures;
 
     public string Path(string name) => System.IO.Path.Combine(Folder, name);
 
@@ -39,5 +41,5 @@ internal sealed class SampleMedia : IDisposable
         Assert.True(process.ExitCode == 0, error);
     }
 
-    public void Dispose() => Directory.Delete(Folder, recursive: true);
+    public void Dispose() => _temp.Dispose();
 }
