@@ -77,6 +77,7 @@ namespace Legacy.Tests
     {
         private readonly string work = Path.Combine(Path.GetTempPath(), "flashback-test-" + Guid.NewGuid().ToString("N"));
         private readonly string usb;
+        private frmDetectDrive detector;
 
         public FlashBackTests()
         {
@@ -93,7 +94,12 @@ namespace Legacy.Tests
 
         public void Dispose()
         {
-            Ui.Run(() => MyProject.Forms.frmMain.Dispose());
+            Ui.Run(() =>
+            {
+                MyProject.Forms.frmMain.Dispose();
+                MyProject.Forms.frmData.Dispose();
+                detector?.Dispose();
+            });
             Directory.Delete(work, true);
         }
 
@@ -102,6 +108,29 @@ namespace Legacy.Tests
             var DS = new DataSet();
             ModFoxAdo.SetFoxDataSet("select * from \"" + table + "\"", ref DS, ref ModFlashBack.CN);
             return DS.Tables[0].Rows;
+        }
+
+        // Drive E: arrives, as the Windows host tells frmDetectDrive; returns once its backup or restore is over.
+        private void Arrive()
+        {
+            if (detector == null)
+            {
+                detector = new frmDetectDrive();
+            }
+            WinHost.Broadcast("E", true);
+            Assert.True(ModFlashBack.backupInProgress);
+            Ui.PumpUntil(() => !ModFlashBack.backupInProgress);
+        }
+
+        // Files to back up: docs/a.txt, docs/Docs/b.txt, docs/Docs/sub/c.txt.
+        private string Docs()
+        {
+            string docs = Path.Combine(work, "docs");
+            Directory.CreateDirectory(Path.Combine(docs, "Docs", "sub"));
+            File.WriteAllText(Path.Combine(docs, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(docs, "Docs", "b.txt"), "b");
+            File.WriteAllText(Path.Combine(docs, "Docs", "sub", "c.txt"), "c");
+            return docs;
         }
 
         private static ListBox List(params string[] paths)
@@ -216,6 +245,59 @@ namespace Legacy.Tests
             form.Show();
 
             Assert.StartsWith("Trial: ", form.lblDemo.Text);
+        });
+
+        [Fact]
+        public void ArrivalBacksUpTheListedFilesAndFoldersToTheDrive() => Ui.Run(() =>
+        {
+            string docs = Docs();
+            ModFlashBack.SetSetting("list", ".T.");
+            frmMain form = MyProject.Forms.frmMain;
+            form.Show();
+            ListBox saved = List(Path.Combine(docs, "a.txt"), Path.Combine(docs, "Docs") + "\\");
+            form.saveFileList(ref saved);
+            Ui.Click(form.lblSaveToUSB);
+            int uses = ModFlashBack.TrialUses(0);
+
+            Arrive();
+
+            Assert.Equal(uses - 1, ModFlashBack.TrialUses(0));
+            string backup = Path.Combine(Directory.GetDirectories(Path.Combine(usb, "FlashBack")).Single(), docs.TrimStart('/'));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(backup, "a.txt")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(backup, "Docs", "b.txt")));
+            Assert.False(Directory.Exists(Path.Combine(backup, "Docs", "sub")));
+            Assert.Equal("Backup Complete!", MyProject.Forms.frmData.lstFiles.Items.Cast<string>().Last());
+        });
+
+        [Fact]
+        public void ArrivalsKeepAtMostBackmaxBackupsAndRestoreBringsTheFilesBack() => Ui.Run(() =>
+        {
+            string docs = Docs();
+            ModFlashBack.SetSetting("backmax", "2");
+            ModFlashBack.SetSetting("compress", ".T.");
+            frmMain form = MyProject.Forms.frmMain;
+            form.Show();
+            form.txtBackupPath.Text = docs;
+            Ui.Click(form.lblSaveToUSB);
+            int uses = ModFlashBack.TrialUses(0);
+
+            for (int arrival = 0; arrival < 3; arrival++)
+            {
+                Arrive();
+            }
+
+            Assert.Equal(uses - 3, ModFlashBack.TrialUses(0));
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(usb, "FlashBack"), "*.zip").Length);
+
+            File.Delete(Path.Combine(docs, "a.txt"));
+            File.WriteAllText(Path.Combine(docs, "Docs", "sub", "c.txt"), "changed");
+            ModFlashBack.SetSetting("restore", ".T.");
+
+            Arrive();
+
+            Assert.Equal("a", File.ReadAllText(Path.Combine(docs, "a.txt")));
+            Assert.Equal("c", File.ReadAllText(Path.Combine(docs, "Docs", "sub", "c.txt")));
+            Assert.Equal("Restore Complete!", MyProject.Forms.frmData.lstFiles.Items.Cast<string>().Last());
         });
     }
 }

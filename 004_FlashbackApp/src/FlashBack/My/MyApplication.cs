@@ -25,8 +25,14 @@ namespace FlashBack.My
 			MyProject.Application.Run(Args);
 		}
 
+		/// <summary>
+		/// The hidden window that gets the drive's arrival and removal messages.
+		/// </summary>
+		private frmDetectDrive m_frmDetectDrive;
+
 		protected override void OnCreateMainForm()
 		{
+			m_frmDetectDrive = new frmDetectDrive();
 			MainForm = MyProject.Forms.frmMain;
 		}
 	}
