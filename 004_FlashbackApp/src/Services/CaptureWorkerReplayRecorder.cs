@@ -491,7 +491,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             var joined = Path.Combine(work, "replay.mp4");
             arguments.AddRange(["-t", duration.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture),
                 "-map_metadata", "-1", "-movflags", "+faststart", joined]);
-            await RunFfmpegAsync(arguments, cancellationToken).ConfigureAwait(false);
+            await MediaTool.RunAsync(_ffmpegPath, arguments, cancellationToken).ConfigureAwait(false);
             File.Move(joined, path);
         }
         finally
@@ -519,32 +519,6 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
     }
 
     private static string Quote(string path) => "'" + path.Replace("'", @"'\''", StringComparison.Ordinal) + "'";
-
-    private async Task RunFfmpegAsync(IEnumerable<string> arguments, CancellationToken cancellationToken)
-    {
-        var start = new ProcessStartInfo(_ffmpegPath)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardError = true
-        };
-        foreach (var argument in arguments)
-            start.ArgumentList.Add(argument);
-        using var process = Process.Start(start) ?? throw new InvalidOperationException("ffmpeg did not start.");
-        var errors = process.StandardError.ReadToEndAsync(cancellationToken);
-        try
-        {
-            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            process.Kill(entireProcessTree: true);
-            throw;
-        }
-
-        if (process.ExitCode != 0)
-            throw new IOException("ffmpeg could not join the replay: " + (await errors.ConfigureAwait(false)).Trim());
-    }
 
     private GameContext ReadGame(Session session) =>
         session.Sampler.ReadGame() ?? GameContext.Desktop(DateTimeOffset.Now);
