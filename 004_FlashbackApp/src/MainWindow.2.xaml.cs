@@ -671,7 +671,7 @@ public partial class MainWindow : Window, IDisposable
             {
                 return;
             }
-            await RetryLibraryLoadAsync(manual: false);
+            await RetryLibraryLoadAsync(showLoadingState: false);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException
             or NotSupportedException or FileFormatException or System.Windows.Markup.XamlParseException)

@@ -19,11 +19,8 @@ using System.Windows.Threading;
 using Flashback.App.ViewModels;
 using Flashback.App.Windows;
 using Flashback.Core.Models;
-using Flashback.Infrastructure.Audio;
-using Flashback.Infrastructure.Diagnostics;
 using Flashback.Infrastructure.Logging;
 using Flashback.Infrastructure.Media;
-using Flashback.Infrastructure.Platform;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -141,7 +138,7 @@ public partial class MainWindow
                 "Capture health",
                 report.Score is null ? $"{score}" : $"Diagnostic timing score · {score}",
                 detail,
-                okText: "Done",
+                primaryText: "Done",
                 tone: report.OverallState == CaptureHealthState.Inconclusive
                     ? FlashbackDialogTone.Warning
                     : FlashbackDialogTone.Neutral);
@@ -401,8 +398,8 @@ public partial class MainWindow
                         "Compressing didn't work",
                         "Upload the clip in full quality instead?",
                         $"{exception.Message} Your original clip is untouched.",
-                        okText: "Upload full quality",
-                        cancelText: "Cancel"))
+                        primaryText: "Upload full quality",
+                        secondaryText: "Cancel"))
                 {
                     return;
                 }

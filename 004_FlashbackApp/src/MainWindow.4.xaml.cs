@@ -81,7 +81,7 @@ public partial class MainWindow : Window, IDisposable, IComponentConnector, ISty
                     ? "Nothing was downloaded"
                     : "Some clips weren't downloaded",
                 CloudClipDownloads.DescribeResult(result),
-                confirmText: "Close",
+                primaryText: "Close",
                 tone: FlashbackDialogTone.Error);
         }
         catch (Exception exception) when (IsCloudActionFailure(exception))
@@ -374,7 +374,7 @@ public partial class MainWindow : Window, IDisposable, IComponentConnector, ISty
                 "Capture could not be renamed",
                 exception.Message,
                 "Close the capture in any other app, or choose a different name if one already exists.",
-                confirmText: "Close",
+                primaryText: "Close",
                 tone: FlashbackDialogTone.Error);
         }
         catch (UnauthorizedAccessException exception)
@@ -433,8 +433,8 @@ public partial class MainWindow : Window, IDisposable, IComponentConnector, ISty
 
         var picker = new LibraryClipPickerViewModel(
             _viewModel.Clips,
-            includeScreenshots: false,
-            editorSourcePath: Editor.SourcePath,
+            allowMultiple: false,
+            currentClipPath: Editor.SourcePath,
             maximumSelection: int.MaxValue);
         var outcome = LibraryClipPickerWindow.Show(
             this,
@@ -662,7 +662,7 @@ public partial class MainWindow : Window, IDisposable, IComponentConnector, ISty
             }
 
             AttachEditorPreview();
-            UpdateEditorPlaybackButton();
+            UpdateEditorPlaybackButton(_editorIsPlaying);
 
             if (focusDiscordTools)
             {
@@ -976,7 +976,7 @@ public partial class MainWindow : Window, IDisposable, IComponentConnector, ISty
 
     private void OnEditorMediaEnded(object sender, RoutedEventArgs e)
     {
-        PauseEditorPlayback(returnToTrimStart: true);
+        PauseEditorPlayback(resetToStart: true);
         EditorInitialFrame.Visibility = Editor.PreviewImage is null
             ? Visibility.Collapsed
             : Visibility.Visible;
@@ -1111,7 +1111,7 @@ public partial class MainWindow : Window, IDisposable, IComponentConnector, ISty
         EditorMedia.Play();
         _editorIsPlaying = true;
         _editorPlaybackTimer.Start();
-        UpdateEditorPlaybackButton(isPlaying: true);
+        UpdateEditorPlaybackButton(playing: true);
     }
 
     /// <summary>

@@ -12,21 +12,16 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
-using Flashback.App.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Flashback.Core.Models;
-using Flashback.Infrastructure.Capture;
-using Flashback.Infrastructure.Configuration;
 using Flashback.Infrastructure.Persistence;
 using Forms = System.Windows.Forms;
 using Flashback.App.Services;
 using Flashback.App.ViewModels;
 using Flashback.App.Windows;
 using Flashback.Infrastructure.Logging;
-using Aero = Flashback.Infrastructure.Hotkeys;
-using Flashback.Infrastructure.Updates;
 using WinPoint = System.Windows.Point;
 
 namespace Flashback.App;
@@ -294,7 +289,7 @@ public partial class MainWindow : Window, IDisposable
                 UpdateLibrarySelectionPresentation();
             }
         }
-        RequestLibraryFocusFallback(preferContent: false);
+        RequestLibraryFocusFallback(preferSearchOrFirstCapture: false);
 
         // Either flag means the window is closing, so the result is logged rather than shown in a
         // toast or dialog.
@@ -424,7 +419,7 @@ public partial class MainWindow : Window, IDisposable
         // Only a selection lists names, because an "all clips" or "all screenshots" batch is
         // described by its kind. At most five names are shown, and with 8 targets the last line
         // reads "and 3 more".
-        if (deletionKind == LibraryBatchDeletionKind.Selection)
+        if (deletionKind == LibraryBatchDeletionKind.Selected)
         {
             lines.Add(string.Empty);
             lines.AddRange(plan.Targets.Take(5)
@@ -538,12 +533,12 @@ public partial class MainWindow : Window, IDisposable
             clip.FilePath,
             Editor.IsTrimExporting,
             Editor.IsLoading);
-        if (editorDeletion.IsLoading)
+        if (editorDeletion.ClearEditor)
         {
             ShowActionError("Wait for the current clip to finish opening before deleting a capture.");
             return;
         }
-        if (editorDeletion.ExportRunning)
+        if (editorDeletion.WarnExportRemoved)
         {
             ShowActionError("Wait for the current editor export to finish before deleting its source clip.");
             return;
@@ -606,12 +601,12 @@ public partial class MainWindow : Window, IDisposable
                 clip.FilePath,
                 Editor.IsTrimExporting,
                 Editor.IsLoading);
-            if (editorDeletion.IsLoading)
+            if (editorDeletion.ClearEditor)
             {
                 ShowActionError("Wait for the current clip to finish opening before deleting a capture.");
                 return;
             }
-            if (editorDeletion.ExportRunning)
+            if (editorDeletion.WarnExportRemoved)
             {
                 ShowActionError("Wait for the current editor export to finish before deleting its source clip.");
                 return;
@@ -631,7 +626,7 @@ public partial class MainWindow : Window, IDisposable
                 }
             }
 
-            if (editorDeletion.UsesEditorSource)
+            if (editorDeletion.MatchesEditorSource)
             {
                 SuspendEditorPreview();
                 previewSuspended = true;
@@ -654,7 +649,7 @@ public partial class MainWindow : Window, IDisposable
                         ClearEditorPreviewAndProtection);
                     if (!IsCaptureMutationExitPending)
                     {
-                        RequestLibraryFocusFallback(preferContent: false);
+                        RequestLibraryFocusFallback(preferSearchOrFirstCapture: false);
                     }
 
                     break;
@@ -848,6 +843,6 @@ public partial class MainWindow : Window, IDisposable
 
     private async void OnRetryLibraryClick(object sender, RoutedEventArgs e)
     {
-        await RetryLibraryLoadAsync(showFailure: true);
+        await RetryLibraryLoadAsync(showLoadingState: true);
     }
 }

@@ -56,8 +56,8 @@ public partial class MainWindow
                     "Other settings are ready to apply",
                     "Changing the active capture folder also saves the other changes waiting in Settings.",
                     "Review those changes first if you are not ready to apply them yet.",
-                    confirmText: "Apply all changes",
-                    keepText: "Cancel"))
+                    primaryText: "Apply all changes",
+                    secondaryText: "Cancel"))
             {
                 return;
             }
@@ -86,7 +86,7 @@ public partial class MainWindow
             // The view model is updated before applying so the apply step reads the new folder; on
             // failure it is restored below.
             _viewModel.ClipDirectory = selectedPath;
-            if (!await ApplySettingsFromInterfaceCoreAsync(restartCapture: true))
+            if (!await ApplySettingsFromInterfaceCoreAsync(captureMutationOwned: true))
             {
                 // Roll back only if the folder still holds the value set above; if something else
                 // changed it during the await, that newer value is kept. A disposed window is left
@@ -205,8 +205,8 @@ public partial class MainWindow
                     "Storage intelligence",
                     $"{FormatStorageBytes(report.TotalBytes)} across {report.FilesConsidered} capture{(report.FilesConsidered == 1 ? string.Empty : "s")}",
                     message,
-                    confirmText: "Open capture folder",
-                    keepText: "Close") &&
+                    primaryText: "Open capture folder",
+                    secondaryText: "Close") &&
                 !_disposed &&
                 !insight.IsCancellationRequested &&
                 !_viewModel.OpenClipDirectory())
@@ -358,7 +358,7 @@ public partial class MainWindow
             if (PageTabs?.SelectedIndex == 1)
             {
                 // The workspace decides whether to land in the current page or switch to Library.
-                RequestLibraryFocusFallback(suppressLibraryAnimation: false);
+                RequestLibraryFocusFallback(preferSearchOrFirstCapture: false);
             }
             else
             {
@@ -518,7 +518,7 @@ public partial class MainWindow
         _viewModel.SelectedGameFilterIndex = 0;
         _viewModel.SelectedMediaFilterIndex = 0;
         // The empty-filter button disappears as soon as the collection is cleared.
-        RequestLibraryFocusFallback(suppressLibraryAnimation: true);
+        RequestLibraryFocusFallback(preferSearchOrFirstCapture: true);
     }
 
     private void OnClearClipSearchClick(object sender, RoutedEventArgs e)
@@ -647,8 +647,8 @@ public partial class MainWindow
                 FlashbackDialog.Show(this,
                     "A newer update is available",
                     $"Flashback {Updates.AvailableVersion} was published after this update downloaded, so it replaces it. Nothing was installed yet.",
-                    confirmText: "Download it now",
-                    keepText: "Later"))
+                    primaryText: "Download it now",
+                    secondaryText: "Later"))
             {
                 await Updates.RunPrimaryActionAsync();
             }
@@ -696,8 +696,8 @@ public partial class MainWindow
         FlashbackDialog.Show(this,
             title,
             message,
-            confirmText: "OK",
-            keepText: null);
+            primaryText: "OK",
+            secondaryText: null);
     }
 
     private void OnOpenAv1VideoExtensionClick(object sender, RoutedEventArgs e)

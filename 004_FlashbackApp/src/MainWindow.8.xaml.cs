@@ -12,9 +12,6 @@ using System.Windows.Threading;
 using Flashback.App.Services;
 using Flashback.App.ViewModels;
 using Flashback.Core;
-using Flashback.Core.Storage;
-using Flashback.Core.Recording;
-using Flashback.Core.Tagging;
 using Forms = System.Windows.Forms;
 using MessageBox = System.Windows.MessageBox;
 
@@ -248,7 +245,7 @@ public partial class MainWindow : Window
                 // The montage preview is reattached at Loaded priority so it binds after the
                 // restored window has laid out.
                 Dispatcher.BeginInvoke(DispatcherPriority.Loaded,
-                    new Action(() => AttachMontagePreview(preserveAttachedVideo: false)));
+                    new Action(() => AttachMontagePreview(play: false)));
             }
         }
 

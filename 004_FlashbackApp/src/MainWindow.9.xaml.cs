@@ -26,11 +26,6 @@ public partial class MainWindow : Window, IDisposable
         IReadOnlyList<ClipItem> Remove,
         IReadOnlyList<ClipItem> Add);
 
-    internal readonly record struct RestartBlockingWork(
-        string Title,
-        string Message,
-        string KeepText);
-
     internal readonly record struct SettingsApplyFailurePresentation(
         bool RestorePreviousHotkeys,
         bool ContinueAsApplied,

@@ -3,12 +3,11 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Windows;
 using Flashback.App.Cloud;
+using Flashback.App.Services;
 using Flashback.Core.Models;
-using Flashback.Core.Settings;
 using Flashback.Infrastructure;
 using Flashback.Infrastructure.Cloud;
 using Flashback.Infrastructure.Logging;
-using Flashback.Infrastructure.Updates;
 
 namespace Flashback.App.ViewModels;
 

@@ -7,12 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Resources;
-using Flashback.App.Implementation;
-using Flashback.App.Shell;
-using Flashback.Core.Abstractions;
 using Flashback.Core.Models;
 using Flashback.Infrastructure.Cloud;
-using Flashback.Infrastructure.Security;
 using PlanCatalog = Flashback.Infrastructure.Cloud.CloudPlanCatalog;
 
 namespace Flashback.App.ViewModels;

@@ -1,17 +1,9 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Threading;
-using Flashback.App.Infrastructure;
-using Flashback.App.Localization;
-using Flashback.App.Native;
 using Flashback.App.Services;
-using Flashback.App.Views;
-using Flashback.Core.Config;
-using Flashback.Core.Localization;
 using Flashback.Core.Models;
 using Forms = System.Windows.Forms;
-using Flashback.Infrastructure.Recording;
-using Flashback.Infrastructure.Settings;
 using Media = Flashback.Infrastructure.Media;
 using WpfMessageBox = System.Windows.MessageBox;
 using System.Windows.Automation;

@@ -11,12 +11,9 @@ using System.Windows.Threading;
 using Flashback.App.Windows;
 using Flashback.Core.Models;
 using Flashback.Core.Services;
-using Flashback.Infrastructure.Capture;
-using Flashback.Infrastructure.Input;
 using Flashback.Infrastructure.Logging;
 using Flashback.Infrastructure.Media;
 using Flashback.Infrastructure.Persistence;
-using Flashback.Infrastructure.Runtime;
 using Velopack;
 using WPoint = System.Windows.Point;
 

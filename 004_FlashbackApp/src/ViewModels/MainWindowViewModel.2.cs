@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Interop;
 using Flashback.App.Services;
 using Flashback.Core.Models;
-using Flashback.Infrastructure.Input;
-using Flashback.Infrastructure.Monitoring;
 using Flashback.Infrastructure.Media;
 using System.Threading;
 namespace Flashback.App.ViewModels;

@@ -14,15 +14,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using Flashback.App.Diagnostics;
-using Flashback.Capture;
 using Flashback.Core.Models;
-using Flashback.Infrastructure.Encoding;
 using Flashback.Infrastructure.Logging;
-using Flashback.Infrastructure.Performance;
-using Flashback.Infrastructure.Platform;
-using Flashback.Infrastructure.Sharing;
-using Flashback.Infrastructure.State;
 using Forms = System.Windows.Forms;
 using Media = System.Windows.Media;
 

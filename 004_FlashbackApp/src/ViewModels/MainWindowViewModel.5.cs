@@ -6,15 +6,8 @@ using System.Windows;
 using System.Windows.Threading;
 using Flashback.App.Windows;
 using Flashback.Core.Models;
-using Flashback.Core.Recording;
-using Flashback.Infrastructure.Audio;
-using Flashback.Infrastructure.CloudSharing;
-using Flashback.Infrastructure.Hotkeys;
-using Flashback.Infrastructure.Library;
 using Flashback.Infrastructure.Logging;
 using Flashback.Infrastructure.Media;
-using Flashback.Infrastructure.Updates;
-using Flashback.Infrastructure.VoiceCommands;
 using Flashback.Infrastructure.Windows;
 using Velopack;
 

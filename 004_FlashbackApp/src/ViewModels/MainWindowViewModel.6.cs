@@ -3,17 +3,10 @@ using System.Globalization;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using Flashback.App.Localization;
 using Flashback.App.Services;
 using Flashback.Core.Models;
 using Flashback.Infrastructure.Cloud;
-using Flashback.Infrastructure.Desktop;
 using Flashback.Infrastructure.Media;
-using Flashback.Infrastructure.Monitoring;
-using Flashback.Infrastructure.Recording;
-using Flashback.Infrastructure.Storage;
-using Flashback.Infrastructure.Updates;
-using Flashback.Infrastructure.VoiceCommands;
 using Microsoft.Win32;
 namespace Flashback.App.ViewModels;
 

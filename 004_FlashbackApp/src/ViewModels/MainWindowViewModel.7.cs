@@ -1,12 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
-using Flashback.App.Commands;
-using Flashback.App.Theming;
-using Flashback.Core.Interop;
 using Flashback.Core.Models;
 using Flashback.Core.Services;
-using Flashback.Infrastructure.Services;
 
 namespace Flashback.App.ViewModels;
 

@@ -1,7 +1,6 @@
 using System;
 using Flashback.Core.Models;
 using Flashback.Infrastructure.Cloud;
-using Flashback.Infrastructure.Lifecycle;
 using Forms = System.Windows.Forms;
 using Media = System.Windows.Media;
 

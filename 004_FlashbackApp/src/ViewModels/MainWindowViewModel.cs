@@ -4,20 +4,10 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Flashback.Core.Models;
 using Flashback.Core.Services;
-using Flashback.App.Commands;
 using Flashback.Infrastructure;
-using Flashback.Infrastructure.Capture;
 using Flashback.Infrastructure.Cloud;
-using Flashback.Infrastructure.Games;
-using Flashback.Infrastructure.GameRecognition;
 using Flashback.Infrastructure.Logging;
 using Flashback.Infrastructure.Media;
-using Flashback.Infrastructure.Overlay;
-using Flashback.Infrastructure.Performance;
-using Flashback.Infrastructure.Settings;
-using Flashback.Infrastructure.Startup;
-using Flashback.Infrastructure.Storage;
-using Flashback.Infrastructure.Updates;
 using Flashback.App.Windows;
 using System.IO;
 using System.Collections.ObjectModel;
@@ -281,6 +271,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         IVoiceCommandService? voiceCommandService = null)
     {
         _settingsStore = settingsStore;
+        // The saved settings are read first: everything below is built from them. The store
+        // repairs an unreadable file from its backups and continues off the UI thread.
+        _settings = settingsStore.LoadAsync().ConfigureAwait(false).GetAwaiter().GetResult();
         _clipLibrary = clipLibrary;
         _recorder = recorder;
         _deviceCatalog = deviceCatalog;
@@ -298,6 +291,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // removed on dispose.
         _voiceCommandService.VoiceClipRequested += OnVoiceClipRequested;
         _voiceCommandService.StatusChanged += OnVoiceCommandStatusChanged;
+        _recorder.StatusChanged += OnRecorderStatusChanged;
+        _recorder.ClipSaved += OnClipSaved;
+        _recorder.ScreenshotSaved += OnScreenshotSaved;
+        _av1Probe.Changed += OnAv1ProbeChanged;
         _clips = [];
         RecentClips = [];
         FilteredClips = new ReadOnlyObservableCollection<ClipItem>(_filteredClips);

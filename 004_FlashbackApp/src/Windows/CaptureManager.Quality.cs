@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Flashback;
-using Flashback.Capture;
 
 namespace Flashback.App.Windows;
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Flashback;
-using Flashback.Capture;
 
 namespace Flashback.App.Windows;
 

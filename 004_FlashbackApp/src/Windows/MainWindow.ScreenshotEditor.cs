@@ -1,5 +1,4 @@
 using System.Windows;
-using Flashback.Core.Utilities;
 
 namespace Flashback.App.Windows;
 

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using Flashback.App.Infrastructure;
 using Cursors = System.Windows.Input.Cursors;
 using Path = System.IO.Path;
 

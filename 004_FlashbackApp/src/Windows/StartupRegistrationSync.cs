@@ -1,4 +1,3 @@
-using Flashback.Application.Preferences;
 
 namespace Flashback.App.Windows;
 
