@@ -90,7 +90,7 @@ public partial class MainWindow
             // evidence.
             string score = report.Score is { } calculatedScore
                 ? $"{calculatedScore} / 100"
-                : report.OverallState is CaptureHealthState.Inconclusive ? "Issue detected · incomplete scan" : "Not enough evidence";
+                : report.OverallState is CaptureHealthState.NeedsAttention ? "Issue detected · incomplete scan" : "Not enough evidence";
             CaptureHealthMetrics metrics = report.Metrics;
             string cadenceState = DescribeHealthState(report.CadenceState);
             string audioSyncState = DescribeHealthState(report.AudioSyncState);
@@ -139,7 +139,7 @@ public partial class MainWindow
                 report.Score is null ? $"{score}" : $"Diagnostic timing score · {score}",
                 detail,
                 primaryText: "Done",
-                tone: report.OverallState == CaptureHealthState.Inconclusive
+                tone: report.Score is null && report.OverallState == CaptureHealthState.NeedsAttention
                     ? FlashbackDialogTone.Warning
                     : FlashbackDialogTone.Neutral);
         }
