@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Windows;
+using Flashback.App.Services;
 using Flashback.App.ViewModels;
 using Flashback.App.Windows;
 using Flashback.Core.Models;
@@ -56,18 +57,18 @@ public partial class App : Application
         _viewModel = new MainWindowViewModel(
             new JsonSettingsStore(paths),
             _clipLibrary,
-            new CaptureWorkerReplayRecorder(paths, _log),
+            new ScreenRecorderReplayService(paths, _log),
             deviceCatalog,
-            new VoiceMicrophoneCatalog(),
+            new CaptureDeviceCatalog(voiceOnly: true),
             paths,
             _log);
         ThemeManager.Apply(_viewModel.SelectedTheme);
-        _captureHealth = new CaptureHealthService(paths);
+        _captureHealth = new CaptureHealthService(_clipLibrary);
         _storageIntelligence = new StorageIntelligenceService(_clipLibrary);
         _hotkeys = new GlobalHotkeyCoordinator(SaveReplayFromShortcutAsync, SaveScreenshotFromShortcutAsync);
         _cloud = new CloudViewModel(paths, _log);
         _updates = new AppUpdateViewModel(
-            new VelopackUpdateService(paths),
+            new VelopackAppUpdateService(UpdateTrustPolicy.FromAssembly(typeof(App).Assembly), Path.Combine(paths.LocalDataRoot, "Updates")),
             (message, exception) => _log.WriteAsync(exception is null ? "INFO" : "WARN", message, exception));
         _editor = new ClipEditorViewModel(paths);
         CreateTray();
