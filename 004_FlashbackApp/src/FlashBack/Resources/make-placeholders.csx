@@ -8,6 +8,8 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Resources;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 
 static class Placeholders
@@ -27,17 +29,64 @@ static class Placeholders
         return art;
     }
 
-    // Mono's ImageListStreamer writes only its `images` and `image_size`, which it sets when read
-    // back; a new one gets them here.
-    static ImageListStreamer Strip(int width, int height, params Bitmap[] faces)
+    // A check box face: a box, filled when checked (faded while the mouse is over it).
+    static Bitmap Check(Color fill)
+    {
+        Bitmap check = Art(16, 16, false, "");
+        using (Graphics g = Graphics.FromImage(check))
+        using (var brush = new SolidBrush(fill))
+        {
+            g.FillRectangle(brush, 3, 3, 10, 10);
+        }
+        return check;
+    }
+
+    // An image list's stream, as the designer reads it. Mono's ImageListStreamer writes only the
+    // `images` and `image_size` it sets when read back, so a new one gets them here; and Mono reads
+    // back the 1-bit mask it writes shifted by some rows (those faces come out transparent), so the
+    // stream is written without the mask: the faces are opaque.
+    static byte[] Strip(int width, int height, params Bitmap[] faces)
     {
         var list = new ImageList { ImageSize = new Size(width, height), ColorDepth = ColorDepth.Depth24Bit };
         list.Images.AddRange(faces);
         ImageListStreamer stream = list.ImageStream;
-        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         typeof(ImageListStreamer).GetField("images", flags).SetValue(stream, faces);
         typeof(ImageListStreamer).GetField("image_size", flags).SetValue(stream, new Size(width, height));
-        return stream;
+        var written = new SerializationInfo(typeof(ImageListStreamer), new FormatterConverter());
+        ((ISerializable)stream).GetObjectData(written, new StreamingContext());
+        // "MSFt", then run-length coded: a 28-byte header, the faces' bitmap file, the mask's.
+        var data = (byte[])written.GetValue("Data", typeof(byte[]));
+        var decoded = ((MemoryStream)typeof(ImageListStreamer).GetMethod("GetDecodedStream", flags).Invoke(null, new object[] { data, 4, data.Length - 4 })).ToArray();
+        var unmasked = new MemoryStream();
+        unmasked.Write(data, 0, 4);
+        unmasked.Write(decoded, 0, 28 + BitConverter.ToInt32(decoded, 28 + 2));
+        var coded = (MemoryStream)typeof(ImageListStreamer).GetMethod("GetRLEStream", flags).Invoke(null, new object[] { unmasked, 4 });
+        var selector = new SurrogateSelector();
+        selector.AddSurrogate(typeof(ImageListStreamer), new StreamingContext(StreamingContextStates.All), new StreamData { Data = coded.ToArray() });
+        var serialized = new MemoryStream();
+        new BinaryFormatter { SurrogateSelector = selector }.Serialize(serialized, stream);
+        return serialized.ToArray();
+    }
+
+    class StreamData : ISerializationSurrogate
+    {
+        public byte[] Data;
+
+        public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+        {
+            info.AddValue("Data", Data);
+        }
+
+        public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+        {
+            throw new NotSupportedException();
+        }
+    }
+
+    static void AddStrip(ResourceWriter writer, string name, int width, int height, params Bitmap[] faces)
+    {
+        writer.AddResourceData(name, typeof(ImageListStreamer).AssemblyQualifiedName, Strip(width, height, faces));
     }
 
     // An .ico (type 1, 32 bits a pixel) or .cur (type 2, 1 bit a pixel) file of one 32x32 image.
@@ -96,16 +145,16 @@ static class Placeholders
 
         using (var main = new ResourceWriter("frmMain.resources"))
         {
-            main.AddResource("IML1.ImageStream", Strip(85, 30, Art(85, 30, false, "Hide"), Art(85, 30, true, "Hide"), Art(85, 30, false, "Exit"), Art(85, 30, true, "Exit"),
-                Art(85, 30, false, "-              +"), Art(85, 30, true, "               +"), Art(85, 30, true, "-               ")));
-            main.AddResource("imlChecks.ImageStream", Strip(16, 16, Art(16, 16, false, ""), Art(16, 16, false, "X"), Art(16, 16, true, "X")));
-            main.AddResource("imlSmallBtns.ImageStream", Strip(30, 18, Art(30, 18, false, "..."), Art(30, 18, true, "...")));
-            main.AddResource("imlLargeBtns.ImageStream", Strip(171, 24, Art(171, 24, false, "Save To USB"), Art(171, 24, true, "Save To USB"),
+            AddStrip(main, "IML1.ImageStream", 85, 30, Art(85, 30, false, "Hide"), Art(85, 30, true, "Hide"), Art(85, 30, false, "Exit"), Art(85, 30, true, "Exit"),
+                Art(85, 30, false, "-              +"), Art(85, 30, true, "               +"), Art(85, 30, true, "-               "));
+            AddStrip(main, "imlChecks.ImageStream", 16, 16, Check(Color.White), Check(Color.RoyalBlue), Check(Color.LightSteelBlue));
+            AddStrip(main, "imlSmallBtns.ImageStream", 30, 18, Art(30, 18, false, "..."), Art(30, 18, true, "..."));
+            AddStrip(main, "imlLargeBtns.ImageStream", 171, 24, Art(171, 24, false, "Save To USB"), Art(171, 24, true, "Save To USB"),
                 Art(171, 24, false, "Clear From USB"), Art(171, 24, true, "Clear From USB"), Art(171, 24, false, "More Options"), Art(171, 24, true, "More Options"),
-                Art(171, 24, false, "Wizard"), Art(171, 24, true, "Wizard")));
-            main.AddResource("imlMedBtns.ImageStream", Strip(68, 24, Art(68, 24, false, "List"), Art(68, 24, true, "List"), Art(68, 24, false, "Path"), Art(68, 24, true, "Path")));
-            main.AddResource("imlSideBtns.ImageStream", Strip(24, 20, Art(24, 20, false, "+"), Art(24, 20, true, "+"), Art(24, 20, false, "-"), Art(24, 20, true, "-"),
-                Art(24, 20, false, "D"), Art(24, 20, true, "D")));
+                Art(171, 24, false, "Wizard"), Art(171, 24, true, "Wizard"));
+            AddStrip(main, "imlMedBtns.ImageStream", 68, 24, Art(68, 24, false, "List"), Art(68, 24, true, "List"), Art(68, 24, false, "Path"), Art(68, 24, true, "Path"));
+            AddStrip(main, "imlSideBtns.ImageStream", 24, 20, Art(24, 20, false, "+"), Art(24, 20, true, "+"), Art(24, 20, false, "-"), Art(24, 20, true, "-"),
+                Art(24, 20, false, "D"), Art(24, 20, true, "D"));
             main.AddResource("SettingsToolStripMenuItem.Image", Art(16, 16, false, ""));
             main.AddResource("PictureBox1.Image", Art(439, 21, false, ""));
             main.AddResource("Panel1.BackgroundImage", Art(281, 85, false, ""));
