@@ -133,7 +133,8 @@ public sealed class Recorder : IDisposable
     {
         if (OperatingSystem.IsWindows())
         {
-            int width = GetSystemMetrics(0), height = GetSystemMetrics(1);
+            // gdigrab's "desktop" is the whole virtual screen, across every monitor.
+            int width = GetSystemMetrics(78), height = GetSystemMetrics(79);
             if (width > 0 && height > 0)
             {
                 return [new RecordableDisplay(StandInDisplayName, "Desktop", width, height, true)];
