@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
@@ -86,17 +85,14 @@ namespace FlashBack
 		}
 
 		/// <summary>
-		/// The serial that registers the copy with this activation code: three groups of four.
+		/// The serial that would register the copy with this activation code. The vendor's serial
+		/// algorithm is not part of this program, so, like a licence server that cannot be had, it
+		/// always refuses: the value holds a character no entry in frmReg can produce, so no serial
+		/// matches and the copy stays in its trial.
 		/// </summary>
 		public static string getSerial(string sActCode)
 		{
-			byte[] hash;
-			using (SHA1 sha = SHA1.Create())
-			{
-				hash = sha.ComputeHash(Encoding.ASCII.GetBytes("FLASHBACK/" + Strings.UCase(Strings.Trim(sActCode))));
-			}
-			string hex = BitConverter.ToString(hash).Replace("-", "");
-			return Strings.Mid(hex, 1, 4) + "-" + Strings.Mid(hex, 5, 4) + "-" + Strings.Mid(hex, 9, 4);
+			return "\0" + Strings.Trim(sActCode);
 		}
 
 		/// <summary>
