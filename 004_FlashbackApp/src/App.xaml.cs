@@ -9,6 +9,7 @@ using Flashback.Infrastructure;
 using Flashback.Infrastructure.Logging;
 using Flashback.Infrastructure.Media;
 using Flashback.Infrastructure.Persistence;
+using Flashback.Infrastructure.Windows;
 using Forms = System.Windows.Forms;
 
 namespace Flashback.App;
@@ -54,14 +55,19 @@ public partial class App : Application
         _log = new AppLog(paths);
         _clipLibrary = new LocalClipLibrary(paths);
         var deviceCatalog = new CaptureDeviceCatalog();
+        var voiceCatalog = new CaptureDeviceCatalog(voiceOnly: true);
+        var voice = new VoiceCommandService(voiceCatalog, paths);
         _viewModel = new MainWindowViewModel(
             new JsonSettingsStore(paths),
             _clipLibrary,
-            new ScreenRecorderReplayService(paths, _log),
+            new CaptureWorkerReplayRecorder(paths, _clipLibrary, new ForegroundGameDetector()),
             deviceCatalog,
-            new CaptureDeviceCatalog(voiceOnly: true),
+            voiceCatalog,
             paths,
-            _log);
+            _log,
+            new CustomClipSoundService(paths),
+            settings => _ = voice.ApplySettingsAsync(settings),
+            voice);
         ThemeManager.Apply(_viewModel.SelectedTheme);
         _captureHealth = new CaptureHealthService(_clipLibrary);
         _storageIntelligence = new StorageIntelligenceService(_clipLibrary);

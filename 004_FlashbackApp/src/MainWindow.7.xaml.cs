@@ -411,8 +411,8 @@ public partial class MainWindow
         InsightProgressText.Text = progress.Phase switch
         {
             StorageScanPhase.Inventory => $"Checking {progress.Completed:N0} of {progress.Total:N0} captures",
-            StorageScanPhase.SizeGrouping => $"Comparing sizes · {progress.Completed:N0} of {progress.Total:N0}",
-            StorageScanPhase.ContentHashing => $"Verifying exact duplicates · {progress.Completed:N0} of {progress.Total:N0}",
+            StorageScanPhase.DuplicateSamples => $"Comparing sizes · {progress.Completed:N0} of {progress.Total:N0}",
+            StorageScanPhase.DuplicateHashes => $"Verifying exact duplicates · {progress.Completed:N0} of {progress.Total:N0}",
             _ => string.Empty
         };
         InsightProgressText.Visibility = Visibility.Visible;

@@ -762,7 +762,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             [new Av1ProbeRequest(
                 CurrentAv1ProbeKey,
                 VideoCodecPreference,
-                OfferDecline: !_settings.Av1OfferAnswered)],
+                OfferOpen: !_settings.Av1OfferAnswered)],
             delay);
     }
 

@@ -780,5 +780,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         Dispose();
         await _recorder.DisposeAsync();
+        await _voiceCommandService.DisposeAsync();
     }
 }

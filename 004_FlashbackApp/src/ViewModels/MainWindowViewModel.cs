@@ -194,7 +194,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private RecorderCodecCapabilities _codecCapabilities =
         RecorderCodecCapabilityService.UnknownCapabilities();
     private readonly Task _codecCapabilitiesLoad;
-    private readonly Av1RecordingProbeService _av1Probe = new();
+    private readonly Av1RecordingProbeService _av1Probe;
     private bool _showAv1Offer;
     private RecorderStatusSnapshot? _lastRecorderStatus;
     private readonly DispatcherTimer _bufferReadinessTimer;
@@ -280,6 +280,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         _deviceCatalog = deviceCatalog;
         _voiceDeviceCatalog = voiceDeviceCatalog;
         _paths = paths;
+        _av1Probe = Av1RecordingProbeService.For(paths);
         _log = log;
         _customClipSoundService = customClipSoundService ?? new CustomClipSoundService();
         // A no-op delegate lets the settings callback be invoked without a null check.
