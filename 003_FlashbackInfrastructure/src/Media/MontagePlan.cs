@@ -17,5 +17,5 @@ internal sealed record MontagePlan(
     public int CrossfadeFrames { get; init; }
     public TimeSpan FadeIn { get; init; }
     public TimeSpan FadeOut { get; init; }
-    public MontageMusicPlan Music { get; init; }
+    public MontageMusicPlan? Music { get; init; }
 }

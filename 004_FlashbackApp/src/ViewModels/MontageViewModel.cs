@@ -861,11 +861,11 @@ public sealed partial class MontageViewModel : ObservableObject, IDisposable
                     FadeOut = TimeSpan.FromSeconds(MusicFadeOutSeconds),
                     Loop = LoopMusic
                 }
-                : null
+                : null,
+            FadeIn = TimeSpan.FromSeconds(FadeInSeconds),
+            FadeOut = TimeSpan.FromSeconds(FadeOutSeconds),
+            Crossfade = TimeSpan.FromSeconds(SelectedCrossfade.Seconds)
         };
-        request.FadeIn = TimeSpan.FromSeconds(FadeInSeconds);
-        request.FadeOut = TimeSpan.FromSeconds(FadeOutSeconds);
-        request.Crossfade = TimeSpan.FromSeconds(SelectedCrossfade.Seconds);
         return request;
     }
 
