@@ -449,7 +449,7 @@ public partial class MainWindow : Window, IDisposable, IComponentConnector, ISty
 
         // Only the first selected clip is opened, even though the picker allows any number of
         // selections.
-        if (outcome == LibraryClipPickerOutcome.Use && selected.Count > 0)
+        if (outcome == LibraryClipPickerOutcome.Picked && selected.Count > 0)
         {
             var clip = selected[0];
             await OpenEditorAsync(clip.FilePath, inputOverlay: clip.InputOverlay);

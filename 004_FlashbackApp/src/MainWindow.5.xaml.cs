@@ -884,7 +884,7 @@ public partial class MainWindow
             file.Length,
             Path.GetFileNameWithoutExtension(outputPath),
             gameName,
-            CaptureMediaKind.Clip,
+            CaptureMediaKind.Video,
             Editor.LastExportOverlayTrack);
         await _clipLibrary.WriteMetadataAsync(clip, clipRoot);
         return clip;

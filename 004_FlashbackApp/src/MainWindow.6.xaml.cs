@@ -505,9 +505,9 @@ public partial class MainWindow : Window, IDisposable
     private static string DescribeDeletionFailure(CaptureDeletionOutcome outcome)
         => outcome.Kind switch
         {
-            CaptureDeletionOutcomeKind.FailedConflict => "the file changed after you reviewed it",
-            CaptureDeletionOutcomeKind.FailedInUse => "the file is open or locked by another app",
-            CaptureDeletionOutcomeKind.FailedAccessDenied => "Windows denied permission",
+            CaptureDeletionOutcomeKind.ChangedSinceConfirmation => "the file changed after you reviewed it",
+            CaptureDeletionOutcomeKind.Locked => "the file is open or locked by another app",
+            CaptureDeletionOutcomeKind.AccessDenied => "Windows denied permission",
             _ => outcome.ErrorMessage ?? "the file could not be deleted safely"
         };
 
@@ -577,7 +577,7 @@ public partial class MainWindow : Window, IDisposable
             // and nothing is deleted.
             if (plan.Targets[0].PlanningFailureKind is { } planningFailure)
             {
-                ShowActionError(planningFailure == CaptureDeletionOutcomeKind.FailedAccessDenied
+                ShowActionError(planningFailure == CaptureDeletionOutcomeKind.AccessDenied
                     ? "Windows denied access to this capture. Check its permissions, then review it again. Nothing was deleted."
                     : "This capture is open or unavailable. Close the app using it, then review it again. Nothing was deleted.");
                 return;

@@ -839,7 +839,7 @@ public partial class MainWindow
             return;
         }
 
-        if (outcome == LibraryClipPickerOutcome.Selected && chosen.Count > 0)
+        if (outcome == LibraryClipPickerOutcome.Picked && chosen.Count > 0)
         {
             AddClipsToMontage(chosen);
         }

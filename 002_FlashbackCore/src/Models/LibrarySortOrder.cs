@@ -9,5 +9,6 @@ public enum LibrarySortOrder
     OldestFirst,
     LargestFirst,
     SmallestFirst,
-    NameAscending
+    NameAscending,
+    HighestResolution
 }

@@ -1,17 +1,9 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Threading;
-using Flashback.App.Infrastructure;
-using Flashback.App.Localization;
-using Flashback.App.Native;
 using Flashback.App.Services;
-using Flashback.App.Views;
-using Flashback.Core.Config;
-using Flashback.Core.Localization;
 using Flashback.Core.Models;
 using Forms = System.Windows.Forms;
-using Flashback.Infrastructure.Recording;
-using Flashback.Infrastructure.Settings;
 using Media = Flashback.Infrastructure.Media;
 using WpfMessageBox = System.Windows.MessageBox;
 using System.Windows.Automation;
@@ -158,7 +150,22 @@ internal sealed class EditorOpenServices
         = Media.EditorPlaybackMedia.PrepareAsync;
 
     /// <summary>Gets the storyboard extraction operation.</summary>
-    public Func<string, string, TimeSpan, CancellationToken, Task<byte[]>> ExtractStoryboardAsync { get; init; }
+    public Func<string, string, TimeSpan, CancellationToken, Task<byte[]?>> ExtractStoryboardAsync { get; init; }
         = (ffmpegPath, path, duration, cancellationToken) => new Media.FfmpegClipExporter(ffmpegPath)
             .ExtractStoryboardAsync(path, duration, 10, cancellationToken);
+
+    /// <summary>Gets the lookup of the video tools; null when they are missing.</summary>
+    public Func<string?> FindFfmpeg { get; init; } = Media.FfmpegLocator.Find;
+
+    /// <summary>Gets the trim export operation; it returns the path written.</summary>
+    public Func<string, EditorExportRequest, CancellationToken, Task<string>> ExportAsync { get; init; }
+        = (ffmpegPath, export, cancellationToken) => new Media.FfmpegClipExporter(ffmpegPath).ExportAsync(
+            export.SourcePath, export.Destination, export.ReplaceExisting, export.Start, export.End,
+            export.InputOverlay, export.Progress, cancellationToken);
+
+    /// <summary>Gets the Discord-sized export operation.</summary>
+    public Func<string, EditorExportRequest, DiscordUploadTarget, DiscordCompressionCodec, CancellationToken, Task<DiscordCompressionResult>> CompressForDiscordAsync { get; init; }
+        = (ffmpegPath, export, target, codec, cancellationToken) => new Media.FfmpegClipExporter(ffmpegPath).CompressForDiscordAsync(
+            export.SourcePath, export.Destination, export.ReplaceExisting, export.Start, export.End,
+            target, codec, export.InputOverlay, export.Progress, cancellationToken);
 }

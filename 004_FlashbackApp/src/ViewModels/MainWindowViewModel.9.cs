@@ -45,7 +45,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             LastSavedText = DescribeNewestCapture(Clips, DateTimeOffset.Now);
         }
 
-        SetLibraryResult(Clips.Count == 0 ? LibraryLoadState.Empty : LibraryLoadState.Ready, summary, string.Empty);
+        SetLibraryResult(Clips.Count == 0 ? LibraryLoadState.ReadyEmpty : LibraryLoadState.Ready, summary, string.Empty);
 
         OnPropertyChanged(nameof(HasClips));
         OnPropertyChanged(nameof(HasRecentClips));
@@ -303,19 +303,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         ClipItem[] filteredClips = LibrarySortOrder switch
         {
-            LibrarySortOrder.Oldest => matchingClips
+            LibrarySortOrder.OldestFirst => matchingClips
                 .OrderBy(clip => clip.CreatedAt)
                 .ThenBy(clip => clip.DisplayName, StringComparer.OrdinalIgnoreCase)
                 .ToArray(),
-            LibrarySortOrder.LargestFiles => matchingClips
+            LibrarySortOrder.LargestFirst => matchingClips
                 .OrderByDescending(clip => clip.SizeBytes)
                 .ThenByDescending(clip => clip.CreatedAt)
                 .ToArray(),
-            LibrarySortOrder.SmallestFiles => matchingClips
+            LibrarySortOrder.SmallestFirst => matchingClips
                 .OrderBy(clip => clip.SizeBytes)
                 .ThenByDescending(clip => clip.CreatedAt)
                 .ToArray(),
-            LibrarySortOrder.Name => matchingClips
+            LibrarySortOrder.NameAscending => matchingClips
                 .OrderBy(clip => clip.DisplayName, NaturalNameComparer.CurrentCulture)
                 .ThenByDescending(clip => clip.CreatedAt)
                 .ToArray(),

@@ -91,9 +91,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private AppTheme _selectedTheme = AppTheme.Pulse;
     private bool _windowOutlineEnabled;
     private string _windowOutlineColor = WindowOutlineAppearance.DefaultColor;
-    private LibraryViewMode _libraryViewMode = LibraryViewMode.Preference;
+    private LibraryViewMode _libraryViewMode = LibraryViewMode.Comfortable;
     private long _libraryViewSaveVersion;
-    private LibrarySortOrder _librarySortOrder = LibrarySortOrder.Newest;
+    private LibrarySortOrder _librarySortOrder = LibrarySortOrder.NewestFirst;
     private long _librarySortSaveVersion;
     private bool _startWithWindows;
     private bool? _startupRegistrationUnfollowedChoice;
@@ -370,10 +370,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         ];
         LibrarySortOptions =
         [
-            new(LibrarySortOrder.Newest.ToString(), "Newest first"),
-            new(LibrarySortOrder.Oldest.ToString(), "Oldest first"),
+            new(LibrarySortOrder.NewestFirst.ToString(), "Newest first"),
+            new(LibrarySortOrder.OldestFirst.ToString(), "Oldest first"),
             new(LibrarySortOrder.HighestResolution.ToString(), "Highest resolution first"),
-            new(LibrarySortOrder.LargestFile.ToString(), "Largest file first")
+            new(LibrarySortOrder.LargestFirst.ToString(), "Largest file first")
         ];
         // Custom is never offered as a picker preset, so it can only arise from individual edits.
         Presets = RecordingPresetDefinition.All
