@@ -22,6 +22,15 @@ internal sealed class SampleMedia : IDisposable
         return path;
     }
 
+    /// <summary>A tone of the given length, in the container the name's extension gives.</summary>
+    public string Sound(string name, double seconds)
+    {
+        var path = Path(name);
+        Run(["-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi", "-i",
+            "sine=frequency=440:duration=" + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture), path]);
+        return path;
+    }
+
     /// <summary>The raw grey picture of one frame at <paramref name="seconds"/>.</summary>
     public byte[] Frame(string video, double seconds)
     {
