@@ -300,9 +300,9 @@ public partial class MainWindow
         CloudUploadCompressionDecision compressionDecision = clip.IsVideo
             ? CloudUploadCompressionRules.Decide(
                 _viewModel.UploadCompression,
-                enabled: true,
-                worthOne: CloudUploadCompressionRules.IsWorthCompressing(captureSize, clip.Duration))
-            : CloudUploadCompressionDecision.None;
+                manualUpload: true,
+                worthCompressing: CloudUploadCompressionRules.IsWorthCompressing(captureSize, clip.Duration))
+            : CloudUploadCompressionDecision.FullQuality;
 
         // This is the starting value. The options dialog or the one-off question below can replace
         // it.
@@ -359,7 +359,7 @@ public partial class MainWindow
             }
 
             // Without the options dialog, the one-off compression question is asked here.
-            if (compressionDecision == CloudUploadCompressionDecision.Ask)
+            if (compressionDecision == CloudUploadCompressionDecision.FullQualityFallback)
             {
                 // When no estimate can be made, the prompt shows the original size as the upper
                 // bound.
@@ -429,7 +429,7 @@ public partial class MainWindow
             }
 
             // Describe may still return null for these outcomes, in which case no note is shown.
-            if (result.Compression is CloudCompressionOutcome.Compressed or CloudCompressionOutcome.CompressionSkipped)
+            if (result.Compression is not CloudCompressionOutcome.NotRequested)
             {
                 // When the upload went out in full quality, a quiet note explains why.
                 string? compressionNote = CloudCompressionNotes.Describe(
@@ -852,7 +852,7 @@ public partial class MainWindow
             return;
         }
 
-        await RunCloudDownloadsAsync(new(new CloudClipDownload(clip, dialog.FileName, true)));
+        await RunCloudDownloadsAsync([new CloudClipDownload(clip, dialog.FileName, true)]);
     }
 
     internal bool EnsureNoCloudDownload(Window owner)

@@ -13,6 +13,7 @@ using Flashback.Core.Models;
 using Flashback.Infrastructure.Cloud;
 using Flashback.App.ViewModels;
 using Flashback.App.Windows;
+using Flashback.App.Services;
 using ColorDialog = System.Windows.Forms.ColorDialog;
 using Button = System.Windows.Controls.Button;
 using ButtonBase = System.Windows.Controls.Primitives.ButtonBase;

@@ -127,7 +127,7 @@ internal sealed class CloudClientHost
                 // Manual publishes are deliberately left running; the hold then waits for them at
                 // the gate.
                 crossing = _transferOrigin is CloudUploadOrigin.Automatic
-                    or CloudUploadOrigin.DirectCli
+                    or CloudUploadOrigin.Voice
                     ? _transferCancellation
                     : null;
             }
@@ -190,6 +190,9 @@ internal sealed class CloudClientHost
             }
         }
     }
+
+    /// <summary>Whether an upload owns the shared client right now, whichever borrower started it.</summary>
+    public bool IsTransferring => TransferOrigin is not null;
 
     public event EventHandler? TransferStateChanged;
 

@@ -67,6 +67,20 @@ public sealed class ClipWatchViewModel : ObservableObject, IDisposable
     {
     }
 
+    /// <summary>Watches a clip from the feed or a search, someone else's: it starts from the card
+    /// already shown, without the owner's controls.</summary>
+    public ClipWatchViewModel(
+        CloudClipCardViewModel card,
+        Func<string, CancellationToken, Task<CloudClipCard>> fetchCard,
+        Func<CloudClipCardViewModel, string, CancellationToken, Task>? toggleReaction = null,
+        Uri? apiOrigin = null,
+        TimeProvider? time = null,
+        bool webSignIn = false)
+        : this(card?.Id ?? throw new ArgumentNullException(nameof(card)), fetchCard, toggleReaction, apiOrigin, time, webSignIn, isOwnClip: false)
+    {
+        _card = card;
+    }
+
     // The owner's own clip is this engine's first true consumer. A clip they can watch but do not own
     // is the same player and the same media address, just without the controls that belong to owning it.
     private ClipWatchViewModel(

@@ -97,7 +97,7 @@ public static class CloudAudienceRules
     {
         CloudClipAudience.Private => "Only you, signed in.",
         CloudClipAudience.Friends => "You and your friends, signed in.",
-        CloudClipAudience.Link => "Anyone you send the link to. Not listed on your profile.",
+        CloudClipAudience.Unlisted => "Anyone you send the link to. Not listed on your profile.",
         CloudClipAudience.Public => "Anyone with the link, and anyone who can see your profile.",
         _ => string.Empty,
     };
@@ -208,14 +208,14 @@ public static class CloudAudienceRules
     {
         // With no policy snapshot only Link counts as allowed, and social is off, so Friends and
         // Public report "isn't open yet" and Private is unavailable.
-        var audiences = policy?.AllowedAudiences(image) ?? [CloudClipAudience.Link];
+        var audiences = policy?.AllowedAudiences(image) ?? [CloudClipAudience.Unlisted];
         var social = policy?.AllowsSocial() ?? false;
 
         switch (audience)
         {
             // Link is returned before any policy or account check, so it stays available even with
             // no policy, no profile or out-of-date Terms.
-            case CloudClipAudience.Link:
+            case CloudClipAudience.Unlisted:
                 return null;
             case CloudClipAudience.Private:
                 return audiences.Contains(CloudClipAudience.Private)

@@ -369,7 +369,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
     public string DisplayName => Account?.DisplayName ?? "Not connected";
 
     /// <summary>The account's profile letter, taken from its display name.</summary>
-    public string DisplayInitial => CloudClipCardViewModel.Initial(Account?.DisplayName);
+    public string DisplayInitial => CloudClipCardViewModel.Initial(Account?.DisplayName, null);
 
     /// <summary>
     /// A plan with zero quota is treated as no paid plan.
@@ -640,8 +640,8 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
             // Pro gets its own action only when the account has no paid plan at all; every other
             // fresh start uses the general subscription action.
             var availableAction = !HasPaidPlan && planId == "pro"
-                ? CloudPlanAction.BeginPro
-                : CloudPlanAction.BeginSubscription;
+                ? CloudPlanAction.ChoosePrimary
+                : CloudPlanAction.Choose;
             return new CloudPlanOption(
                 planId, name, price, specs,
                 availableAction, "Choose " + name, null);

@@ -10,9 +10,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Flashback.App.Services;
 using Flashback.Infrastructure.Cloud;
-using Flashback.Infrastructure.Configuration;
-using Flashback.Infrastructure.Social;
-using Flashback.Infrastructure.Storage;
 using Velopack;
 using NotifyIcon = System.Windows.Forms.NotifyIcon;
 using WpfApplication = System.Windows.Application;
@@ -239,7 +236,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
             renewal,
             $"{compedNotice}{merchant} Flashback Terms: {terms.TermsUrl}",
             terms.Agreement,
-            Comped: comped);
+            ReplacesComplimentary: comped);
     }
 
     /// <summary>
@@ -288,15 +285,14 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
               $"The unused time on {currentName} becomes a credit that comes off your next bills, starting {when}, when {plan.Name} renews at {price} plus any tax. " +
               "Every cloud clip you have fits in the new plan.";
 
-        // checkoutTerms is a nullable struct, so Value is a copy and `with` changes only that
-        // copy. Detail puts the published renewal rule ahead of the merchant and terms text, so
-        // the policy's wording still reaches the dialog after Renewal is replaced with the
-        // switch-specific rule.
-        return checkoutTerms.Value with
+        // `with` changes only a copy of the checkout terms. Detail puts the published renewal rule
+        // ahead of the merchant and terms text, so the policy's wording still reaches the dialog
+        // after Renewal is replaced with the switch-specific rule.
+        return checkoutTerms with
         {
             Title = upgrade ? $"Upgrade to Cloud {plan.Name}" : $"Switch to Cloud {plan.Name}",
             Renewal = renewal,
-            Detail = $"{checkoutTerms.Value.Renewal} {checkoutTerms.Value.Detail}"
+            Detail = $"{checkoutTerms.Renewal} {checkoutTerms.Detail}"
         };
     }
     public string PlanLimitsText

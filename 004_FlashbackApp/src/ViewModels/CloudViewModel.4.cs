@@ -3,12 +3,11 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Windows;
 using Flashback.App.Cloud;
+using Flashback.App.Services;
 using Flashback.Core.Models;
-using Flashback.Core.Settings;
 using Flashback.Infrastructure;
 using Flashback.Infrastructure.Cloud;
 using Flashback.Infrastructure.Logging;
-using Flashback.Infrastructure.Updates;
 
 namespace Flashback.App.ViewModels;
 
@@ -29,7 +28,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
 
         return RunClipActionAsync(
             token => _client.Value.UpdateClipAsync(
-                clip.Id, null, null, null, enabled, deleteLink: false, token),
+                clip.Id, null, null, null, enabled, newLink: false, token),
             cancellationToken);
     }
 
@@ -702,7 +701,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         {
             // Hold transfers through every account-ownership read, discard
             // and destructive request.
-            using (await _host.HoldTransfersAsync(reserve: true, cancellationToken))
+            using (await _host.HoldTransfersAsync(cancelRunning: true, cancellationToken))
             {
                 ReadPendingUpload();
                 // Only a pending upload owned by this account is discarded. Another account's

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using Flashback.App.Cloud;
+using Flashback.App.Services;
 using Flashback.Infrastructure.Cloud;
 using Flashback.Infrastructure.Logging;
 using System.Windows.Threading;

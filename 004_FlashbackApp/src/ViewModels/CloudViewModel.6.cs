@@ -141,7 +141,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
                 "type",
                 query.Type == CloudClipTypeFilter.Clips ? "Clips only" : "Screenshots only"));
         }
-        if (query.Date != CloudClipDateFilter.Anytime)
+        if (query.Date != CloudClipDateFilter.AnyTime)
         {
             chips.Add(new CloudClipActiveFilter(
                 "date",
@@ -382,7 +382,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         GC.SuppressFinalize(this);
     }
 
-    public async Task DismissNoticeAsync(CloudModerationNotice notice, CancellationToken cancellationToken)
+    public async Task DismissNoticeAsync(CloudModerationNotice notice, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(notice);
         // The dismissal requires a ready, signed-in account. A session-ending failure clears the

@@ -2,18 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Media;
+using System.Net;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Resources;
-using Flashback.App.Implementation;
-using Flashback.App.Shell;
-using Flashback.Core.Abstractions;
 using Flashback.Core.Models;
 using Flashback.Infrastructure.Cloud;
-using Flashback.Infrastructure.Security;
-using PlanCatalog = Flashback.Infrastructure.Cloud.CloudPlanCatalog;
 
 namespace Flashback.App.ViewModels;
 
@@ -58,19 +54,21 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         CloudClipAudience? audience,
         IReadOnlyList<string> tags,
         bool compressFirst,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        IProgress<CloudUploadProgress>? progress = null)
     {
         try
         {
-            return await _client.UploadClipAsync(
+            return await _client.Value.UploadClipAsync(
                 clip.FilePath,
                 new CloudUploadCopy(title, game, audience, tags),
                 fileName: System.IO.Path.GetFileName(clip.FilePath),
                 compressFirst: compressFirst,
+                progress: progress,
                 cancellationToken: cancellationToken);
         }
         catch (FlashbackCloudClient.CloudRequestException cloudError)
-            when (cloudError.StatusCode is 401 or 403)
+            when (cloudError.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
             // Only the refresh's cancellation or timeout stops the upload; any other refresh
             // failure is swallowed and the upload is retried once with whatever session remains.
@@ -81,26 +79,28 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
 
             // A second 401 or 403 from this retry propagates to the caller, so the session is
             // renewed at most once per upload.
-            return await _client.UploadClipAsync(
+            return await _client.Value.UploadClipAsync(
                 clip.FilePath,
                 new CloudUploadCopy(title, game, audience, tags),
                 fileName: System.IO.Path.GetFileName(clip.FilePath),
                 compressFirst: compressFirst,
+                progress: progress,
                 cancellationToken: cancellationToken);
         }
         catch (FlashbackCloudClient.CloudRequestException cloudError)
-            when (cloudError.StatusCode == 409)
+            when (cloudError.StatusCode == HttpStatusCode.Conflict)
         {
             // A 409 means the server already holds this clip; it is replaced only after the user
             // confirms, otherwise the original conflict is rethrown.
             if (await ConfirmReplaceDuplicateUploadAsync(cloudError))
             {
-                return await _client.UploadClipAsync(
+                return await _client.Value.UploadClipAsync(
                     clip.FilePath,
                     new CloudUploadCopy(title, game, audience, tags),
                     fileName: System.IO.Path.GetFileName(clip.FilePath),
                     compressFirst: compressFirst,
                     replaceDuplicate: true,
+                    progress: progress,
                     cancellationToken: cancellationToken);
             }
 

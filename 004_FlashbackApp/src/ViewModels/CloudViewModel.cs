@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Flashback.App.Cloud;
+using Flashback.App.Services;
 using Flashback.Core.Models;
 using Flashback.Infrastructure;
 using Flashback.Infrastructure.Cloud;

@@ -441,15 +441,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     public IReadOnlyList<CloudDefaultAudienceChoice> CloudDefaultAudienceChoices { get; } =
     [
         new(CloudClipAudience.Public),
-        new(CloudClipAudience.FlashbackFriends),
-        new(CloudClipAudience.WhatsAppFriends),
+        new(CloudClipAudience.Friends),
+        new(CloudClipAudience.Unlisted),
         new(CloudClipAudience.Private)
     ];
 
     public IReadOnlyList<SettingOption<CloudAutoUploadTiming>> AutoUploadTimingOptions { get; } =
     [
-        new(CloudAutoUploadTiming.AfterGame, "After I stop playing"),
-        new(CloudAutoUploadTiming.Immediately, "as soon as the clip is saved"),
+        new(CloudAutoUploadTiming.AfterPlaying, "After I stop playing"),
+        new(CloudAutoUploadTiming.RightAway, "as soon as the clip is saved"),
     ];
 
     public IReadOnlyList<SettingOption<CloudUploadCompression>> UploadCompressionOptions { get; }
@@ -574,7 +574,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             string games = _autoUploadGameNames.Count == 1
                 ? "1 game"
                 : $"{_autoUploadGameNames.Count} games";
-            string timing = _autoUploadTiming == CloudAutoUploadTiming.Immediately
+            string timing = _autoUploadTiming == CloudAutoUploadTiming.RightAway
                 ? "right away"
                 : "after I stop playing";
             return $"On · {games} · {timing} · {PlayingUploadLimitText}{voice}";

@@ -140,10 +140,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private readonly Dictionary<string, string> _knownAudioDeviceNames;
     private SmartClipLengthSettings _smartClipLengths = new();
     private GameProfileSet _gameProfiles = new();
-    private CloudClipAudience _cloudDefaultAudience = CloudClipAudience.FriendsOnly;
+    private CloudClipAudience _cloudDefaultAudience = CloudClipAudience.Friends;
     private bool _autoUploadEnabled;
-    private CloudAutoUploadTiming _autoUploadTiming = CloudAutoUploadTiming.AfterTenMinutes;
-    private CloudUploadCompression _uploadCompression = CloudUploadCompression.Original;
+    private CloudAutoUploadTiming _autoUploadTiming = CloudAutoUploadTiming.AfterPlaying;
+    private CloudUploadCompression _uploadCompression = CloudUploadCompression.AlwaysFullQuality;
     private bool _voiceUploadEnabled;
     private bool _isCloudUploadSettingsOpen;
     private int _playingUploadLimitMbps;

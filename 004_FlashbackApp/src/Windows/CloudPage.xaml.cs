@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Flashback.App.ViewModels;
 using Flashback.Core.Models;
-using Flashback.Infrastructure.Backups;
 using Flashback.Infrastructure.Cloud;
 using Forms = System.Windows.Forms;
 using Microsoft.Win32;

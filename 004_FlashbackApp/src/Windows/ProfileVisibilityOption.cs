@@ -8,7 +8,7 @@ public sealed class ProfileVisibilityOption : Flashback.App.ViewModels.Observabl
 {
     private bool _isSelected;
 
-    internal ProfileVisibilityOption(string value, string title, string description, string? unavailableReason)
+    internal ProfileVisibilityOption(string value, string title, string description, string? unavailableReason = null)
     {
         Value = value;
         Title = title;

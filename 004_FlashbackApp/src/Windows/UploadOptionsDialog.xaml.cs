@@ -44,7 +44,7 @@ public partial class UploadOptionsDialog : Window
         CloudAccount? account,
         CloudClipAudience defaultAudience,
         bool offersTags,
-        CloudUploadCompressionDecision compression = CloudUploadCompressionDecision.Disabled,
+        CloudUploadCompressionDecision compression = CloudUploadCompressionDecision.FullQuality,
         long sourceBytes = 0)
     {
         ArgumentNullException.ThrowIfNull(clip);
@@ -52,7 +52,7 @@ public partial class UploadOptionsDialog : Window
         var model = new UploadOptionsDialogModel(options, defaultAudience, clip.DisplayName, clip.Tags, clip.IsScreenshot, offersTags)
         {
             Clip = clip,
-            Compression = clip.IsVideo ? compression : CloudUploadCompressionDecision.Disabled,
+            Compression = clip.IsVideo ? compression : CloudUploadCompressionDecision.FullQuality,
             SourceBytes = sourceBytes,
             EstimatedCompressedBytes = CloudUploadCompressionRules.EstimateCompressedBytes(sourceBytes, clip.Duration)
         };
@@ -199,7 +199,7 @@ public sealed class UploadOptionsDialogModel : ObservableObject
 
     public string NoteText => IsScreenshot
         ? "Flashback uploads a copy with hidden file details such as text notes and camera data removed. Your original screenshot is never changed."
-        : Compression != CloudUploadCompressionDecision.Required
+        : Compression != CloudUploadCompressionDecision.Compress
             ? "Flashback makes a browser-ready upload copy only if needed. Your original local clip is never replaced."
             : "Flashback compresses a smaller copy on this PC first, as set on the Cloud page. Your original local clip is never replaced.";
 
@@ -215,7 +215,7 @@ public sealed class UploadOptionsDialogModel : ObservableObject
     public long? EstimatedCompressedBytes { get; init; }
 
     // Whether this video has a real choice to offer. Screenshots always skip compression.
-    public bool OffersCompression => !IsScreenshot && Compression == CloudUploadCompressionDecision.Optional;
+    public bool OffersCompression => !IsScreenshot && Compression == CloudUploadCompressionDecision.FullQualityFallback;
 
     // Kept with the rest of the sheet's observable state rather than in edit control events.
     public bool IsCompressSelected
@@ -261,20 +261,20 @@ public sealed class UploadOptionsDialogModel : ObservableObject
         ? "About " + CloudClip.FormatBytes(estimatedBytes) + " or less, up to 1080p and 60 fps."
         : "A smaller copy, up to 1080p and 60 fps.";
 
-    // Required always compresses first; Optional follows the owner's choice.
+    // Compress always compresses first; FullQualityFallback follows the owner's choice.
     private bool CompressFirst => Compression switch
     {
-        CloudUploadCompressionDecision.Required => true,
-        CloudUploadCompressionDecision.Optional => _compressSelected,
+        CloudUploadCompressionDecision.Compress => true,
+        CloudUploadCompressionDecision.FullQualityFallback => _compressSelected,
         _ => false
     };
 
     /// <summary>
-    /// A choice is remembered only when a real choice was offered. For Required or Disabled it is
+    /// A choice is remembered only when a real choice was offered. For Compress or FullQuality it is
     /// null even if the box was ticked.
     /// </summary>
     private CloudUploadCompression? RememberedCompression => OffersCompression && _rememberCompression
-        ? _compressSelected ? CloudUploadCompression.Compressed : CloudUploadCompression.Raw
+        ? _compressSelected ? CloudUploadCompression.AlwaysCompress : CloudUploadCompression.AlwaysFullQuality
         : null;
 
     // Bound to the sheet's one title box. Writing a new value re-validates at once, so the error
