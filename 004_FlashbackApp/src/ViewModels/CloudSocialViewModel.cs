@@ -708,7 +708,7 @@ public sealed class CloudSocialViewModel : ObservableObject, IDisposable
 
         try
         {
-            CloudFeedPage page = await _client.GetFeedAsync(cursor, load.Token);
+            CloudFeedPage page = await _client.LoadFeedAsync(cursor, load.Token);
             // Both checks are needed. The generation and id catch a sign-out or a switch of
             // account during the await, and the token catches a newer feed load that replaced this
             // one. Writing without them would put one account's or one request's clips into
@@ -787,7 +787,7 @@ public sealed class CloudSocialViewModel : ObservableObject, IDisposable
             // All three reads start before any is awaited, so they run concurrently on one token;
             // cancelling the slot stops all of them.
             Task<IReadOnlyList<CloudBlock>> blocksTask = _client.GetBlocksAsync(load.Token);
-            Task<CloudFriendsPage>? friendsTask = gated ? _client.GetFriendsAsync(cursor: null, load.Token) : null;
+            Task<CloudFriendsPage>? friendsTask = gated ? _client.LoadFriendsAsync(cursor: null, load.Token) : null;
             Task<CloudFriendRequests>? requestsTask = gated ? _client.GetFriendRequestsAsync(load.Token) : null;
 
             // The reads left null by the terms gate are filtered out before WhenAll. If any read
@@ -861,7 +861,7 @@ public sealed class CloudSocialViewModel : ObservableObject, IDisposable
 
         try
         {
-            CloudFriendsPage page = await _client.GetFriendsAsync(cursor, load.Token);
+            CloudFriendsPage page = await _client.LoadFriendsAsync(cursor, load.Token);
             if (!IsCurrent(generation, accountId) || load.IsCancellationRequested)
             {
                 return;

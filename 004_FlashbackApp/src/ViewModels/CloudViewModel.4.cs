@@ -673,7 +673,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         CancellationToken cancellationToken = default)
     {
         await EnsureReadyForAccountActionAsync(cancellationToken);
-        return await _client.Value.GetAccountDeletionPreviewAsync(cancellationToken);
+        return await _client.Value.DeletionPreviewAsync(cancellationToken);
     }
 
     // Wait for this application's own in-flight upload/download first; an

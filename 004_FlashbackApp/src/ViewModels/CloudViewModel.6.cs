@@ -89,7 +89,8 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         {
             new(string.Empty, "Any visibility", visible.Count, "\uE890")
         };
-        foreach (var audience in Enum.GetValues<CloudClipAudience>())
+        // Password has no wire name: no clip carries it and no filter can name it.
+        foreach (var audience in Enum.GetValues<CloudClipAudience>().Where(audience => audience != CloudClipAudience.Password))
         {
             // An audience gets a choice only if some clip uses it or it is the active filter. That
             // keeps the selected value present in the list even when its count is zero.
@@ -373,6 +374,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
             social.PropertyChanged -= OnSocialPropertyChanged;
             social.Dispose();
         }
+        StopUploadQueue();
         _lease.Dispose();
         _clips.Clear();
         _clipRows.Clear();
