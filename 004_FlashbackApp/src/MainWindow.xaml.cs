@@ -8,7 +8,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Flashback.Core.Interfaces;
 using Flashback.Core.Models;
 using Flashback.Infrastructure.Cloud;
 using Flashback.App.ViewModels;
