@@ -1,4 +1,5 @@
 using Flashback.Core.Models;
+using Flashback.Core.Services;
 using Flashback.Infrastructure.Persistence;
 
 namespace Flashback.Tests.Infrastructure;
@@ -61,5 +62,21 @@ public sealed class JsonSettingsStoreTests : IDisposable
         Assert.Equal(new RecordingSettings().ClipDurationSeconds, defaults.ClipDurationSeconds);
         Assert.Equal(3, Directory.GetFiles(_folder.Paths.LocalDataRoot, "settings.corrupt*.json").Length);
         await reset.SaveAsync(defaults);
+    }
+
+    [Fact]
+    public async Task AVersionedSaveEditsTheStoredSettingsAndSkipsWhatIsAlreadySaved()
+    {
+        using var store = new JsonSettingsStore(_folder.Paths);
+        ISettingsStore settings = store;
+        await store.SaveAsync(new RecordingSettings { DesktopName = "Couch", ClipDurationSeconds = 90 });
+
+        await settings.SaveVersionedAsync(saved => saved with { ClipDurationSeconds = 45 }, saved => saved.ClipDurationSeconds == 45);
+        var written = File.GetLastWriteTimeUtc(_folder.Paths.SettingsFile);
+        await settings.SaveVersionedAsync(_ => throw new InvalidOperationException("nothing to write"), saved => saved.ClipDurationSeconds == 45);
+
+        var loaded = await new JsonSettingsStore(_folder.Paths).LoadAsync();
+        Assert.Equal(("Couch", 45), (loaded.DesktopName, loaded.ClipDurationSeconds));
+        Assert.Equal(written, File.GetLastWriteTimeUtc(_folder.Paths.SettingsFile));
     }
 }
