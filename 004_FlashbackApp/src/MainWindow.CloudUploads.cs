@@ -28,6 +28,16 @@ public partial class MainWindow
             () => _viewModel.AutoUploadTiming == CloudAutoUploadTiming.AfterPlaying && _viewModel.CanConfigureActiveGameProfile,
             new CloudUploadThrottle(() => _viewModel.CanConfigureActiveGameProfile, _viewModel.PlayingUploadLimitMbps * 125_000L));
         _viewModel.Clips.CollectionChanged += QueueSavedCaptureForCloud;
+        _viewModel.VoiceUploadRequested += QueueVoiceUpload;
+    }
+
+    /// <summary>A spoken upload goes up with the default visibility and its link is copied when it is done.</summary>
+    private void QueueVoiceUpload(ClipItem clip)
+    {
+        if (!_disposed)
+        {
+            Cloud.QueueUpload(clip, CloudUploadOrigin.Voice, _viewModel.CloudDefaultAudience, copyLink: true);
+        }
     }
 
     private void QueueSavedCaptureForCloud(object? sender, NotifyCollectionChangedEventArgs e)

@@ -452,7 +452,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         new(CloudAutoUploadTiming.RightAway, "as soon as the clip is saved"),
     ];
 
-    public IReadOnlyList<SettingOption<CloudUploadCompression>> UploadCompressionOptions { get; }
+    public IReadOnlyList<SettingOption<CloudUploadCompression>> UploadCompressionOptions { get; } =
+    [
+        new(CloudUploadCompression.Automatic, "Ask when compressing would help"),
+        new(CloudUploadCompression.AlwaysCompress, "Always compress first"),
+        new(CloudUploadCompression.AlwaysFullQuality, "Always full quality"),
+    ];
 
     public ObservableCollection<AutoUploadGameOption> AutoUploadGames { get; } = [];
 

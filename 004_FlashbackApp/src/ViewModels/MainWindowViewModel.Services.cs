@@ -113,6 +113,10 @@ public sealed partial class MainWindowViewModel
             {
                 _ = SaveScreenshotAsync();
             }
+            else if (command == VoiceCommand.UploadReplay && VoiceUploadEnabled)
+            {
+                _ = SaveReplayForVoiceUploadAsync();
+            }
             else
             {
                 _ = SaveReplayAsync();
