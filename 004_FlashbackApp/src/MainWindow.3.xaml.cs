@@ -791,7 +791,7 @@ public partial class MainWindow
 
     /// <summary>The player that owns this clip, or this window, to own the message being raised.</summary>
     private Window PlayerWindowFor(string clipId) =>
-        OwnedWindows.OfType<ClipWatchWindow>().FirstOrDefault(player => string.Equals(player.Model.ClipId, clipId, StringComparison.Ordinal))
+        (Window?)OwnedWindows.OfType<ClipWatchWindow>().FirstOrDefault(player => string.Equals(player.Model.ClipId, clipId, StringComparison.Ordinal))
         ?? this;
 
     private async Task<bool> ChangeOwnClipVisibilityFromPlayerAsync(string clipId)

@@ -164,18 +164,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
         }
 
         await MarkLibraryChangedAsync(cancellationToken).ConfigureAwait(false);
-        string message = outcome.ErrorMessage ?? "The capture could not be deleted.";
-        switch (outcome.Kind)
-        {
-            case CaptureDeletionOutcomeKind.Deleted or CaptureDeletionOutcomeKind.AlreadyMissing:
-                return;
-            case CaptureDeletionOutcomeKind.ChangedSinceConfirmation:
-                throw new InvalidOperationException("The capture changed while it was being deleted. Refresh the library and try again.");
-            case CaptureDeletionOutcomeKind.AccessDenied:
-                throw new UnauthorizedAccessException(message);
-            default:
-                throw new IOException(message);
-        }
+        ThrowUnlessRemoved(outcome);
     }
 
     public Task EnforceStorageLimitAsync(long limitBytes, CancellationToken cancellationToken = default)

@@ -360,10 +360,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         ];
         LibrarySortOptions =
         [
-            new(LibrarySortOrder.NewestFirst.ToString(), "Newest first"),
-            new(LibrarySortOrder.OldestFirst.ToString(), "Oldest first"),
-            new(LibrarySortOrder.HighestResolution.ToString(), "Highest resolution first"),
-            new(LibrarySortOrder.LargestFirst.ToString(), "Largest file first")
+            new(LibrarySortOrder.NewestFirst, "Newest first"),
+            new(LibrarySortOrder.OldestFirst, "Oldest first"),
+            new(LibrarySortOrder.HighestResolution, "Highest resolution first"),
+            new(LibrarySortOrder.LargestFirst, "Largest file first")
         ];
         // Custom is never offered as a picker preset, so it can only arise from individual edits.
         Presets = RecordingPresetDefinition.All
