@@ -33,7 +33,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
     private Session? _session;
     private bool _disposed;
 
-    /// <param name="ffmpegPath">The ffmpeg program that joins segments; by default the one on the PATH.</param>
+    /// <param name="ffmpegPath">The ffmpeg program that joins segments; by default the one beside the app, else on the PATH.</param>
     public CaptureWorkerReplayRecorder(
         ApplicationPaths paths,
         LocalClipLibrary library,
@@ -43,7 +43,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
         _paths = paths;
         _library = library;
         _gameDetector = gameDetector;
-        _ffmpegPath = string.IsNullOrWhiteSpace(ffmpegPath) ? "ffmpeg" : ffmpegPath;
+        _ffmpegPath = string.IsNullOrWhiteSpace(ffmpegPath) ? FfmpegLocator.Find() ?? "ffmpeg" : ffmpegPath;
     }
 
     public RecorderStatusSnapshot Status { get; private set; } = RecorderStatusSnapshot.Stopped;
