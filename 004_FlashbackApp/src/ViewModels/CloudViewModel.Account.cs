@@ -27,7 +27,14 @@ public sealed partial class CloudViewModel
         }
 
         // Callers arriving while a load runs share it rather than starting a second one.
-        return _initializing ??= RunInitializeAsync(cancellationToken);
+        if (_initializing is { IsCompleted: false } running)
+        {
+            return running;
+        }
+
+        var load = RunInitializeAsync(cancellationToken);
+        _initializing = load.IsCompleted ? null : load;
+        return load;
     }
 
     private async Task RunInitializeAsync(CancellationToken cancellationToken)
