@@ -57,6 +57,15 @@ public partial class App : Application
         var deviceCatalog = new CaptureDeviceCatalog();
         var voiceCatalog = new CaptureDeviceCatalog(voiceOnly: true);
         var voice = new VoiceCommandService(voiceCatalog, paths);
+        // A voice fault is told in the tray once, unless the window is in front to show it.
+        var voiceFaults = new VoiceFaultNotificationTracker();
+        voice.StatusChanged += status => Dispatcher.InvokeAsync(() =>
+        {
+            if (voiceFaults.ShouldNotify(status.State, _window?.IsActive != true))
+            {
+                ShowTrayInformation("Voice controls stopped", $"{status.Message} {status.MicrophoneName}".Trim(), null);
+            }
+        });
         _viewModel = new MainWindowViewModel(
             new JsonSettingsStore(paths),
             _clipLibrary,
