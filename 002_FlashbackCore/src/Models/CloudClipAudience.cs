@@ -8,6 +8,5 @@ public enum CloudClipAudience
     Private,
     Friends,
     Unlisted,
-    Public,
-    Password
+    Public
 }

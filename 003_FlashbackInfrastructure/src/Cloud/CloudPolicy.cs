@@ -53,19 +53,18 @@ public sealed record CloudPolicy(
     public bool AllowsSocial() => Supports(SocialFeature) && Social?.Enabled == true;
 
     // Unknown names are dropped rather than failing the document so a newer
-    // server can add granularities without breaking older clients. Password is
-    // always honoured.
+    // server can add granularities without breaking older clients. Private (only
+    // me) is always honoured.
     public IReadOnlyList<CloudClipAudience> AllowedAudiences(bool image)
     {
-        // Without the audience capability the server only guarantees password protection, so that
-        // is the sole choice.
+        // Without the audience capability the server only guarantees a private clip, so that is
+        // the sole choice.
         if (!Supports(ClipAudienceFeature))
-            return new[] { CloudClipAudience.Password };
+            return new[] { CloudClipAudience.Private };
 
         var names = image ? Social?.Audiences?.Image : Social?.Audiences?.Video;
-        // With no audience list for this kind, offer the enum's default member plus Password;
-        // Password is never dropped, even if the default member is Password itself.
-        if (names is null) return new[] { default(CloudClipAudience), CloudClipAudience.Password };
+        // With no audience list for this kind, only the enum's default member, Private, is offered.
+        if (names is null) return new[] { CloudClipAudience.Private };
 
         var result = new List<CloudClipAudience>(4);
         foreach (var name in names)
@@ -75,11 +74,11 @@ public sealed record CloudPolicy(
             if (CloudAudience.TryParse(name, out var audience) && !result.Contains(audience))
                 result.Add(audience);
         }
-        // Password is always honoured on the server, so always offer it here too.
-        if (!result.Contains(CloudClipAudience.Password))
-            result.Add(CloudClipAudience.Password);
+        // Private is always honoured on the server, so always offer it here too.
+        if (!result.Contains(CloudClipAudience.Private))
+            result.Add(CloudClipAudience.Private);
         // Sorting by enum value gives a stable order regardless of server list order and of
-        // Password being appended last.
+        // Private being appended last.
         result.Sort();
         return result;
     }

@@ -89,8 +89,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         {
             new(string.Empty, "Any visibility", visible.Count, "\uE890")
         };
-        // Password has no wire name: no clip carries it and no filter can name it.
-        foreach (var audience in Enum.GetValues<CloudClipAudience>().Where(audience => audience != CloudClipAudience.Password))
+        foreach (var audience in Enum.GetValues<CloudClipAudience>())
         {
             // An audience gets a choice only if some clip uses it or it is the active filter. That
             // keeps the selected value present in the list even when its count is zero.
