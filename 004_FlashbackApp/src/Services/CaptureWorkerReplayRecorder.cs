@@ -135,8 +135,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
                     ? ReplaySaveResult.Recovered(clip, $"Saved the {Math.Round(clip.Duration.TotalSeconds)} seconds recorded so far.")
                     : ReplaySaveResult.Saved(clip);
             }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException
-                                                  or TimeoutException or System.ComponentModel.Win32Exception)
+            catch (Exception exception) when (exception is not OutOfMemoryException and not OperationCanceledException)
             {
                 return ReplaySaveResult.Failed("The replay could not be saved: " + exception.Message);
             }
@@ -336,7 +335,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
         catch (OperationCanceledException)
         {
         }
-        catch (Exception exception) when (exception is IOException or InvalidOperationException or TimeoutException)
+        catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             await _gate.WaitAsync().ConfigureAwait(false);
             try
@@ -400,7 +399,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
                 "stop", new EmptyBody(), ScreenRecorderReplayService.CaptureShutdownTimeout, cancellationToken).ConfigureAwait(false);
             await session.Client.ShutdownAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception exception) when (exception is IOException or InvalidOperationException or TimeoutException)
+        catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             // A worker that failed is ended when the client is disposed.
         }

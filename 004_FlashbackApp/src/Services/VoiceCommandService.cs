@@ -235,30 +235,50 @@ public sealed class VoiceCommandService : IVoiceCommandService
             _threshold = threshold;
             _recognized = recognized;
             _stopped = stopped;
-            using var enumerator = new MMDeviceEnumerator();
-            _device = enumerator.GetDevice(deviceId);
-            _capture = new WasapiCapture(_device);
+            // The recognizer comes first: where Windows speech recognition is missing it throws
+            // before any microphone is opened.
+            _recognizer = new SpeechRecognitionEngine();
+            try
+            {
+                using var enumerator = new MMDeviceEnumerator();
+                _device = enumerator.GetDevice(deviceId);
+                _capture = new WasapiCapture(_device);
+            }
+            catch
+            {
+                _device?.Dispose();
+                _recognizer.Dispose();
+                throw;
+            }
+
             _captured = new BufferedWaveProvider(_capture.WaveFormat) { DiscardOnBufferOverflow = true, ReadFully = false };
             ISampleProvider samples = _captured.ToSampleProvider();
             if (samples.WaveFormat.Channels > 1)
                 samples = new DownmixToMono(samples);
             _converted = new SampleToWaveProvider16(new WdlResamplingSampleProvider(samples, RecognizerFormat.SampleRate));
 
-            _recognizer = new SpeechRecognitionEngine();
-            var phrases = new Choices(Phrases.Keys.ToArray());
-            var grammar = new GrammarBuilder();
-            grammar.Append(new GrammarBuilder("flashback"), 0, 1);
-            grammar.Append(phrases);
-            _recognizer.LoadGrammar(new Grammar(grammar));
-            _recognizer.SpeechRecognized += OnSpeechRecognized;
-            _recognizer.SetInputToAudioStream(
-                _pipe,
-                new SpeechAudioFormatInfo(RecognizerFormat.SampleRate, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
+            try
+            {
+                var phrases = new Choices(Phrases.Keys.ToArray());
+                var grammar = new GrammarBuilder();
+                grammar.Append(new GrammarBuilder("flashback"), 0, 1);
+                grammar.Append(phrases);
+                _recognizer.LoadGrammar(new Grammar(grammar));
+                _recognizer.SpeechRecognized += OnSpeechRecognized;
+                _recognizer.SetInputToAudioStream(
+                    _pipe,
+                    new SpeechAudioFormatInfo(RecognizerFormat.SampleRate, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
 
-            _capture.DataAvailable += OnDataAvailable;
-            _capture.RecordingStopped += (_, _) => Stop();
-            _capture.StartRecording();
-            _recognizer.RecognizeAsync(RecognizeMode.Multiple);
+                _capture.DataAvailable += OnDataAvailable;
+                _capture.RecordingStopped += (_, _) => Stop();
+                _capture.StartRecording();
+                _recognizer.RecognizeAsync(RecognizeMode.Multiple);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public void Dispose()
