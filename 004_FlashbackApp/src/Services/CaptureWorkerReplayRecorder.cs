@@ -436,7 +436,14 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
         if (segments.Count == 0)
             throw new InvalidOperationException("Nothing has been recorded yet.");
         var createdAt = DateTimeOffset.Now;
-        var total = segments[^1].EndedAt - segments[0].StartedAt;
+        // Lengths as the files hold them: a segment's file can be a little shorter than the time
+        // it was open, and the cut at the start is measured in the files.
+        var exporter = new FfmpegClipExporter(_ffmpegPath);
+        var lengths = new TimeSpan[segments.Count];
+        for (var index = 0; index < segments.Count; index++)
+            lengths[index] = await exporter.ProbeVideoLengthAsync(segments[index].Path, cancellationToken).ConfigureAwait(false)
+                             ?? segments[index].Duration;
+        var total = lengths.Aggregate(TimeSpan.Zero, (sum, part) => sum + part);
         var duration = total < length ? total : length;
         var root = ClipRoot(settings);
         var path = UniquePath(
@@ -462,13 +469,13 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             var tracks = new List<string>();
             if (segments.All(segment => segment.SeparateAudio?.FilesAreUsable == true))
             {
-                AddInput("system.txt", segments.SelectMany(segment => AudioLines(
-                    segment, segment.SeparateAudio!.MixSystemAudioPath, segment.SeparateAudio.SystemAudioStartedAt)));
+                AddInput("system.txt", segments.SelectMany((segment, index) => AudioLines(
+                    segment, lengths[index], segment.SeparateAudio!.MixSystemAudioPath, segment.SeparateAudio.SystemAudioStartedAt)));
                 tracks.Add("System audio");
                 if (segments.All(segment => segment.SeparateAudio!.MicrophonePath is not null))
                 {
-                    AddInput("microphone.txt", segments.SelectMany(segment => AudioLines(
-                        segment, segment.SeparateAudio!.MicrophonePath!, segment.SeparateAudio.MicrophoneStartedAt!.Value)));
+                    AddInput("microphone.txt", segments.SelectMany((segment, index) => AudioLines(
+                        segment, lengths[index], segment.SeparateAudio!.MicrophonePath!, segment.SeparateAudio.MicrophoneStartedAt!.Value)));
                     tracks.Add("Microphone");
                 }
             }
@@ -509,12 +516,12 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
     /// One segment's audio file in a concat list, started where the segment's video starts and as
     /// long as the video.
     /// </summary>
-    private static IEnumerable<string> AudioLines(RecordingSegment segment, string path, DateTimeOffset startedAt)
+    private static IEnumerable<string> AudioLines(RecordingSegment segment, TimeSpan length, string path, DateTimeOffset startedAt)
     {
         var inpoint = Math.Max(0, (segment.StartedAt - startedAt).TotalSeconds);
         yield return "file " + Quote(path);
         yield return "inpoint " + inpoint.ToString("0.###", CultureInfo.InvariantCulture);
-        yield return "outpoint " + (inpoint + segment.Duration.TotalSeconds).ToString("0.###", CultureInfo.InvariantCulture);
+        yield return "outpoint " + (inpoint + length.TotalSeconds).ToString("0.###", CultureInfo.InvariantCulture);
     }
 
     private static string Quote(string path) => "'" + path.Replace("'", @"'\''", StringComparison.Ordinal) + "'";
