@@ -1076,7 +1076,7 @@ public partial class MainWindow
         return string.Equals(first, second, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool TryGetCanonicalFilePath(string? path, out string canonicalPath)
+    internal static bool TryGetCanonicalFilePath(string? path, out string canonicalPath)
     {
         // The out value is empty whenever false is returned.
         canonicalPath = string.Empty;

@@ -645,7 +645,7 @@ public partial class MainWindow : Window, IDisposable
                 {
                     await DeleteClipAndClearEditorAsync(
                         () => PathsReferToSameFile(Editor.SourcePath, clip.FilePath),
-                        () => _viewModel.DeleteClipAsync(plan),
+                        () => _viewModel.DeleteClipAsync(clip),
                         ClearEditorPreviewAndProtection);
                     if (!IsCaptureMutationExitPending)
                     {

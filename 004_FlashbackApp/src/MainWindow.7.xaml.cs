@@ -497,7 +497,7 @@ public partial class MainWindow
             : string.Join(" and ", outcomes) + ". " + problem;
     }
 
-    private static string FormatStorageBytes(long bytes)
+    internal static string FormatStorageBytes(long bytes)
     {
         string[] units = ["B", "KB", "MB", "GB", "TB"];
         double value = Math.Max(0L, bytes);

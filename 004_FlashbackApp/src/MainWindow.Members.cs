@@ -170,8 +170,12 @@ public partial class MainWindow
         _viewModel.LibraryFilterRefreshStarting += OnLibraryFilterRefreshStarting;
         _viewModel.LibraryFilterRefreshCompleted += OnLibraryFilterRefreshCompleted;
         _viewModel.LibraryVideoPathsRemoved += OnLibraryVideoPathsRemoved;
+        _viewModel.Navigate.PageRequested += OnPageRequested;
+        _viewModel.Navigate.ShortcutSetupRequested += OnShortcutSetupRequested;
+        _viewModel.Navigate.ShortcutRetryRequested += OnShortcutRetryRequested;
         Editor.Montage.PropertyChanged += OnMontageStatePropertyChanged;
         Cloud.LocalClipResolver = FindLocalCloudCopy;
+        Microsoft.Win32.SystemEvents.TimeChanged += OnSystemTimeChanged;
         if (Application.Current is { } application)
         {
             application.SessionEnding += OnSessionEnding;
@@ -230,6 +234,36 @@ public partial class MainWindow
         // Windows is signing out or shutting down: nothing asks, and the app quits.
         _sessionEnding = true;
         _ = QuitAsync();
+    }
+
+    /// <summary>A page the view model asks for, scrolled to a Settings section when one is named.</summary>
+    private void OnPageRequested(int page, string? section)
+    {
+        ShowPage(page);
+        if (section is not null)
+        {
+            _ = Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
+            {
+                if (!_disposed && FindSettingsSectionHeading(section) is { } heading)
+                {
+                    heading.BringIntoView();
+                }
+            }));
+        }
+    }
+
+    private void OnShortcutSetupRequested(bool save) =>
+        _ = Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
+            (save ? ReplayShortcutEditor : ScreenshotShortcutEditor).StartRecording()));
+
+    private void OnShortcutRetryRequested() =>
+        RestoreHotkeys(_viewModel.ActiveSaveHotkey, _viewModel.ActiveScreenshotHotkey);
+
+    /// <summary>Library dates are local, so a clock or time zone change reads them again.</summary>
+    private void OnSystemTimeChanged(object? sender, EventArgs e)
+    {
+        TimeZoneInfo.ClearCachedData();
+        Dispatcher.BeginInvoke(new Action(_viewModel.OnLocalTimeZoneChanged));
     }
 
     private void OnNavigationChecked(object sender, RoutedEventArgs e)
@@ -468,7 +502,11 @@ public partial class MainWindow
         _viewModel.LibraryFilterRefreshStarting -= OnLibraryFilterRefreshStarting;
         _viewModel.LibraryFilterRefreshCompleted -= OnLibraryFilterRefreshCompleted;
         _viewModel.LibraryVideoPathsRemoved -= OnLibraryVideoPathsRemoved;
+        _viewModel.Navigate.PageRequested -= OnPageRequested;
+        _viewModel.Navigate.ShortcutSetupRequested -= OnShortcutSetupRequested;
+        _viewModel.Navigate.ShortcutRetryRequested -= OnShortcutRetryRequested;
         Editor.Montage.PropertyChanged -= OnMontageStatePropertyChanged;
+        Microsoft.Win32.SystemEvents.TimeChanged -= OnSystemTimeChanged;
         if (_observedMontageClip is not null)
         {
             _observedMontageClip.PropertyChanged -= OnSelectedMontageClipPropertyChanged;

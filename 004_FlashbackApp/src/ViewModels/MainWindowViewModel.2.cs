@@ -358,7 +358,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 {
                     SetCustomReplayLengthEditorVisible(
                         !IsStandardClipDuration(normalizedValue),
-                        announce: true);
+                        seedDraft: true);
                 }
 
                 RefreshSmartClipLengthOptions();
@@ -383,7 +383,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // current length unchanged.
             if (value == 0)
             {
-                SetCustomReplayLengthEditorVisible(true, announce: true);
+                SetCustomReplayLengthEditorVisible(true, seedDraft: true);
                 return;
             }
 
@@ -395,7 +395,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
             // The editor is closed before the length is set, so the duration setter sees a
             // standard value with the editor already closed.
-            SetCustomReplayLengthEditorVisible(false, announce: false);
+            SetCustomReplayLengthEditorVisible(false, seedDraft: false);
             ClipDurationSeconds = value;
             OnPropertyChanged(nameof(SelectedReplayLengthOptionValue));
         }

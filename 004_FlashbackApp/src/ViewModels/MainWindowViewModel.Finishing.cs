@@ -549,7 +549,7 @@ public sealed partial class MainWindowViewModel
         SettingsApplyResult result;
         try
         {
-            result = await ApplySettingsUnderGateAsync(overlayOnly);
+            result = await ApplySettingsAsync(overlayOnly);
         }
         finally
         {

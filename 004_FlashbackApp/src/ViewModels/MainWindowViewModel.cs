@@ -411,41 +411,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         EditInputOverlayCustomKeysCommand =
             new RelayCommand(EditInputOverlayCustomKeys, () => InputOverlayUsesCustomKeys);
         RetryAudioDevicesCommand = new AsyncRelayCommand(() => RefreshAudioDevicesAsync());
-        BrowseCloudUploadFolderCommand = new RelayCommand(BrowseCloudUploadFolder);
         RefreshCommand = new AsyncRelayCommand(() => RefreshCoreAsync(refreshLibrary: true));
-        OpenClipFolderCommand = new RelayCommand(() => Library.OpenClipFolder());
-        OpenSelectedClipCommand = new RelayCommand(() => Library.OpenSelectedClip(), () => SelectedClip is not null);
-        DeleteSelectedClipCommand = new AsyncRelayCommand(
-            () => Library.DeleteSelectedClipAsync(),
-            () => SelectedClip is not null);
-        CopySelectedClipHashtagsCommand = new RelayCommand(
-            () => Library.CopySelectedClipHashtags(),
-            () => SelectedClip is not null);
-        // With no clip argument, the can-execute check falls back to the selected clip.
-        UploadSelectedClipCommand = new AsyncRelayCommand<ClipItem?>(
-            Library.UploadClipToTwitterAsync,
-            clip => CloudClipUploadTargetPolicy.CanUploadToTwitter(clip ?? SelectedClip));
-        CopySelectedClipPathCommand = new RelayCommand(() => Library.CopySelectedClipPath(), () => SelectedClip is not null);
-        SelectAllVisibleCommand = new RelayCommand(SelectAllVisibleLibraryClips);
-        // Clearing stays available while selection mode is on, even with nothing selected, so the
-        // user can leave the mode.
-        ClearLibrarySelectionCommand = new RelayCommand(
-            ClearLibrarySelection,
-            () => IsLibrarySelectionMode || SelectedLibraryCaptureCount > 0 || SelectedClip is not null);
-        // Bulk actions accept either a multi-selection or a single selected clip.
-        DeleteSelectedLibraryItemsCommand = new AsyncRelayCommand(
-            () => Library.DeleteSelectedLibraryItemsAsync(),
-            () => SelectedLibraryCaptureCount > 0 || SelectedClip is not null);
-        CopySelectedClipsPathsCommand = new RelayCommand(
-            () => Library.CopySelectedLibraryPaths(),
-            () => SelectedLibraryCaptureCount > 0 || SelectedClip is not null);
-        CancelDeleteCommand = new RelayCommand(() => Library.CancelPendingDelete());
-        UndoDeleteCommand = new RelayCommand(() => Library.UndoPendingDelete());
         BrowseClipDirectoryCommand = new RelayCommand(BrowseClipFolder);
         SetReplayLengthCommand = new RelayCommand<int>(SelectReplayLength);
         OpenCustomReplayLengthCommand = new RelayCommand(OpenCustomReplayLength);
         CancelCustomReplayLengthCommand = new RelayCommand(CancelCustomReplayLength);
-        ApplyCustomReplayLengthCommand = new RelayCommand(ApplyCustomReplayLength);
+        ApplyCustomReplayLengthCommand = new RelayCommand(() => ApplyCustomReplayLength());
         OpenNamingCustomizationCommand = new RelayCommand(OpenNamingCustomization);
         ResetNamingToPresetCommand = new RelayCommand(ReapplyChosenNamingPreset);
         TemplateLeftPartCommand = new RelayCommand(() => AddTemplatePart(false));
@@ -462,7 +433,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             Interval = TimeSpan.FromMilliseconds(250)
         };
-        _bufferReadinessTimer.Tick += (_, _) => UpdateBufferedText();
+        _bufferReadinessTimer.Tick += OnBufferReadinessTimerTick;
         // Codec capabilities begin loading now and the task is kept so later code can await it.
         // Until it finishes, the codec options describe unknown capabilities.
         _codecCapabilitiesLoad = ComputeDeferredRecorderCodecCapabilitiesAsync();
