@@ -297,8 +297,8 @@ public partial class MainWindow
         CloudUploadCompressionDecision compressionDecision = clip.IsVideo
             ? CloudUploadCompressionRules.Decide(
                 _viewModel.UploadCompression,
-                enabled: true,
-                worthOne: CloudUploadCompressionRules.IsWorthCompressing(captureSize, clip.Duration))
+                manualUpload: true,
+                worthCompressing: CloudUploadCompressionRules.IsWorthCompressing(captureSize, clip.Duration))
             : CloudUploadCompressionDecision.None;
 
         // This is the starting value. The options dialog or the one-off question below can replace
@@ -849,7 +849,7 @@ public partial class MainWindow
             return;
         }
 
-        await RunCloudDownloadsAsync(new(new CloudClipDownload(clip, dialog.FileName, true)));
+        await RunCloudDownloadsAsync([new CloudClipDownload(clip, dialog.FileName, true)]);
     }
 
     internal bool EnsureNoCloudDownload(Window owner)

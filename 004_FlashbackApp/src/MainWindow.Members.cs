@@ -148,6 +148,8 @@ public partial class MainWindow
         _releaseWindow = releaseWindow;
 
         InitializeComponent();
+        // The frame's outline is drawn against the window's own background, which follows the theme.
+        SetResourceReference(WindowEdgeBrushProperty, "CanvasBrush");
         ((TabItem)PageTabs.Items[2]).Content = new CloudPage(this, _viewModel);
         if (s_normalBounds is { } bounds)
         {
@@ -175,6 +177,8 @@ public partial class MainWindow
         _viewModel.Navigate.ShortcutRetryRequested += OnShortcutRetryRequested;
         Editor.Montage.PropertyChanged += OnMontageStatePropertyChanged;
         Cloud.LocalClipResolver = FindLocalCloudCopy;
+        Cloud.ConfirmTermsAsync = ConfirmCloudTermsAsync;
+        Cloud.PropertyChanged += OnCloudPropertyChanged;
         Microsoft.Win32.SystemEvents.TimeChanged += OnSystemTimeChanged;
         if (Application.Current is { } application)
         {
@@ -222,10 +226,27 @@ public partial class MainWindow
     private void OnWindowActivated(object? sender, EventArgs e)
     {
         UpdateReplayBackdropPlayback();
+        // Back from the Store page: the AV1 extension may have just been installed.
+        if (_av1StoreOpened)
+        {
+            _av1StoreOpened = false;
+            _viewModel.RecheckAv1AfterStore();
+        }
+
         if (_reconcileLibraryOnNextActivation && !_disposed)
         {
             _reconcileLibraryOnNextActivation = false;
             _viewModel.RequestLibraryReconciliation();
+        }
+    }
+
+    /// <summary>The audiences offered as the upload default follow what the account and policy allow.</summary>
+    private void OnCloudPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(CloudViewModel.Policy) or nameof(CloudViewModel.Account)
+            && Cloud.Policy is { } policy && Cloud.Account is { } account)
+        {
+            _viewModel.SetCloudAudienceChoices(policy, account);
         }
     }
 
@@ -507,6 +528,8 @@ public partial class MainWindow
         _viewModel.Navigate.ShortcutRetryRequested -= OnShortcutRetryRequested;
         Editor.Montage.PropertyChanged -= OnMontageStatePropertyChanged;
         Microsoft.Win32.SystemEvents.TimeChanged -= OnSystemTimeChanged;
+        Cloud.PropertyChanged -= OnCloudPropertyChanged;
+        Cloud.ConfirmTermsAsync = null;
         if (_observedMontageClip is not null)
         {
             _observedMontageClip.PropertyChanged -= OnSelectedMontageClipPropertyChanged;
@@ -569,6 +592,20 @@ public partial class MainWindow
 
         ClearEditorPreviewAndProtection();
     }
+
+    private void OnToastWatchRequested(object? sender, ClipItem clip)
+    {
+        if (!MainWindowViewModel.OpenClip(clip))
+        {
+            ShowActionError(DescribeOpenFailure(File.Exists(clip.FilePath)));
+        }
+    }
+
+    private void OnToastEditRequested(object? sender, ClipItem clip) =>
+        OnEditClipClick(new FrameworkElement { Tag = clip }, new RoutedEventArgs());
+
+    private void OnToastUploadRequested(object? sender, ClipItem clip) =>
+        OnUploadClipClick(new FrameworkElement { Tag = clip }, new RoutedEventArgs());
 
     #region Library selection
 
@@ -735,7 +772,7 @@ public partial class MainWindow
 
     private void OnRevealClipClick(object sender, RoutedEventArgs e)
     {
-        if (GetTaggedClip(sender) is { } clip && !FileExplorerLauncher.TryRevealFile(clip.FilePath))
+        if (GetTaggedClip(sender) is { } clip && !MainWindowViewModel.RevealClip(clip))
         {
             ShowActionError(DescribeOpenFailure(File.Exists(clip.FilePath)));
         }

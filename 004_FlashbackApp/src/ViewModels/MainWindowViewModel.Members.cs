@@ -138,15 +138,7 @@ public sealed partial class MainWindowViewModel
         _smartClipLengths = NormalizeSmartClipLengths(
             SmartClipLengthSettings.Migrate(settings.SmartClipLengths, _clipDurationSeconds),
             _clipDurationSeconds);
-        var cloud = CloudSharingSettings.Migrate(settings.CloudSharing);
-        _cloudDefaultAudience = cloud.DefaultAudience;
-        _autoUploadEnabled = cloud.AutoUploadEnabled;
-        _autoUploadTiming = cloud.AutoUploadTiming;
-        _uploadCompression = cloud.UploadCompression;
-        _voiceUploadEnabled = cloud.VoiceUploadEnabled;
-        _playingUploadLimitMbps = cloud.PlayingUploadLimitMbps;
-        _autoUploadGameNames.Clear();
-        _autoUploadGameNames.AddRange(cloud.AutoUploadGames);
+        LoadCloudSharing(CloudSharingSettings.Migrate(settings.CloudSharing));
         ResetNamingPresetChoice();
         _hasUnsavedChanges = false;
         if (forceControlRefresh)
