@@ -299,7 +299,7 @@ public partial class MainWindow
                 _viewModel.UploadCompression,
                 manualUpload: true,
                 worthCompressing: CloudUploadCompressionRules.IsWorthCompressing(captureSize, clip.Duration))
-            : CloudUploadCompressionDecision.None;
+            : CloudUploadCompressionDecision.FullQuality;
 
         // This is the starting value. The options dialog or the one-off question below can replace
         // it.
@@ -356,7 +356,7 @@ public partial class MainWindow
             }
 
             // Without the options dialog, the one-off compression question is asked here.
-            if (compressionDecision == CloudUploadCompressionDecision.Ask)
+            if (compressionDecision == CloudUploadCompressionDecision.FullQualityFallback)
             {
                 // When no estimate can be made, the prompt shows the original size as the upper
                 // bound.
@@ -426,7 +426,7 @@ public partial class MainWindow
             }
 
             // Describe may still return null for these outcomes, in which case no note is shown.
-            if (result.Compression is CloudCompressionOutcome.Compressed or CloudCompressionOutcome.CompressionSkipped)
+            if (result.Compression is not CloudCompressionOutcome.NotRequested)
             {
                 // When the upload went out in full quality, a quiet note explains why.
                 string? compressionNote = CloudCompressionNotes.Describe(
@@ -791,7 +791,7 @@ public partial class MainWindow
 
     /// <summary>The player that owns this clip, or this window, to own the message being raised.</summary>
     private Window PlayerWindowFor(string clipId) =>
-        OwnedWindows.OfType<ClipWatchWindow>().FirstOrDefault(player => string.Equals(player.Model.ClipId, clipId, StringComparison.Ordinal))
+        (Window?)OwnedWindows.OfType<ClipWatchWindow>().FirstOrDefault(player => string.Equals(player.Model.ClipId, clipId, StringComparison.Ordinal))
         ?? this;
 
     private async Task<bool> ChangeOwnClipVisibilityFromPlayerAsync(string clipId)

@@ -28,7 +28,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
 
         return RunClipActionAsync(
             token => _client.Value.UpdateClipAsync(
-                clip.Id, null, null, null, enabled, deleteLink: false, token),
+                clip.Id, null, null, null, enabled, newLink: false, token),
             cancellationToken);
     }
 
@@ -673,7 +673,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         CancellationToken cancellationToken = default)
     {
         await EnsureReadyForAccountActionAsync(cancellationToken);
-        return await _client.Value.GetAccountDeletionPreviewAsync(cancellationToken);
+        return await _client.Value.DeletionPreviewAsync(cancellationToken);
     }
 
     // Wait for this application's own in-flight upload/download first; an
@@ -701,7 +701,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         {
             // Hold transfers through every account-ownership read, discard
             // and destructive request.
-            using (await _host.HoldTransfersAsync(reserve: true, cancellationToken))
+            using (await _host.HoldTransfersAsync(cancelRunning: true, cancellationToken))
             {
                 ReadPendingUpload();
                 // Only a pending upload owned by this account is discarded. Another account's

@@ -89,7 +89,8 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         {
             new(string.Empty, "Any visibility", visible.Count, "\uE890")
         };
-        foreach (var audience in Enum.GetValues<CloudClipAudience>())
+        // Password has no wire name: no clip carries it and no filter can name it.
+        foreach (var audience in Enum.GetValues<CloudClipAudience>().Where(audience => audience != CloudClipAudience.Password))
         {
             // An audience gets a choice only if some clip uses it or it is the active filter. That
             // keeps the selected value present in the list even when its count is zero.
@@ -141,7 +142,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
                 "type",
                 query.Type == CloudClipTypeFilter.Clips ? "Clips only" : "Screenshots only"));
         }
-        if (query.Date != CloudClipDateFilter.Anytime)
+        if (query.Date != CloudClipDateFilter.AnyTime)
         {
             chips.Add(new CloudClipActiveFilter(
                 "date",
@@ -373,6 +374,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
             social.PropertyChanged -= OnSocialPropertyChanged;
             social.Dispose();
         }
+        StopUploadQueue();
         _lease.Dispose();
         _clips.Clear();
         _clipRows.Clear();
@@ -382,7 +384,7 @@ public sealed partial class CloudViewModel : ObservableObject, IDisposable
         GC.SuppressFinalize(this);
     }
 
-    public async Task DismissNoticeAsync(CloudModerationNotice notice, CancellationToken cancellationToken)
+    public async Task DismissNoticeAsync(CloudModerationNotice notice, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(notice);
         // The dismissal requires a ready, signed-in account. A session-ending failure clears the

@@ -82,9 +82,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private AppTheme _selectedTheme = AppTheme.Pulse;
     private bool _windowOutlineEnabled;
     private string _windowOutlineColor = WindowOutlineAppearance.DefaultColor;
-    private LibraryViewMode _libraryViewMode = LibraryViewMode.Preference;
+    private LibraryViewMode _libraryViewMode = LibraryViewMode.Comfortable;
     private long _libraryViewSaveVersion;
-    private LibrarySortOrder _librarySortOrder = LibrarySortOrder.Newest;
+    private LibrarySortOrder _librarySortOrder = LibrarySortOrder.NewestFirst;
     private long _librarySortSaveVersion;
     private bool _startWithWindows;
     private bool? _startupRegistrationUnfollowedChoice;
@@ -131,10 +131,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private readonly Dictionary<string, string> _knownAudioDeviceNames;
     private SmartClipLengthSettings _smartClipLengths = new();
     private GameProfileSet _gameProfiles = new();
-    private CloudClipAudience _cloudDefaultAudience = CloudClipAudience.FriendsOnly;
+    private CloudClipAudience _cloudDefaultAudience = CloudClipAudience.Friends;
     private bool _autoUploadEnabled;
-    private CloudAutoUploadTiming _autoUploadTiming = CloudAutoUploadTiming.AfterTenMinutes;
-    private CloudUploadCompression _uploadCompression = CloudUploadCompression.Original;
+    private CloudAutoUploadTiming _autoUploadTiming = CloudAutoUploadTiming.AfterPlaying;
+    private CloudUploadCompression _uploadCompression = CloudUploadCompression.AlwaysFullQuality;
     private bool _voiceUploadEnabled;
     private bool _isCloudUploadSettingsOpen;
     private int _playingUploadLimitMbps;
@@ -194,7 +194,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private RecorderCodecCapabilities _codecCapabilities =
         RecorderCodecCapabilityService.UnknownCapabilities();
     private readonly Task _codecCapabilitiesLoad;
-    private readonly Av1RecordingProbeService _av1Probe = new();
+    private readonly Av1RecordingProbeService _av1Probe;
     private bool _showAv1Offer;
     private RecorderStatusSnapshot? _lastRecorderStatus;
     private readonly DispatcherTimer _bufferReadinessTimer;
@@ -280,6 +280,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         _deviceCatalog = deviceCatalog;
         _voiceDeviceCatalog = voiceDeviceCatalog;
         _paths = paths;
+        _av1Probe = Av1RecordingProbeService.For(paths);
         _log = log;
         _customClipSoundService = customClipSoundService ?? new CustomClipSoundService();
         // A no-op delegate lets the settings callback be invoked without a null check.
@@ -359,10 +360,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         ];
         LibrarySortOptions =
         [
-            new(LibrarySortOrder.Newest.ToString(), "Newest first"),
-            new(LibrarySortOrder.Oldest.ToString(), "Oldest first"),
-            new(LibrarySortOrder.HighestResolution.ToString(), "Highest resolution first"),
-            new(LibrarySortOrder.LargestFile.ToString(), "Largest file first")
+            new(LibrarySortOrder.NewestFirst, "Newest first"),
+            new(LibrarySortOrder.OldestFirst, "Oldest first"),
+            new(LibrarySortOrder.HighestResolution, "Highest resolution first"),
+            new(LibrarySortOrder.LargestFirst, "Largest file first")
         ];
         // Custom is never offered as a picker preset, so it can only arise from individual edits.
         Presets = RecordingPresetDefinition.All
