@@ -37,7 +37,6 @@ using Point = System.Windows.Point;
 using Path = System.IO.Path;
 using Flashback.Infrastructure.Cloud;
 
-using static Flashback.App.ViewModels.InputOverlayHelpers;
 
 namespace Flashback.App;
 

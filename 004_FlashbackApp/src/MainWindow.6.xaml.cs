@@ -645,7 +645,7 @@ public partial class MainWindow : Window, IDisposable
                 {
                     await DeleteClipAndClearEditorAsync(
                         () => PathsReferToSameFile(Editor.SourcePath, clip.FilePath),
-                        () => _viewModel.DeleteClipAsync(clip),
+                        () => _viewModel.DeleteClipAsync(plan),
                         ClearEditorPreviewAndProtection);
                     if (!IsCaptureMutationExitPending)
                     {

@@ -827,9 +827,7 @@ public partial class MainWindow
     /// <summary>True when the element sits in a button, whose own click comes before any row gesture.</summary>
     private static bool IsInsideButton(DependencyObject? element)
     {
-        for (var current = element; current is not null; current = current is Visual or System.Windows.Media.Media3D.Visual3D
-            ? VisualTreeHelper.GetParent(current)
-            : LogicalTreeHelper.GetParent(current))
+        for (var current = element; current is not null; current = SmoothScroll.GetParent(current))
         {
             if (current is System.Windows.Controls.Primitives.ButtonBase)
             {
