@@ -77,6 +77,7 @@ public partial class App : Application
             new CustomClipSoundService(paths),
             settings => _ = voice.ApplySettingsAsync(settings),
             voice);
+        _viewModel.ReadCrashRecords = () => WindowsCrashRecords.Read();
         ThemeManager.Apply(_viewModel.SelectedTheme);
         _captureHealth = new CaptureHealthService(_clipLibrary);
         _storageIntelligence = new StorageIntelligenceService(_clipLibrary);
