@@ -76,7 +76,7 @@ public partial class App : Application
         _updates = new AppUpdateViewModel(
             new VelopackAppUpdateService(UpdateTrustPolicy.FromAssembly(typeof(App).Assembly), Path.Combine(paths.LocalDataRoot, "Updates")),
             (message, exception) => _log.WriteAsync(exception is null ? "INFO" : "WARN", message, exception));
-        _editor = new ClipEditorViewModel(paths);
+        _editor = new ClipEditorViewModel(_log);
         CreateTray();
         ShowMainWindow();
     }

@@ -761,7 +761,7 @@ public partial class MainWindow : Window, IDisposable, IComponentConnector, ISty
 
                 try
                 {
-                    AttachEditorPreviewTo(fullPath, 0, paused: true);
+                    AttachEditorPreviewTo(fullPath, 0, early: true);
                 }
                 catch (Exception exception) when (exception is IOException
                     or UnauthorizedAccessException

@@ -112,6 +112,15 @@ public static class InputOverlayGeometry
         return (minimum, Math.Max(minimum, maximum));
     }
 
+    // The inverse of CalculateOrigin, for a group dragged so its left or top edge is at origin:
+    // the centre in whole-thousandths, kept where the whole group stays inside the padding.
+    public static int CenterForOrigin(double origin, double groupSize, double canvasSize, double margin)
+    {
+        var (minimum, maximum) = ReachableCenter(groupSize, canvasSize, margin);
+        var center = (int)Math.Round((origin + groupSize / 2) / canvasSize * 1000, MidpointRounding.AwayFromZero);
+        return Math.Clamp(center, minimum, maximum);
+    }
+
     public static double LabelFontSize(InputOverlayLayoutKey key) =>
         key.Kind == InputOverlayKeyKind.Mouse
             ? MouseFontSize

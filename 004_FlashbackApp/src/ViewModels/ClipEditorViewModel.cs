@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using System.IO;
 using System.Windows.Media.Imaging;
 using Flashback.App.Windows;
@@ -47,8 +48,8 @@ public sealed class ClipEditorViewModel : ObservableObject, IDisposable
     private bool _isPlaybackUnavailable;
     private int _exportProgressPercent;
     private string _statusText = "Open a clip to trim it.";
-    private BitmapSource? _previewImage;
-    private BitmapSource? _storyboard;
+    private object? _previewImage;
+    private object? _storyboard;
     private InputOverlayTrack? _inputOverlay;
     private bool _includeInputOverlay;
     private (string Path, double Start, double End)? _savedTrim;
@@ -218,15 +219,15 @@ public sealed class ClipEditorViewModel : ObservableObject, IDisposable
         private set => SetProperty(ref _statusText, value);
     }
 
-    /// <summary>The clip's first frame, shown until the player draws its own.</summary>
-    public BitmapSource? PreviewImage
+    /// <summary>The clip's first frame (an image source), shown until the player draws its own.</summary>
+    public object? PreviewImage
     {
         get => _previewImage;
         private set => SetProperty(ref _previewImage, value);
     }
 
-    /// <summary>A strip of stills across the clip, shown behind the trim handles.</summary>
-    public BitmapSource? Storyboard
+    /// <summary>A strip of stills across the clip (an image source), shown behind the trim handles.</summary>
+    public object? Storyboard
     {
         get => _storyboard;
         private set => SetProperty(ref _storyboard, value);
@@ -684,6 +685,8 @@ public sealed class ClipEditorViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>Image types are only loaded here, so the editor's rules run where WPF doesn't.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void ShowStoryboard(byte[] bytes)
     {
         if (VideoThumbnail.DecodeThumbnail(bytes) is not { } strip)

@@ -1,4 +1,3 @@
-using System.Windows.Media.Imaging;
 using Flashback.Core.Models;
 using Flashback.Core.Services;
 
@@ -25,7 +24,7 @@ public sealed class MontageClipViewModel : ObservableObject, IDisposable
     private int _count;
     private string _playbackPath;
     private double _playbackOffsetSeconds;
-    private BitmapSource? _storyboard;
+    private object? _storyboard;
 
     public MontageClipViewModel(ClipItem source)
     {
@@ -121,8 +120,8 @@ public sealed class MontageClipViewModel : ObservableObject, IDisposable
     /// <summary>True once the preview's file has been chosen for this clip.</summary>
     internal bool HasPreparedPlayback { get; private set; }
 
-    /// <summary>A strip of stills across the clip, shown behind its trim handles.</summary>
-    public BitmapSource? Storyboard
+    /// <summary>A strip of stills across the clip (an image source), shown behind its trim handles.</summary>
+    public object? Storyboard
     {
         get => _storyboard;
         internal set => SetProperty(ref _storyboard, value);

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Flashback.Core.Services;
 
@@ -37,13 +38,9 @@ public sealed partial class MontageViewModel
                 }
             }
 
-            if (clip.Storyboard is null && clip.HasDuration && _services.LoadStoryboardAsync is { } loadStoryboard)
+            if (clip.HasDuration)
             {
-                var storyboard = await loadStoryboard(clip.FilePath, TimeSpan.FromSeconds(clip.DurationSeconds), _lifetime.Token);
-                if (!clip.IsDisposed && !_disposed)
-                {
-                    clip.Storyboard = storyboard;
-                }
+                await LoadStoryboardAsync(clip);
             }
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
@@ -53,6 +50,23 @@ public sealed partial class MontageViewModel
             or TimeoutException or ArgumentException or NotSupportedException or JsonException or System.ComponentModel.Win32Exception)
         {
             await LogAsync("WARN", "A montage clip's preview could not be prepared.", exception);
+        }
+    }
+
+    /// <summary>
+    /// Reads the clip's strip of stills once. Kept apart, like the image types it names, so the
+    /// montage's rules run where WPF doesn't.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private Task LoadStoryboardAsync(MontageClipViewModel clip)
+        => _services.LoadStoryboardAsync is { } load && clip.Storyboard is null ? LoadStoryboardAsync(clip, load) : Task.CompletedTask;
+
+    private async Task LoadStoryboardAsync(MontageClipViewModel clip, Func<string, TimeSpan, CancellationToken, Task<System.Windows.Media.Imaging.BitmapSource?>> load)
+    {
+        var storyboard = await load(clip.FilePath, TimeSpan.FromSeconds(clip.DurationSeconds), _lifetime.Token);
+        if (!clip.IsDisposed && !_disposed)
+        {
+            clip.Storyboard = storyboard;
         }
     }
 }

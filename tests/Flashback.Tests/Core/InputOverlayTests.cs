@@ -36,4 +36,23 @@ public class InputOverlayTests
         Assert.True(upperRight.KeyboardX > 500 && upperRight.KeyboardY < 500);
         Assert.True(upperRight.MouseX < upperRight.KeyboardX);
     }
+
+    [Fact]
+    public void ADraggedBlockLandsWhereItWasDroppedAndStopsInsideThePadding()
+    {
+        const string keys = "W,A,S,D,M1,M2";
+        var canvas = InputOverlayGeometry.CanvasWidthFor(16d / 9);
+        var keyboard = ClassicInputOverlay.Layout(keys, 100, 100, 500, 500, 500, 500, 16d / 9).KeyboardBounds!.Value;
+
+        int X(double left) => InputOverlayGeometry.CenterForOrigin(left, keyboard.Width, canvas, InputOverlayGeometry.HorizontalMargin);
+        int Y(double top) => InputOverlayGeometry.CenterForOrigin(top, keyboard.Height, 1080, ClassicInputOverlay.MouseCornerRadius);
+        var dropped = ClassicInputOverlay.Layout(keys, 100, 100, X(400), Y(300), 500, 500, 16d / 9).KeyboardBounds!.Value;
+        var pastEdge = ClassicInputOverlay.Layout(keys, 100, 100, X(5000), Y(-200), 500, 500, 16d / 9).KeyboardBounds!.Value;
+
+        // Thousandths of the frame are about two pixels wide, so the drop lands within one.
+        Assert.InRange(Math.Abs(dropped.X - 400), 0, 1);
+        Assert.InRange(Math.Abs(dropped.Y - 300), 0, 1);
+        Assert.InRange(pastEdge.Right, canvas - InputOverlayGeometry.HorizontalMargin - 2, canvas - InputOverlayGeometry.HorizontalMargin);
+        Assert.Equal(ClassicInputOverlay.MouseCornerRadius, pastEdge.Y, 0);
+    }
 }
