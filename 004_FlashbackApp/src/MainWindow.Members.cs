@@ -148,6 +148,8 @@ public partial class MainWindow
         _releaseWindow = releaseWindow;
 
         InitializeComponent();
+        // The frame's outline is drawn against the window's own background, which follows the theme.
+        SetResourceReference(WindowEdgeBrushProperty, "CanvasBrush");
         ((TabItem)PageTabs.Items[2]).Content = new CloudPage(this, _viewModel);
         if (s_normalBounds is { } bounds)
         {
@@ -170,8 +172,14 @@ public partial class MainWindow
         _viewModel.LibraryFilterRefreshStarting += OnLibraryFilterRefreshStarting;
         _viewModel.LibraryFilterRefreshCompleted += OnLibraryFilterRefreshCompleted;
         _viewModel.LibraryVideoPathsRemoved += OnLibraryVideoPathsRemoved;
+        _viewModel.Navigate.PageRequested += OnPageRequested;
+        _viewModel.Navigate.ShortcutSetupRequested += OnShortcutSetupRequested;
+        _viewModel.Navigate.ShortcutRetryRequested += OnShortcutRetryRequested;
         Editor.Montage.PropertyChanged += OnMontageStatePropertyChanged;
         Cloud.LocalClipResolver = FindLocalCloudCopy;
+        Cloud.ConfirmTermsAsync = ConfirmCloudTermsAsync;
+        Cloud.PropertyChanged += OnCloudPropertyChanged;
+        Microsoft.Win32.SystemEvents.TimeChanged += OnSystemTimeChanged;
         if (Application.Current is { } application)
         {
             application.SessionEnding += OnSessionEnding;
@@ -218,10 +226,27 @@ public partial class MainWindow
     private void OnWindowActivated(object? sender, EventArgs e)
     {
         UpdateReplayBackdropPlayback();
+        // Back from the Store page: the AV1 extension may have just been installed.
+        if (_av1StoreOpened)
+        {
+            _av1StoreOpened = false;
+            _viewModel.RecheckAv1AfterStore();
+        }
+
         if (_reconcileLibraryOnNextActivation && !_disposed)
         {
             _reconcileLibraryOnNextActivation = false;
             _viewModel.RequestLibraryReconciliation();
+        }
+    }
+
+    /// <summary>The audiences offered as the upload default follow what the account and policy allow.</summary>
+    private void OnCloudPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(CloudViewModel.Policy) or nameof(CloudViewModel.Account)
+            && Cloud.Policy is { } policy && Cloud.Account is { } account)
+        {
+            _viewModel.SetCloudAudienceChoices(policy, account);
         }
     }
 
@@ -230,6 +255,36 @@ public partial class MainWindow
         // Windows is signing out or shutting down: nothing asks, and the app quits.
         _sessionEnding = true;
         _ = QuitAsync();
+    }
+
+    /// <summary>A page the view model asks for, scrolled to a Settings section when one is named.</summary>
+    private void OnPageRequested(int page, string? section)
+    {
+        ShowPage(page);
+        if (section is not null)
+        {
+            _ = Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
+            {
+                if (!_disposed && FindSettingsSectionHeading(section) is { } heading)
+                {
+                    heading.BringIntoView();
+                }
+            }));
+        }
+    }
+
+    private void OnShortcutSetupRequested(bool save) =>
+        _ = Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
+            (save ? ReplayShortcutEditor : ScreenshotShortcutEditor).StartRecording()));
+
+    private void OnShortcutRetryRequested() =>
+        RestoreHotkeys(_viewModel.ActiveSaveHotkey, _viewModel.ActiveScreenshotHotkey);
+
+    /// <summary>Library dates are local, so a clock or time zone change reads them again.</summary>
+    private void OnSystemTimeChanged(object? sender, EventArgs e)
+    {
+        TimeZoneInfo.ClearCachedData();
+        Dispatcher.BeginInvoke(new Action(_viewModel.OnLocalTimeZoneChanged));
     }
 
     private void OnNavigationChecked(object sender, RoutedEventArgs e)
@@ -468,7 +523,13 @@ public partial class MainWindow
         _viewModel.LibraryFilterRefreshStarting -= OnLibraryFilterRefreshStarting;
         _viewModel.LibraryFilterRefreshCompleted -= OnLibraryFilterRefreshCompleted;
         _viewModel.LibraryVideoPathsRemoved -= OnLibraryVideoPathsRemoved;
+        _viewModel.Navigate.PageRequested -= OnPageRequested;
+        _viewModel.Navigate.ShortcutSetupRequested -= OnShortcutSetupRequested;
+        _viewModel.Navigate.ShortcutRetryRequested -= OnShortcutRetryRequested;
         Editor.Montage.PropertyChanged -= OnMontageStatePropertyChanged;
+        Microsoft.Win32.SystemEvents.TimeChanged -= OnSystemTimeChanged;
+        Cloud.PropertyChanged -= OnCloudPropertyChanged;
+        Cloud.ConfirmTermsAsync = null;
         if (_observedMontageClip is not null)
         {
             _observedMontageClip.PropertyChanged -= OnSelectedMontageClipPropertyChanged;
@@ -531,6 +592,20 @@ public partial class MainWindow
 
         ClearEditorPreviewAndProtection();
     }
+
+    private void OnToastWatchRequested(object? sender, ClipItem clip)
+    {
+        if (!MainWindowViewModel.OpenClip(clip))
+        {
+            ShowActionError(DescribeOpenFailure(File.Exists(clip.FilePath)));
+        }
+    }
+
+    private void OnToastEditRequested(object? sender, ClipItem clip) =>
+        OnEditClipClick(new FrameworkElement { Tag = clip }, new RoutedEventArgs());
+
+    private void OnToastUploadRequested(object? sender, ClipItem clip) =>
+        OnUploadClipClick(new FrameworkElement { Tag = clip }, new RoutedEventArgs());
 
     #region Library selection
 
@@ -697,7 +772,7 @@ public partial class MainWindow
 
     private void OnRevealClipClick(object sender, RoutedEventArgs e)
     {
-        if (GetTaggedClip(sender) is { } clip && !FileExplorerLauncher.TryRevealFile(clip.FilePath))
+        if (GetTaggedClip(sender) is { } clip && !MainWindowViewModel.RevealClip(clip))
         {
             ShowActionError(DescribeOpenFailure(File.Exists(clip.FilePath)));
         }
@@ -752,9 +827,7 @@ public partial class MainWindow
     /// <summary>True when the element sits in a button, whose own click comes before any row gesture.</summary>
     private static bool IsInsideButton(DependencyObject? element)
     {
-        for (var current = element; current is not null; current = current is Visual or System.Windows.Media.Media3D.Visual3D
-            ? VisualTreeHelper.GetParent(current)
-            : LogicalTreeHelper.GetParent(current))
+        for (var current = element; current is not null; current = SmoothScroll.GetParent(current))
         {
             if (current is System.Windows.Controls.Primitives.ButtonBase)
             {
