@@ -1,3 +1,4 @@
+using Flashback.Core.Models;
 using Flashback.Infrastructure.Persistence;
 
 namespace Flashback.App.ViewModels;
@@ -15,5 +16,26 @@ public sealed partial class MainWindowViewModel
             ?? throw new InvalidOperationException("Reviewed deletions need the local capture library.");
         await library.DeleteAsync(plan);
         ApplyDeletedClips(plan.Targets.Select(target => target.FilePath).ToArray());
+    }
+
+    /// <summary>The sort order is kept as soon as it is picked; a newer pick supersedes an older save.</summary>
+    private async Task PersistLibrarySortOrderAsync(LibrarySortOrder sortOrder, long saveVersion)
+    {
+        using var pendingSettings = _settingsSaveWork.TryRegister();
+        if (pendingSettings is null || saveVersion != Volatile.Read(ref _librarySortSaveVersion))
+        {
+            return;
+        }
+
+        try
+        {
+            var saved = await SaveSettingsMutationAsync(settings => settings with { LibrarySortOrder = sortOrder });
+            _settingsUpdated(saved);
+            HasUnsavedChanges = HasPendingSettingsChanges();
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            // Like the view mode, the order is convenience state; a failed save is ignored.
+        }
     }
 }
