@@ -18,7 +18,10 @@ public sealed partial class MainWindowViewModel
         ApplyDeletedClips(plan.Targets.Select(target => target.FilePath).ToArray());
     }
 
-    /// <summary>The sort order is kept as soon as it is picked; a newer pick supersedes an older save.</summary>
+    /// <summary>
+    /// Keeps the Library's sort order as soon as it is picked, as the view mode is kept: a newer
+    /// pick supersedes an older save, and a failed save is ignored.
+    /// </summary>
     private async Task PersistLibrarySortOrderAsync(LibrarySortOrder sortOrder, long saveVersion)
     {
         using var pendingSettings = _settingsSaveWork.TryRegister();
@@ -35,7 +38,7 @@ public sealed partial class MainWindowViewModel
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            // Like the view mode, the order is convenience state; a failed save is ignored.
+            // The order is convenience state; it is saved again with the next change.
         }
     }
 }
