@@ -43,9 +43,12 @@ public partial class App : Application
             return CaptureWorkerEntrypoint.RunAsync(args).GetAwaiter().GetResult();
         }
 
-        var app = new App();
-        app.InitializeComponent();
-        return app.Run();
+        if (Av1ProbeEntrypoint.IsProbeMode(args))
+        {
+            return Av1ProbeEntrypoint.RunAsync(args).GetAwaiter().GetResult();
+        }
+
+        return RunInstalled(args);
     }
 
     protected override void OnStartup(StartupEventArgs e)
@@ -75,7 +78,11 @@ public partial class App : Application
             paths,
             _log,
             new CustomClipSoundService(paths),
-            settings => _ = voice.ApplySettingsAsync(settings),
+            settings =>
+            {
+                _ = voice.ApplySettingsAsync(settings);
+                SynchronizeStartupRegistration(settings);
+            },
             voice);
         _viewModel.ReadCrashRecords = () => WindowsCrashRecords.Read();
         ThemeManager.Apply(_viewModel.SelectedTheme);
@@ -87,8 +94,29 @@ public partial class App : Application
             new VelopackAppUpdateService(UpdateTrustPolicy.FromAssembly(typeof(App).Assembly), Path.Combine(paths.LocalDataRoot, "Updates")),
             (message, exception) => _log.WriteAsync(exception is null ? "INFO" : "WARN", message, exception));
         _editor = new ClipEditorViewModel(_log);
+        StartupTimeline.Mark("services created");
         CreateTray();
+        StartInstallWork();
+        InterfaceStartupProfile.Start(paths.LocalDataRoot);
+        if (_startMinimized || _viewModel.SavedSettings.StartMinimized)
+        {
+            StartInTray();
+        }
+        else
+        {
+            ShowMainWindow();
+        }
+    }
+
+    /// <summary>
+    /// The window is made and loaded, so that recording and the shortcuts start, but stays in the
+    /// tray until it is opened from there.
+    /// </summary>
+    private void StartInTray()
+    {
         ShowMainWindow();
+        var window = _window!;
+        window.Loaded += (_, _) => window.Hide();
     }
 
     /// <summary>Brings the window forward, making it again if it closed into the tray.</summary>
@@ -106,6 +134,7 @@ public partial class App : Application
             _editor,
             ReleaseWindow);
         MainWindow = _window;
+        _window.ContentRendered += OnFirstWindowRendered;
         _window.Show();
         if (_window.WindowState == WindowState.Minimized)
         {
@@ -113,6 +142,16 @@ public partial class App : Application
         }
 
         _window.Activate();
+    }
+
+    private async void OnFirstWindowRendered(object? sender, EventArgs e)
+    {
+        ((Window)sender!).ContentRendered -= OnFirstWindowRendered;
+        StartupTimeline.Mark("window shown");
+        if (StartupTimeline.TakeReport() is { } report)
+        {
+            await _log.WriteAsync("INFO", report);
+        }
     }
 
     /// <summary>A closed window is let go; unless Flashback keeps running in the tray, it ends.</summary>
@@ -183,6 +222,8 @@ public partial class App : Application
     /// <summary>Lets go of the shortcuts and the tray, then stops the recorder and the rest.</summary>
     internal async Task ShutdownServicesAsync()
     {
+        _updateTimer?.Stop();
+        _showWindowRequests?.Dispose();
         _hotkeys.Dispose();
         _tray?.Dispose();
         _tray = null;

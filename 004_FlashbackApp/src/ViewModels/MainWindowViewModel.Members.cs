@@ -12,6 +12,9 @@ namespace Flashback.App.ViewModels;
 // parts of the view model call: loading settings into the form, saving one change, sounds, paths.
 public sealed partial class MainWindowViewModel
 {
+    /// <summary>The settings as last saved, not the form's pending changes.</summary>
+    internal RecordingSettings SavedSettings => _settings;
+
     private static readonly string[] MicrophoneNoiseReductionStrengthNames = ["Light", "Medium", "Full"];
 
     static MainWindowViewModel()
