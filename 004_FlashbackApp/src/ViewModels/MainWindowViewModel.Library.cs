@@ -19,37 +19,22 @@ public sealed partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Keeps the Library's sort order in the settings, as the view mode is kept: a newer choice
-    /// made while this one saves wins, and a failed save is ignored.
+    /// Keeps the Library's sort order as soon as it is picked, as the view mode is kept: a newer
+    /// pick supersedes an older save, and a failed save is ignored.
     /// </summary>
     private async Task PersistLibrarySortOrderAsync(LibrarySortOrder sortOrder, long saveVersion)
     {
         using var pendingSettings = _settingsSaveWork.TryRegister();
-        if (pendingSettings is null)
+        if (pendingSettings is null || saveVersion != Volatile.Read(ref _librarySortSaveVersion))
         {
             return;
         }
 
         try
         {
-            await _settingsSaveLock.WaitAsync();
-            try
-            {
-                if (saveVersion != Volatile.Read(ref _librarySortSaveVersion))
-                {
-                    return;
-                }
-
-                var updated = _settings with { LibrarySortOrder = sortOrder };
-                await _settingsStore.SaveAsync(updated);
-                _settings = updated;
-                _settingsUpdated(updated);
-                HasUnsavedChanges = HasPendingSettingsChanges();
-            }
-            finally
-            {
-                _settingsSaveLock.Release();
-            }
+            var saved = await SaveSettingsMutationAsync(settings => settings with { LibrarySortOrder = sortOrder });
+            _settingsUpdated(saved);
+            HasUnsavedChanges = HasPendingSettingsChanges();
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
