@@ -305,7 +305,7 @@ public sealed class VoiceCommandService : IVoiceCommandService
             _captured.AddSamples(e.Buffer, 0, e.BytesRecorded);
             int read;
             while ((read = _converted.Read(_buffer, 0, _buffer.Length)) > 0)
-                _pipe.Write(_buffer.AsSpan(0, read));
+                _pipe.Append(_buffer.AsSpan(0, read));
         }
 
         private void OnSpeechRecognized(object? sender, SpeechRecognizedEventArgs e)
@@ -357,7 +357,7 @@ public sealed class VoiceCommandService : IVoiceCommandService
         private readonly Queue<byte> _bytes = new();
         private bool _completed;
 
-        public void Write(ReadOnlySpan<byte> data)
+        public void Append(ReadOnlySpan<byte> data)
         {
             lock (_bytes)
             {
