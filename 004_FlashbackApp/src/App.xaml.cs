@@ -72,7 +72,7 @@ public partial class App : Application
         _viewModel = new MainWindowViewModel(
             new JsonSettingsStore(paths),
             _clipLibrary,
-            new CaptureWorkerReplayRecorder(paths, _clipLibrary, new ForegroundGameDetector()),
+            new CaptureWorkerReplayRecorder(paths, _clipLibrary, new ForegroundGameDetector(), log: _log),
             deviceCatalog,
             voiceCatalog,
             paths,

@@ -73,7 +73,9 @@ public sealed class Recorder : IDisposable
             process.OutputDataReceived += (_, e) => ReadProgress(e.Data);
             process.ErrorDataReceived += (_, e) =>
             {
-                if (!string.IsNullOrWhiteSpace(e.Data)) _lastError = e.Data.Trim();
+                if (string.IsNullOrWhiteSpace(e.Data)) return;
+                _lastError = e.Data.Trim();
+                WriteLog("[ERROR] >> " + _lastError);
             };
             process.Exited += (_, _) => OnExited(process);
             if (!process.Start())
@@ -222,6 +224,21 @@ public sealed class Recorder : IDisposable
         {
             OnRecordingFailed?.Invoke(this, new RecordingFailedEventArgs(
                 _lastError ?? $"The encoder stopped with code {exitCode}.", path));
+        }
+    }
+
+    /// <summary>Appends a line to the diagnostic log the options name, shared so a reader may empty it.</summary>
+    private void WriteLog(string line)
+    {
+        if (string.IsNullOrWhiteSpace(_options.LogFilePath)) return;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_options.LogFilePath))!);
+            using var log = new FileStream(_options.LogFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+            log.Write(System.Text.Encoding.UTF8.GetBytes($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {line}\n"));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
         }
     }
 

@@ -27,6 +27,9 @@ public sealed class RecorderOptions
 
     /// <summary>Frames between key frames; zero gives one a second.</summary>
     public int KeyframeInterval { get; set; }
+
+    /// <summary>The file the recorder appends its diagnostic lines to; null keeps none.</summary>
+    public string? LogFilePath { get; set; }
 }
 
 /// <summary>The encoder a recording uses; like a screen recorder's low-latency encoders, none uses B-frames.</summary>

@@ -113,7 +113,8 @@ internal sealed record CaptureWorkerHeartbeat(
     ScreenRecorderReplayService.RecorderSessionStatus Status,
     int CurrentFrameNumber,
     long FrameSampleTimestamp,
-    string? ActivePath = null);
+    string? ActivePath = null,
+    long? MicrophonePlacedFrames = null);
 
 /// <summary>The recording ended on its own: its file, or why it failed.</summary>
 internal sealed record CaptureWorkerSessionCompleted(string? Path, string? Error, string? ErrorCode);

@@ -279,7 +279,8 @@ internal sealed class CaptureWorkerHost : IAsyncDisposable
                     recording?.Status ?? ScreenRecorderReplayService.RecorderSessionStatus.Idle,
                     recording?.CurrentFrameNumber ?? 0,
                     Stopwatch.GetTimestamp(),
-                    recording?.ActivePath), cancellationToken).ConfigureAwait(false);
+                    recording?.ActivePath,
+                    recording?.MicrophonePlacedFrames), cancellationToken).ConfigureAwait(false);
             }
             while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false));
         }

@@ -82,8 +82,10 @@ public sealed partial class FfmpegClipExporter
         var working = ExportDestination.CreateWorkingFilePath(destination, "discord");
         try
         {
+            // Encoders on a graphics card the recorder had to leave because it was busy come last.
             var encoders = codec == DiscordCompressionCodec.Efficient
-                ? [.. EfficientEncoders, CompatibleEncoder]
+                ? [.. (await HardwareEncoderPressure.Shared.OrderAsync([.. EfficientEncoders.Select(encoder => encoder.Encoder)], cancellationToken)
+                        .ConfigureAwait(false)).Select(name => EfficientEncoders.First(encoder => encoder.Encoder == name)), CompatibleEncoder]
                 : new[] { CompatibleEncoder };
             foreach (var encoder in encoders)
             {

@@ -38,6 +38,10 @@ public sealed partial class ScreenRecorderReplayService
         public int CurrentFrameNumber =>
             (int)Math.Min(int.MaxValue, Interlocked.Read(ref _completedFrames) + (_segment?.Recorder.CurrentFrameNumber ?? 0));
 
+        /// <summary>Microphone frames the current segment's separate track holds so far; null without one.</summary>
+        public long? MicrophonePlacedFrames =>
+            _segment?.Audio is { RecordsMicrophone: true } audio ? audio.MicrophoneContinuity.PlacedFrames : null;
+
         /// <summary>The format the segments are written in.</summary>
         public SegmentVideoFormat VideoFormat { get; private set; } = null!;
 
@@ -72,6 +76,10 @@ public sealed partial class ScreenRecorderReplayService
                 },
                 IsHardwareEncodingEnabled = !request.SoftwareEncoder,
                 IsMousePointerEnabled = settings.CaptureCursor,
+                // The parent copies this log into the app's log (NativeCaptureLogRelay); its log
+                // folder sits beside the buffer folder it allowed.
+                LogFilePath = NativeCaptureLogRelay.GetPath(
+                    new ApplicationPaths(Path.GetDirectoryName(Path.GetFullPath(request.AllowedBufferRoot))).LogDirectory, Environment.ProcessId),
             };
             var recording = new WorkerRecording(request, options, volume);
             var adapter = Recorder.GetEncodeAdapter();

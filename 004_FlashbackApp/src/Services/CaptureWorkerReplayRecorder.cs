@@ -3,6 +3,7 @@ using System.Globalization;
 using Flashback.Core.Models;
 using Flashback.Core.Services;
 using Flashback.Infrastructure;
+using Flashback.Infrastructure.Logging;
 using Flashback.Infrastructure.Media;
 using Flashback.Infrastructure.Persistence;
 using Drawing = System.Drawing;
@@ -18,7 +19,7 @@ namespace Flashback.App.Services;
 /// clip's sound), names and files it by the naming rules and folder layout, and records it in the
 /// library. Segments older than the longest replay that can be asked for are deleted.
 /// </summary>
-public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
+public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
 {
     private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan RotateTimeout = ScreenRecorderReplayService.StopRunTimeout + TimeSpan.FromSeconds(5);
@@ -28,21 +29,25 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
     private readonly LocalClipLibrary _library;
     private readonly IActiveGameDetector _gameDetector;
     private readonly string _ffmpegPath;
+    private readonly AppLog? _log;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly List<RecordingSegment> _segments = [];
     private Session? _session;
     private bool _disposed;
 
     /// <param name="ffmpegPath">The ffmpeg program that joins segments; by default the one beside the app, else on the PATH.</param>
+    /// <param name="log">Where the capture engine's own log lines and encoder load readings are written.</param>
     public CaptureWorkerReplayRecorder(
         ApplicationPaths paths,
         LocalClipLibrary library,
         IActiveGameDetector gameDetector,
-        string? ffmpegPath = null)
+        string? ffmpegPath = null,
+        AppLog? log = null)
     {
         _paths = paths;
         _library = library;
         _gameDetector = gameDetector;
+        _log = log;
         _ffmpegPath = string.IsNullOrWhiteSpace(ffmpegPath) ? FfmpegLocator.Find() ?? "ffmpeg" : ffmpegPath;
     }
 
@@ -120,8 +125,8 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             try
             {
                 await RotateAsync(session, cancellationToken).ConfigureAwait(false);
-                var game = ReadGame(session);
-                var settings = GameProfileResolver.Resolve(session.Settings, session.Settings.GameProfiles, game).EffectiveSettings;
+                var settings = ObserveGame(session).EffectiveSettings;
+                var game = session.Game!;
                 var joinable = SegmentWindow.SelectLatestContinuityGeneration(_segments);
                 var history = joinable.Count == 0 ? TimeSpan.Zero : joinable[^1].EndedAt - joinable[0].StartedAt;
                 var decision = SmartClipLengthResolver.Resolve(request, settings.ClipDurationSeconds, settings.SmartClipLengths, history);
@@ -253,7 +258,12 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             capabilities = RecorderCodecCapabilities.Conservative(exception.Message);
         }
 
-        var codec = RecorderCodecSelector.Select(settings.VideoCodecPreference, capabilities).ActiveCodec;
+        // While another app saturates the graphics card the recording runs on the CPU encoder:
+        // H.264, within that encoder's limits.
+        _fallback.OnRunStarting(DateTimeOffset.Now);
+        var encoded = _fallback.UsingSoftware ? EncoderFallbackState.ApplySoftwareLimits(settings) : settings;
+        var codec = RecorderCodecSelector.Select(
+            settings.VideoCodecPreference, _fallback.UsingSoftware ? RecorderCodecCapabilities.Conservative() : capabilities).ActiveCodec;
         var folder = Path.Combine(_paths.BufferDirectory, DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(folder);
         var clipRoot = ClipRoot(settings);
@@ -265,21 +275,21 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             var started = await client.RequestAsync<CaptureWorkerStartRequest, CaptureWorkerStartResult>(
                 "start",
                 new CaptureWorkerStartRequest(
-                    CaptureWorkerSettings.FromRecordingSettings(settings, separateAudioRequested: separateAudio),
+                    CaptureWorkerSettings.FromRecordingSettings(encoded, separateAudioRequested: separateAudio),
                     codec,
                     session.NextSegmentPath(),
                     _paths.BufferDirectory,
                     clipRoot,
                     separateAudio,
-                    TrackEncodedFrames: false,
+                    TrackEncodedFrames: CapturePerformancePolicy.RequiresFrameMonitoring(encoded.FramesPerSecond),
                     RequireHardwareEncoder: false,
-                    SoftwareEncoder: !capabilities.HardwareH264Encoding),
+                    SoftwareEncoder: !capabilities.HardwareH264Encoding || _fallback.UsingSoftware),
                 StartTimeout,
                 cancellationToken).ConfigureAwait(false);
             session.StartedAt = DateTimeOffset.Now;
             session.Format = started.VideoFormat ?? new SegmentVideoFormat(RecorderCodecSelector.DescribeCodec(codec), codec.ToString(), false, 0, 0);
             session.Notice = started.Warning;
-            session.Game = ReadGame(session);
+            BeginHealth(session, encoded, codec);
             session.Rotation = Task.Run(() => RunSessionAsync(session));
             return session;
         }
@@ -323,7 +333,9 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
                         lastRotation = Stopwatch.GetTimestamp();
                     }
 
-                    session.Game = ReadGame(session);
+                    ObserveGame(session);
+                    if (await ObserveHealthAsync(session).ConfigureAwait(false))
+                        return;
                     PublishRecording(session);
                 }
                 finally
@@ -408,6 +420,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             await session.Client.DisposeAsync().ConfigureAwait(false);
         }
 
+        await EndHealthAsync(session).ConfigureAwait(false);
         foreach (var segment in _segments)
             DeleteSegmentFiles(segment);
         _segments.Clear();
@@ -567,7 +580,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
         var buffered = _segments.Count == 0
             ? DateTimeOffset.Now - session.StartedAt
             : DateTimeOffset.Now - _segments.Min(segment => segment.StartedAt);
-        Publish(new RecorderStatusSnapshot(
+        Publish(WithHealth(session, new RecorderStatusSnapshot(
             RecordingState.Recording,
             session.StartedAt,
             buffered,
@@ -575,7 +588,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             ActiveDisplay: session.Settings.DisplayDeviceName,
             ActiveGame: ScreenRecorderReplayService.IsDetectedGame(session.Game) ? session.Game!.Name : null,
             ActiveProcess: session.Game?.ProcessName,
-            AudioNotice: session.Notice));
+            AudioNotice: session.Notice)));
     }
 
     private void Publish(RecorderStatusSnapshot status)
@@ -584,7 +597,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
         StatusChanged?.Invoke(this, status);
     }
 
-    private sealed class Session(CaptureWorkerClient client, RecordingSettings settings, string folder, RecordingContextSampler sampler)
+    private sealed partial class Session(CaptureWorkerClient client, RecordingSettings settings, string folder, RecordingContextSampler sampler)
     {
         private static long _generations;
         private int _segmentNumber;
