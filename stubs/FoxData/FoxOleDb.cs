@@ -4,6 +4,7 @@
 // own ModFoxAdo calls reach them unchanged. A table is a DBF file on disk (FoxTable), addressed by
 // its path as the SQL names it; the statement shapes the program sends run for real (FoxStatement).
 using System;
+using System.Collections.Generic;
 using System.Data;
 
 namespace FlashBack
@@ -52,14 +53,27 @@ namespace FlashBack
 
 		public string CommandText { get; set; }
 
+		// Values for the statement's ? placeholders, in order.
+		public OleDbParameterCollection Parameters { get; } = new OleDbParameterCollection();
+
 		// Runs insert, delete or update; returns the number of rows affected.
 		public int ExecuteNonQuery()
 		{
-			return FoxStatement.Execute(CommandText, null);
+			return FoxStatement.Execute(CommandText, null, Parameters.Values);
 		}
 
 		public void Dispose()
 		{
+		}
+	}
+
+	public sealed class OleDbParameterCollection
+	{
+		internal readonly List<object> Values = new List<object>();
+
+		public void AddWithValue(string parameterName, object value)
+		{
+			Values.Add(value);
 		}
 	}
 
@@ -76,7 +90,7 @@ namespace FlashBack
 		public int Fill(DataSet dataSet)
 		{
 			DataTable table = dataSet.Tables.Contains("Table") ? dataSet.Tables["Table"] : dataSet.Tables.Add("Table");
-			return FoxStatement.Execute(selectCommand.CommandText, table);
+			return FoxStatement.Execute(selectCommand.CommandText, table, selectCommand.Parameters.Values);
 		}
 
 		public void Dispose()

@@ -5,6 +5,7 @@
 //   insert into <table> (col, ...) values (literal, ...)
 //   delete from <table>
 //   update <table> set col = literal, ...
+// A ? in place of a literal takes the command's next parameter value.
 // <table> is a path, quoted or not; a doubled backslash counts as one and a name without an
 // extension gets ".dbf", as FoxPro does.
 using System;
@@ -25,8 +26,9 @@ namespace FlashBack
 		private static readonly Regex UpdateSet = new Regex(@"^update\s+" + TablePattern + @"\s+set\s+(?<sets>.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
 		// A select fills `result`; the others change the table file. Returns the rows read or changed.
-		internal static int Execute(string sql, DataTable result)
+		internal static int Execute(string sql, DataTable result, IList<object> parameters)
 		{
+			var next = new Queue<object>(parameters);
 			string text = sql.Trim();
 			Match match;
 			if ((match = SelectAll.Match(text)).Success && result != null)
@@ -37,7 +39,7 @@ namespace FlashBack
 			{
 				FoxTable table = Open(match);
 				string[] columns = match.Groups["columns"].Value.Split(',');
-				List<object> values = ReadList(match.Groups["values"].Value, ',');
+				List<object> values = ReadList(match.Groups["values"].Value, ',', next);
 				if (columns.Length != values.Count)
 				{
 					throw new InvalidOperationException("Must specify additional parameters: " + sql);
@@ -69,7 +71,7 @@ namespace FlashBack
 					{
 						throw new InvalidOperationException("Syntax error: " + sql);
 					}
-					object value = ReadLiteral(assignment.Substring(equals + 1).Trim());
+					object value = ReadLiteral(assignment.Substring(equals + 1).Trim(), next);
 					foreach (object[] row in table.Rows)
 					{
 						table.Set(row, assignment.Substring(0, equals).Trim(), value);
@@ -97,12 +99,12 @@ namespace FlashBack
 			return new FoxTable(path);
 		}
 
-		private static List<object> ReadList(string text, char separator)
+		private static List<object> ReadList(string text, char separator, Queue<object> parameters)
 		{
 			var values = new List<object>();
 			foreach (string item in SplitTopLevel(text, separator))
 			{
-				values.Add(ReadLiteral(item.Trim()));
+				values.Add(ReadLiteral(item.Trim(), parameters));
 			}
 			return values;
 		}
@@ -141,8 +143,12 @@ namespace FlashBack
 			return parts;
 		}
 
-		private static object ReadLiteral(string literal)
+		private static object ReadLiteral(string literal, Queue<object> parameters)
 		{
+			if (literal == "?")
+			{
+				return parameters.Dequeue();
+			}
 			string upper = literal.ToUpperInvariant();
 			if (upper == ".T." || upper == ".F.")
 			{

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
@@ -66,8 +67,35 @@ namespace FlashBack
 		/// </summary>
 		public static void SetSetting(string sField, string sValue)
 		{
-			string SQL = "update " + ModFoxAdo.TableLoc(DataRoot, "tblsettings") + " set " + sField + " = " + sValue;
-			ModFoxAdo.ExecuteCommand(SQL, ref CN);
+			// The callers hand a FoxPro literal ([text], .T./.F. or a number); its value goes to the
+			// table as a parameter. A blank or unreadable number changes nothing.
+			string sLiteral = Strings.Trim(sValue);
+			object oValue;
+			decimal dNumber;
+			if (sLiteral.StartsWith("[") && sLiteral.EndsWith("]"))
+			{
+				oValue = sLiteral.Substring(1, sLiteral.Length - 2);
+			}
+			else if (sLiteral == ".T." || sLiteral == ".F.")
+			{
+				oValue = sLiteral == ".T.";
+			}
+			else if (decimal.TryParse(sLiteral, NumberStyles.Number, CultureInfo.InvariantCulture, out dNumber))
+			{
+				oValue = dNumber;
+			}
+			else
+			{
+				return;
+			}
+			if (CN.State != ConnectionState.Open)
+			{
+				CN.Open();
+			}
+			OleDbCommand cmd = new OleDbCommand("update " + ModFoxAdo.TableLoc(DataRoot, "tblsettings") + " set " + sField + " = ?", CN);
+			cmd.Parameters.AddWithValue(sField, oValue);
+			cmd.ExecuteNonQuery();
+			cmd.Dispose();
 		}
 
 		/// <summary>
