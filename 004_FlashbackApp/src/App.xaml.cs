@@ -57,6 +57,8 @@ public partial class App : Application
         var paths = new ApplicationPaths();
         _log = new AppLog(paths);
         _clipLibrary = new LocalClipLibrary(paths);
+        // Working folders a replay save left behind when Flashback stopped mid-save.
+        _ = Task.Run(() => ExportWorkingFolders.SweepAbandoned(paths.TemporaryWorkDirectory, TimeSpan.FromDays(1)));
         var deviceCatalog = new CaptureDeviceCatalog();
         var voiceCatalog = new CaptureDeviceCatalog(voiceOnly: true);
         var voice = new VoiceCommandService(voiceCatalog, paths);
@@ -88,7 +90,7 @@ public partial class App : Application
         ThemeManager.Apply(_viewModel.SelectedTheme);
         _captureHealth = new CaptureHealthService(_clipLibrary);
         _storageIntelligence = new StorageIntelligenceService(_clipLibrary);
-        _hotkeys = new GlobalHotkeyCoordinator(SaveReplayFromShortcutAsync, SaveScreenshotFromShortcutAsync);
+        _hotkeys = new GlobalHotkeyCoordinator(OnReplayShortcutPressedAsync, SaveScreenshotFromShortcutAsync);
         _cloud = new CloudViewModel(paths, _log);
         _updates = new AppUpdateViewModel(
             new VelopackAppUpdateService(UpdateTrustPolicy.FromAssembly(typeof(App).Assembly), Path.Combine(paths.LocalDataRoot, "Updates")),
@@ -235,9 +237,9 @@ public partial class App : Application
         _log.Dispose();
     }
 
-    private async Task SaveReplayFromShortcutAsync()
+    private async Task SaveReplayFromShortcutAsync(ClipLengthRequest request)
     {
-        var result = await _viewModel.SaveReplayAsync();
+        var result = await _viewModel.SaveReplayAsync(request);
         if (result.Success && result.Clip is { } clip)
         {
             var (title, message) = DescribeSavedReplay(result, clip);

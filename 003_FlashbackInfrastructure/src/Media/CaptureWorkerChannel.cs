@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Flashback.Core.Models;
 
 namespace Flashback.Infrastructure.Media;
 
@@ -107,13 +108,15 @@ internal sealed record EmptyBody;
 /// <summary>What the worker knows of the last recording command it received, for a caller whose wait ran out.</summary>
 internal sealed record CaptureWorkerOperationState(string? Command, long RequestId, bool Completed, bool Succeeded, string? Error);
 
-/// <summary>Periodic health report of the worker's recording.</summary>
+/// <summary>Periodic health report of the worker's recording, with its audio continuity totals.</summary>
 internal sealed record CaptureWorkerHeartbeat(
     long Sequence,
     ScreenRecorderReplayService.RecorderSessionStatus Status,
     int CurrentFrameNumber,
     long FrameSampleTimestamp,
-    string? ActivePath = null);
+    string? ActivePath = null,
+    AudioContinuityCounters? MicrophoneContinuity = null,
+    AudioContinuityCounters? SystemAudioContinuity = null);
 
 /// <summary>The recording ended on its own: its file, or why it failed.</summary>
 internal sealed record CaptureWorkerSessionCompleted(string? Path, string? Error, string? ErrorCode);

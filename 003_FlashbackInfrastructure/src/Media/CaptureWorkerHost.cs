@@ -274,12 +274,15 @@ internal sealed class CaptureWorkerHost : IAsyncDisposable
             do
             {
                 var recording = _recording;
+                var continuity = recording?.ContinuityTotals;
                 await _connection.SendAsync("heartbeat", 0, new CaptureWorkerHeartbeat(
                     Interlocked.Increment(ref _heartbeatSequence),
                     recording?.Status ?? ScreenRecorderReplayService.RecorderSessionStatus.Idle,
                     recording?.CurrentFrameNumber ?? 0,
                     Stopwatch.GetTimestamp(),
-                    recording?.ActivePath), cancellationToken).ConfigureAwait(false);
+                    recording?.ActivePath,
+                    continuity?.Microphone,
+                    continuity?.SystemAudio), cancellationToken).ConfigureAwait(false);
             }
             while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false));
         }

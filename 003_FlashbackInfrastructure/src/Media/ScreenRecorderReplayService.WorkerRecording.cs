@@ -16,6 +16,7 @@ public sealed partial class ScreenRecorderReplayService
         private readonly RecorderOptions _options;
         private readonly LiveCaptureVolume _volume;
         private readonly object _gate = new();
+        private readonly AudioContinuityLedger _continuity = new();
         private Segment? _segment;
         private long _completedFrames;
         private volatile RecorderSessionStatus _status = RecorderSessionStatus.Starting;
@@ -37,6 +38,10 @@ public sealed partial class ScreenRecorderReplayService
         /// <summary>Frames recorded since the start, across every segment.</summary>
         public int CurrentFrameNumber =>
             (int)Math.Min(int.MaxValue, Interlocked.Read(ref _completedFrames) + (_segment?.Recorder.CurrentFrameNumber ?? 0));
+
+        /// <summary>The audio continuity totals of the whole recording, every segment's audio summed.</summary>
+        public (AudioContinuityCounters? Microphone, AudioContinuityCounters? SystemAudio) ContinuityTotals =>
+            _continuity.ReadTotals();
 
         /// <summary>The format the segments are written in.</summary>
         public SegmentVideoFormat VideoFormat { get; private set; } = null!;
@@ -82,6 +87,7 @@ public sealed partial class ScreenRecorderReplayService
                 width,
                 height);
             var (segment, warning, detail) = recording.StartSegment(request.OutputPath);
+            recording._continuity.StartSession(segment.Audio);
             recording._status = RecorderSessionStatus.Recording;
             result = new CaptureWorkerStartResult(
                 segment.Path,
@@ -101,6 +107,7 @@ public sealed partial class ScreenRecorderReplayService
         {
             var (completion, audio) = await CloseSegmentAsync(cancellationToken).ConfigureAwait(false);
             var (next, warning, _) = StartSegment(nextPath);
+            _continuity.Track(next.Audio);
             return new CaptureWorkerRotationResult(
                 completion,
                 audio.Tracks,
@@ -197,6 +204,7 @@ public sealed partial class ScreenRecorderReplayService
             if (segment.Audio is not null)
             {
                 var stopped = await segment.Audio.StopAsync(CancellationToken.None).ConfigureAwait(false);
+                _continuity.Retire(segment.Audio);
                 audio = (stopped.Tracks, stopped.UserMessage, stopped.FailureCode, segment.Audio.StopNotice);
                 await segment.Audio.DisposeAsync().ConfigureAwait(false);
             }

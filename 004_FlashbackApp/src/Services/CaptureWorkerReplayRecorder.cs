@@ -18,7 +18,7 @@ namespace Flashback.App.Services;
 /// clip's sound), names and files it by the naming rules and folder layout, and records it in the
 /// library. Segments older than the longest replay that can be asked for are deleted.
 /// </summary>
-public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
+public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
 {
     private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan RotateTimeout = ScreenRecorderReplayService.StopRunTimeout + TimeSpan.FromSeconds(5);
@@ -120,6 +120,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             try
             {
                 await RotateAsync(session, cancellationToken).ConfigureAwait(false);
+                ObserveAudioContinuity(session);
                 var game = ReadGame(session);
                 var settings = GameProfileResolver.Resolve(session.Settings, session.Settings.GameProfiles, game).EffectiveSettings;
                 var joinable = SegmentWindow.SelectLatestContinuityGeneration(_segments);
@@ -258,6 +259,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
         Directory.CreateDirectory(folder);
         var clipRoot = ClipRoot(settings);
         Directory.CreateDirectory(clipRoot);
+        var route = separateAudio ? ResolveAudioRoute(settings) : AudioCaptureRoute.Default;
         var client = await CaptureWorkerClient.StartAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -265,7 +267,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             var started = await client.RequestAsync<CaptureWorkerStartRequest, CaptureWorkerStartResult>(
                 "start",
                 new CaptureWorkerStartRequest(
-                    CaptureWorkerSettings.FromRecordingSettings(settings, separateAudioRequested: separateAudio),
+                    CaptureWorkerSettings.FromRecordingSettings(route.ApplyTo(settings), separateAudioRequested: separateAudio),
                     codec,
                     session.NextSegmentPath(),
                     _paths.BufferDirectory,
@@ -278,7 +280,8 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
                 cancellationToken).ConfigureAwait(false);
             session.StartedAt = DateTimeOffset.Now;
             session.Format = started.VideoFormat ?? new SegmentVideoFormat(RecorderCodecSelector.DescribeCodec(codec), codec.ToString(), false, 0, 0);
-            session.Notice = started.Warning;
+            session.Notice = route.DescribeNotice() is { } routeNotice ? (started.Warning + " " + routeNotice).Trim() : started.Warning;
+            session.Endpoints = separateAudio ? ObserveEndpoints(session, route, null) : null;
             session.Game = ReadGame(session);
             session.Rotation = Task.Run(() => RunSessionAsync(session));
             return session;
@@ -317,7 +320,8 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
                         return;
                     }
 
-                    if (Stopwatch.GetElapsedTime(lastRotation) >= segmentLength)
+                    ObserveAudioContinuity(session);
+                    if (Stopwatch.GetElapsedTime(lastRotation) >= segmentLength || AudioEndpointsChanged(session))
                     {
                         await RotateAsync(session, session.Lifetime.Token).ConfigureAwait(false);
                         lastRotation = Stopwatch.GetTimestamp();
@@ -452,7 +456,8 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             ".mp4");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         Directory.CreateDirectory(_paths.TemporaryWorkDirectory);
-        var work = Path.Combine(_paths.TemporaryWorkDirectory, "replay-" + Guid.NewGuid().ToString("N"));
+        // A working folder of 32 hexadecimal characters, which the start sweeps when a save left it.
+        var work = Path.Combine(_paths.TemporaryWorkDirectory, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(work);
         try
         {
@@ -465,17 +470,24 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
                 arguments.AddRange(["-ss", skip, "-f", "concat", "-safe", "0", "-i", list]);
             }
 
+            async Task AddTrackAsync(string name, Func<SeparateAudioSegmentTracks, (string Path, DateTimeOffset StartedAt)> file,
+                Func<Stream, DenoisingPcmStream?>? clean = null)
+            {
+                var track = Path.Combine(work, name);
+                await Task.Run(() => JoinAudioTrack(segments, lengths, file, track, clean, cancellationToken), cancellationToken).ConfigureAwait(false);
+                arguments.AddRange(["-ss", skip, "-i", track]);
+            }
+
             AddInput("video.txt", segments.Select(segment => "file " + Quote(segment.Path)));
             var tracks = new List<string>();
             if (segments.All(segment => segment.SeparateAudio?.FilesAreUsable == true))
             {
-                AddInput("system.txt", segments.SelectMany((segment, index) => AudioLines(
-                    segment, lengths[index], segment.SeparateAudio!.MixSystemAudioPath, segment.SeparateAudio.SystemAudioStartedAt)));
+                await AddTrackAsync("system.wav", audio => (audio.MixSystemAudioPath, audio.SystemAudioStartedAt)).ConfigureAwait(false);
                 tracks.Add("System audio");
                 if (segments.All(segment => segment.SeparateAudio!.MicrophonePath is not null))
                 {
-                    AddInput("microphone.txt", segments.SelectMany((segment, index) => AudioLines(
-                        segment, lengths[index], segment.SeparateAudio!.MicrophonePath!, segment.SeparateAudio.MicrophoneStartedAt!.Value)));
+                    await AddTrackAsync("microphone.wav", audio => (audio.MicrophonePath!, audio.MicrophoneStartedAt!.Value),
+                        MicrophoneCleaner(session, settings)).ConfigureAwait(false);
                     tracks.Add("Microphone");
                 }
             }
@@ -507,21 +519,10 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
 
         var clip = new ClipItem(
             Path.GetFileNameWithoutExtension(path), path, createdAt, duration, new FileInfo(path).Length,
-            Path.GetFileNameWithoutExtension(path), game.Name, CaptureMediaKind.Video);
+            Path.GetFileNameWithoutExtension(path), game.Name, CaptureMediaKind.Video,
+            AudioContinuity: session.Continuity.Summarize(segments[^1].EndedAt - duration, segments[^1].EndedAt));
         await _library.WriteMetadataAsync(clip, root, cancellationToken).ConfigureAwait(false);
         return clip;
-    }
-
-    /// <summary>
-    /// One segment's audio file in a concat list, started where the segment's video starts and as
-    /// long as the video.
-    /// </summary>
-    private static IEnumerable<string> AudioLines(RecordingSegment segment, TimeSpan length, string path, DateTimeOffset startedAt)
-    {
-        var inpoint = Math.Max(0, (segment.StartedAt - startedAt).TotalSeconds);
-        yield return "file " + Quote(path);
-        yield return "inpoint " + inpoint.ToString("0.###", CultureInfo.InvariantCulture);
-        yield return "outpoint " + (inpoint + length.TotalSeconds).ToString("0.###", CultureInfo.InvariantCulture);
     }
 
     private static string Quote(string path) => "'" + path.Replace("'", @"'\''", StringComparison.Ordinal) + "'";
@@ -575,6 +576,7 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
             ActiveDisplay: session.Settings.DisplayDeviceName,
             ActiveGame: ScreenRecorderReplayService.IsDetectedGame(session.Game) ? session.Game!.Name : null,
             ActiveProcess: session.Game?.ProcessName,
+            MicrophoneHealth: session.MicrophoneHealth,
             AudioNotice: session.Notice));
     }
 
@@ -600,6 +602,9 @@ public sealed class CaptureWorkerReplayRecorder : IReplayRecorder
         public GameContext? Game { get; set; }
         public string? Notice { get; set; }
         public Task? Rotation { get; set; }
+        public AudioContinuityHistory Continuity { get; } = new(ContinuityRetention(settings));
+        public MicrophoneHealthSnapshot? MicrophoneHealth { get; set; }
+        public AudioEndpointObservation? Endpoints { get; set; }
 
         public string NextSegmentPath() =>
             Path.Combine(Folder, $"segment-{++_segmentNumber:D6}.mp4");

@@ -768,7 +768,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 ActiveGame,
                 .. Flashback.Infrastructure.Windows.ForegroundGameDetector.KnownGameNames
             ],
-            DeviceNames = [.. Microphones.Concat(VoiceMicrophones).Concat(AudioOutputDevices).Where(device => !string.IsNullOrEmpty(device.Id)).Select(device => device.Name)]
+            // Every endpoint Windows knows, unplugged ones too, since older logs can name them.
+            DeviceNames =
+            [
+                .. Microphones.Concat(VoiceMicrophones).Concat(AudioOutputDevices).Where(device => !string.IsNullOrEmpty(device.Id)).Select(device => device.Name),
+                .. AudioEndpointNames.GetAll()
+            ]
         };
     }
 

@@ -311,7 +311,10 @@ public sealed partial class MainWindowViewModel
         }
     }
 
-    public async Task<ReplaySaveResult> SaveReplayAsync()
+    public Task<ReplaySaveResult> SaveReplayAsync() => SaveReplayAsync(new ClipLengthRequest(ClipLengthGesture.Tap));
+
+    /// <summary>A double tap of the replay shortcut asks for the smart double-tap length.</summary>
+    public async Task<ReplaySaveResult> SaveReplayAsync(ClipLengthRequest request)
     {
         if (!CanSaveReplay)
             return ReplaySaveResult.Failed("The replay buffer is not ready to save.");
@@ -319,7 +322,7 @@ public sealed partial class MainWindowViewModel
         IsBusy = true;
         try
         {
-            ReplaySaveResult result = await _recorder.SaveReplayAsync(CancellationToken.None);
+            ReplaySaveResult result = await _recorder.SaveReplayAsync(request, CancellationToken.None);
             if (result.Success)
             {
                 _heldSaveFailure = null;

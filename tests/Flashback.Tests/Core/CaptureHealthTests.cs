@@ -44,4 +44,25 @@ public class CaptureHealthTests
         Assert.Equal(8, audio.Metrics.AudioSyncPenalty);
         Assert.Equal(1, audio.Metrics.AudioStreamsOutsideTolerance);
     }
+
+    [Fact]
+    public void MicrophoneDropoutsWarnWhileInTheLastMinuteAndCountInTheClipTheyFellIn()
+    {
+        // The worker reports running totals; the history keeps what each report added.
+        var history = new AudioContinuityHistory(TimeSpan.FromMinutes(5));
+        AudioContinuityCounters Microphone(long packets, long dropouts) => new(Packets: packets, DeviceDropouts: dropouts);
+
+        Assert.False(history.Observe(Now, Microphone(100, 0), null).IsDroppingAudio);
+        Assert.False(history.Observe(Now.AddSeconds(2), Microphone(200, 2), null).IsDroppingAudio);
+        var warning = history.Observe(Now.AddSeconds(4), Microphone(300, 3), null);
+        Assert.Equal((3, true), (warning.DropoutsInLastMinute, warning.IsDroppingAudio));
+        // Once on, the warning stays while the minute holds any dropout.
+        Assert.True(history.Observe(Now.AddSeconds(63), Microphone(400, 3), null).IsDroppingAudio);
+        Assert.False(history.Observe(Now.AddSeconds(65), Microphone(500, 3), null).IsDroppingAudio);
+
+        // A clip of the first three seconds takes the dropouts reported up to three seconds after it.
+        var clip = history.Summarize(Now.AddSeconds(1), Now.AddSeconds(3));
+        Assert.Equal((200, 3), (clip!.Microphone.Packets, clip.Microphone.DeviceDropouts));
+        Assert.Equal(CaptureHealthState.NeedsAttention, CaptureAudioContinuityHealth.FromClip(clip)!.MicrophoneState);
+    }
 }

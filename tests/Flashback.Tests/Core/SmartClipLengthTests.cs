@@ -31,4 +31,21 @@ public class SmartClipLengthTests
         Assert.True(fallback.UsedSafeFallback);
         Assert.Equal(90, SmartClipLengthResolver.GetRequiredHistorySeconds(30, Enabled));
     }
+
+    [Fact]
+    public void ShortcutPressesBecomeATapAfterTheWindowOrADoubleTapWithin()
+    {
+        // Each press of the shortcut reaches the tracker as a key down and up at one instant.
+        IReadOnlyList<ClipLengthGesture> Press(SmartClipGestureTracker tracker, long at) =>
+            tracker.KeyDown(at).Concat(tracker.KeyUp(at)).ToArray();
+        var tracker = new SmartClipGestureTracker(Enabled);
+
+        Assert.Empty(Press(tracker, 1_000));
+        Assert.Equal(1_320, tracker.NextFlushAtMilliseconds);
+        Assert.Equal([ClipLengthGesture.DoubleTap], Press(tracker, 1_200));
+        Assert.Empty(Press(tracker, 5_000));
+        Assert.Empty(tracker.Flush(5_100));
+        Assert.Equal([ClipLengthGesture.Tap], tracker.Flush(5_320));
+        Assert.Equal([ClipLengthGesture.Tap], Press(new SmartClipGestureTracker(Enabled with { Enabled = false }), 1_000));
+    }
 }

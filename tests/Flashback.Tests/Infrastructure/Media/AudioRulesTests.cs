@@ -86,6 +86,44 @@ public class AudioRulesTests
     }
 
     /// <summary>A 48 kHz 16-bit track of <paramref name="frames"/> frames, the same on both channels.</summary>
+    [Fact]
+    public void SavedMicrophoneTrackIsJoinedOnTheSegmentsTimelineAndCleanedAtItsStrength()
+    {
+        using var media = new SampleMedia();
+        string Mono(string name, int frames, short value)
+        {
+            using var writer = new WaveFileWriter(media.Path(name), new WaveFormat(Rate, 16, 1));
+            var bytes = new byte[frames * 2];
+            for (int frame = 0; frame < frames; frame++)
+                BitConverter.TryWriteBytes(bytes.AsSpan(frame * 2), value);
+            writer.Write(bytes, 0, bytes.Length);
+            return media.Path(name);
+        }
+
+        // The second segment's microphone began a quarter second before its video and ended half
+        // way through it.
+        var plan = new[]
+        {
+            new SeparateAudioPlanEntry(Mono("a.microphone.wav", Rate, 1000), 0, false) { Duration = TimeSpan.FromSeconds(1) },
+            new SeparateAudioPlanEntry(Mono("b.microphone.wav", Rate / 2, 2000), 1, false)
+            {
+                Inpoint = TimeSpan.FromSeconds(0.25), Duration = TimeSpan.FromSeconds(1),
+            },
+        };
+        var output = media.Path("microphone.wav");
+        long frames = SeparateAudioTrackJoiner.Write(plan, SeparateAudioTrackJoiner.GetFormat(plan)!, output, CancellationToken.None,
+            clean: stream => new DenoisingPcmStream(stream, new HalvingDenoiser(), cleanedShare: 0.75f));
+
+        // Three quarters of the cleaned (halved) signal, on the segments' timeline, silence where the file ran out.
+        using var reader = new WaveFileReader(output);
+        var bytes = new byte[reader.Length];
+        reader.ReadExactly(bytes);
+        Assert.Equal(2 * Rate, frames);
+        Assert.Equal(
+            Enumerable.Repeat((short)625, Rate).Concat(Enumerable.Repeat((short)1250, Rate / 4)).Concat(Enumerable.Repeat((short)0, Rate * 3 / 4)),
+            Enumerable.Range(0, bytes.Length / 2).Select(frame => BitConverter.ToInt16(bytes, frame * 2)));
+    }
+
     private static string Write(string path, int frames, Func<int, short> sample)
     {
         using var writer = new WaveFileWriter(path, new WaveFormat(Rate, 16, 2));
@@ -115,5 +153,26 @@ public class AudioRulesTests
         public bool Equals(short x, short y) => Math.Abs(x - y) <= tolerance;
 
         public int GetHashCode(short obj) => 0;
+    }
+
+    /// <summary>A denoiser one frame late that halves what it hears, in RNNoise's place.</summary>
+    private sealed class HalvingDenoiser : IMicrophoneFrameDenoiser
+    {
+        private readonly float[] _heard = new float[480];
+
+        public int FrameSize => 480;
+
+        public int DelaySamples => 480;
+
+        public void Process(float[] output, float[] input)
+        {
+            for (int i = 0; i < FrameSize; i++)
+                output[i] = _heard[i] / 2;
+            Array.Copy(input, _heard, FrameSize);
+        }
+
+        public void Dispose()
+        {
+        }
     }
 }
