@@ -6,11 +6,19 @@ namespace Flashback.Infrastructure.Media;
 /// <summary>
 /// Builds an ASS subtitle script that draws the input overlay: key and mouse-button shapes are
 /// shown for the whole clip, and pressed variants are stacked on higher layers only while each
-/// press lasts.
+/// press lasts. With the track's clicks per second on, the counted mouse buttons show their count
+/// for each span it holds.
 /// </summary>
 internal static class ClassicInputOverlaySubtitle
 {
-    public static string Create(InputOverlayTrack track, TimeSpan clipDuration, double frameAspectRatio)
+    /// <param name="clickCues">The cues the counter reads, from before the clip's start too (the track's own when null).</param>
+    /// <param name="clickOffsetMilliseconds">Where the clip starts in <paramref name="clickCues"/>' time.</param>
+    public static string Create(
+        InputOverlayTrack track,
+        TimeSpan clipDuration,
+        double frameAspectRatio,
+        IEnumerable<InputOverlayCue>? clickCues = null,
+        int clickOffsetMilliseconds = 0)
     {
         var layout = ClassicInputOverlay.Layout(track, frameAspectRatio);
         // With nothing to draw, an empty string is returned instead of a script that has headers
@@ -75,6 +83,19 @@ internal static class ClassicInputOverlaySubtitle
                     // Mouse buttons have no labels, so the pressed shape only needs layer 2, above
                     // the idle button on layer 1 and the mouse body on layer 0.
                     AppendShape(builder, 2, cue.Start, cue.End, button.Bounds, pressed, pressedBorder, alpha, button.CornerRadius, palette.BorderWidth);
+                }
+
+                if (track.ShowClicksPerSecond && InputOverlayClicks.CountedButtons.Contains(button.Id))
+                {
+                    // The count sits in the lower part of the button, above its pressed shape.
+                    var pressTimes = InputOverlayClicks.PressTimes(clickCues ?? track.Events ?? [], button.Id, clickOffsetMilliseconds);
+                    foreach (var span in InputOverlayClicks.Spans(pressTimes, (int)Math.Ceiling(clipDuration.TotalMilliseconds)))
+                    {
+                        AppendLabel(
+                            builder, 3, TimeSpan.FromMilliseconds(span.StartMilliseconds), TimeSpan.FromMilliseconds(span.EndMilliseconds),
+                            button.Bounds.CenterX, button.Bounds.Y + button.Bounds.Height * 0.75, InputOverlayClicks.Format(span.Count), label, alpha,
+                            InputOverlayGeometry.ClicksFontSize * layout.MouseScale);
+                    }
                 }
             }
         }
@@ -186,7 +207,8 @@ internal static class ClassicInputOverlaySubtitle
         double y,
         string label,
         string color,
-        string alpha)
+        string alpha,
+        double? fontSize = null)
     {
         builder
             .Append("Dialogue: ")
@@ -201,6 +223,7 @@ internal static class ClassicInputOverlaySubtitle
             .Append(',')
             .Append(y.ToString("0.0", CultureInfo.InvariantCulture))
             .Append(')')
+            .Append(fontSize is { } size ? FormattableString.Invariant($"\\fs{Math.Round(size):0}") : string.Empty)
             .Append("\\1c")
             .Append(color)
             .Append("\\1a&H")

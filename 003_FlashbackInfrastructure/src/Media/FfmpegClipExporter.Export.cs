@@ -114,7 +114,8 @@ public sealed partial class FfmpegClipExporter
     /// <summary>
     /// The overlay script for the part of a clip from <paramref name="start"/> lasting
     /// <paramref name="length"/>: cues move to the part's own time, and a key already held when
-    /// the part begins shows pressed from its first frame.
+    /// the part begins shows pressed from its first frame; the clicks per second also count the
+    /// presses of the second before the part.
     /// </summary>
     internal static string CreateOverlaySubtitle(InputOverlayTrack track, TimeSpan start, TimeSpan length, double frameAspectRatio)
     {
@@ -126,7 +127,8 @@ public sealed partial class FfmpegClipExporter
                 .Select(cue => cue with { Milliseconds = (int)Math.Max(0, cue.Milliseconds - offset) })
                 .ToArray(),
         };
-        return ClassicInputOverlaySubtitle.Create(shifted.Normalize(length), length, frameAspectRatio);
+        // The click counter reads the unshifted cues, so presses just before the part still count.
+        return ClassicInputOverlaySubtitle.Create(shifted.Normalize(length), length, frameAspectRatio, track.Events, (int)offset);
     }
 
     /// <summary>Text shown literally in an ASS dialogue line.</summary>

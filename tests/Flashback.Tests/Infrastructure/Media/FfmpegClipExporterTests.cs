@@ -31,4 +31,27 @@ public class FfmpegClipExporterTests
         var script = FfmpegClipExporter.CreateOverlaySubtitle(overlay, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1.5), 4 / 3.0);
         Assert.Contains("Dialogue: 1,0:00:00.00,0:00:01.00,Shape", script);
     }
+
+    [Fact]
+    public void TheBurnedOverlayCountsClicksPerSecondFromTheSecondBeforeThePart()
+    {
+        var overlay = new InputOverlayTrack
+        {
+            Keys = "W,M1,M2",
+            ShowClicksPerSecond = true,
+            DurationMilliseconds = 5000,
+            // Two clicks before the part, which starts at 2 s, and one inside it.
+            Events = [new("M1", 1400, true), new("M1", 1450, false), new("M1", 1800, true), new("M1", 1850, false), new("M1", 2100, true), new("M1", 2150, false)],
+        };
+
+        var script = FfmpegClipExporter.CreateOverlaySubtitle(overlay, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2), 16 / 9.0);
+
+        // 1.4 s and 1.8 s are still within the second at the start; 2.1 s joins them, then each leaves.
+        Assert.Matches(@"0:00:00\.00,0:00:00\.10,KeyLabel,[^\n]*\}2 CPS", script);
+        Assert.Matches(@"0:00:00\.10,0:00:00\.40,KeyLabel,[^\n]*\}3 CPS", script);
+        Assert.Matches(@"0:00:01\.10,0:00:02\.00,KeyLabel,[^\n]*\}0 CPS", script);
+        // M2 was never pressed; without the setting no count is drawn.
+        Assert.Matches(@"0:00:00\.00,0:00:02\.00,KeyLabel,[^\n]*\}0 CPS", script);
+        Assert.DoesNotContain("CPS", FfmpegClipExporter.CreateOverlaySubtitle(overlay with { ShowClicksPerSecond = false }, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2), 16 / 9.0));
+    }
 }
