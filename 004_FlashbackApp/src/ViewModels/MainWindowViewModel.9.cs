@@ -769,6 +769,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
 
         HasUnsavedChanges = HasPendingSettingsChanges();
+        if (NamingInputProperties.Contains(propertyName ?? string.Empty))
+        {
+            foreach (var output in NamingOutputProperties)
+                OnPropertyChanged(output);
+        }
+
         return true;
     }
 

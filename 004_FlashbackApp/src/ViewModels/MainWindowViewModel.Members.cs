@@ -28,6 +28,13 @@ public sealed partial class MainWindowViewModel
             MicrophoneNoiseReductionStrength.Medium,
             MicrophoneNoiseReductionStrength.Full
         ];
+        NamingPreviewGame = new GameContext("VALORANT", "VALORANT", "VALORANT-Win64-Shipping", DateTimeOffset.Now);
+        NamingInputProperties =
+        [
+            nameof(ClipFileNameTemplate), nameof(ScreenshotFileNameTemplate), nameof(ClipDurationSeconds),
+            nameof(SortClipsIntoGameFolders), nameof(SortClipsIntoMonthFolders)
+        ];
+        NamingOutputProperties = [nameof(NamingPresetLabel), nameof(NamingPreviewRows)];
     }
 
     public ICommand SelectPresetCommand { get; }
