@@ -49,6 +49,15 @@ public sealed partial class CaptureWorkerReplayRecorder
     }
 
     /// <summary>
+    /// True when the microphone stopped delivering: the next segment, started now, opens it again.
+    /// The last resort the watch then asks for, the recorder's own mixed track, this recorder does
+    /// not record, so the microphone is simply opened again with each segment.
+    /// </summary>
+    private static bool MicrophoneStalled(Session session) =>
+        session.Client.LastHeartbeat is { } heartbeat
+        && session.MicrophoneStall.Observe(heartbeat.MicrophoneContinuity?.PlacedFrames, DateTimeOffset.Now) == MicrophoneStallAction.ReopenMicrophone;
+
+    /// <summary>
     /// One status interval's health checks. Returns true when the recording was started over on
     /// the other encoder, which ends this session's loop. Runs under the gate.
     /// </summary>
@@ -88,13 +97,6 @@ public sealed partial class CaptureWorkerReplayRecorder
                 }
             }
         }
-
-        // A microphone that stopped delivering is opened again with the next segment, started now.
-        // The last resort it then asks for, the recorder's own mixed track, this recorder does not
-        // record: the microphone is then tried again at each segment.
-        if (session.Client.LastHeartbeat is { } latest
-            && session.MicrophoneStall.Observe(latest.MicrophonePlacedFrames, now) == MicrophoneStallAction.ReopenMicrophone)
-            await RotateAsync(session, session.Lifetime.Token).ConfigureAwait(false);
 
         // On the CPU encoder the graphics card is checked again when due (a short hardware H.264
         // recording in a child process), and the recording moves back once it is free.
