@@ -90,6 +90,7 @@ public partial class App : Application
         _storageIntelligence = new StorageIntelligenceService(_clipLibrary);
         _hotkeys = new GlobalHotkeyCoordinator(SaveReplayFromShortcutAsync, SaveScreenshotFromShortcutAsync);
         _cloud = new CloudViewModel(paths, _log);
+        StartCloudUploads();
         _updates = new AppUpdateViewModel(
             new VelopackAppUpdateService(UpdateTrustPolicy.FromAssembly(typeof(App).Assembly), Path.Combine(paths.LocalDataRoot, "Updates")),
             (message, exception) => _log.WriteAsync(exception is null ? "INFO" : "WARN", message, exception));

@@ -93,7 +93,7 @@ public sealed partial class MainWindowViewModel
 
     /// <summary>
     /// A spoken command saves a replay or a screenshot on the interface thread, as the buttons do.
-    /// Saying upload saves the replay; uploading it is the cloud page's.
+    /// Saying upload saves the replay, which the App then hands to the Cloud upload queue.
     /// </summary>
     private void OnVoiceClipRequested(VoiceCommand command)
     {

@@ -47,7 +47,6 @@ public partial class CloudPage : UserControl
             "Read them at https://clips.example/terms and https://clips.example/privacy. Profiles, friends and sharing wait until you accept.",
             "I agree to the updated Terms and Privacy Notice.",
             "Accept"));
-        window.StartCloudUploads();
         // Keyboard shortcuts work in all three layouts. Shift-click range selection is wired to
         // the list layout only.
         CloudClipList.PreviewKeyDown += OnCloudClipListKeyDown;
