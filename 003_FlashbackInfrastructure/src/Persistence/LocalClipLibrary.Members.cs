@@ -365,7 +365,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
                 targets.Add(target);
             }
 
-            return new CaptureDeletionPlan(root, targets.ToArray());
+            return new CaptureDeletionPlan(root, targets.ToArray(), RecycleBin?.CanRecycle(root) == true);
         }
         finally
         {
@@ -393,7 +393,7 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
             for (int index = 0; index < plan.Count; index++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                outcomes[index] = ApplyCaptureDeletionPlan(plan.Targets[index]);
+                outcomes[index] = ApplyCaptureDeletionPlan(plan.Targets[index], plan.MovesToRecycleBin);
             }
         }
         finally

@@ -102,6 +102,31 @@ public sealed class LocalClipLibraryTests : IDisposable
         Assert.Equal([changed], (await _library.GetClipsAsync()).Select(clip => clip.FilePath));
     }
 
+    /// <summary>A Recycle Bin the test keeps: a folder the captures are moved into, refusing one file.</summary>
+    private sealed class FolderRecycleBin(string bin, string refused) : ICaptureRecycleBin
+    {
+        public bool CanRecycle(string folder) => true;
+        public bool CanRecycleFile(string path) => File.Exists(path) && path != refused;
+        public void Recycle(string path) => File.Move(path, Path.Combine(bin, Path.GetFileName(path)));
+    }
+
+    [Fact]
+    public async Task AReviewedDeletionMovesCapturesToTheRecycleBinWhereTheFolderHasOne()
+    {
+        string bin = Directory.CreateDirectory(Path.Combine(_folder.Root, "Recycle Bin")).FullName;
+        _folder.WriteCapture("first.mp4", 1000);
+        string refused = _folder.WriteCapture("second.mp4", 1000);
+        using var library = new LocalClipLibrary(_folder.Paths, () => _folder.Captures) { RecycleBin = new FolderRecycleBin(bin, refused) };
+
+        var plan = await library.CreateDeletionPlanAsync(await library.GetClipsAsync());
+        var result = await library.DeleteManyAsync(plan);
+
+        Assert.True(plan.MovesToRecycleBin);
+        Assert.Equal((1, 1), (result.DeletedCount, result.FailureCount));
+        Assert.True(File.Exists(Path.Combine(bin, "first.mp4")));
+        Assert.True(File.Exists(refused));
+    }
+
     [Fact]
     public async Task TheStorageLimitRemovesTheOldestCapturesFirstAndSparesProtectedOnes()
     {
