@@ -70,6 +70,7 @@ public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
             try
             {
                 _session = await StartSessionAsync(settings, cancellationToken).ConfigureAwait(false);
+                ApplyInputRecording(settings);
             }
             catch (Exception exception) when (exception is not OutOfMemoryException and not OperationCanceledException)
             {
@@ -408,6 +409,7 @@ public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
         if (_session is not { } session)
             return;
         _session = null;
+        _inputs.Stop();
         session.Lifetime.Cancel();
         try
         {
@@ -533,6 +535,7 @@ public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
         var clip = new ClipItem(
             Path.GetFileNameWithoutExtension(path), path, createdAt, duration, new FileInfo(path).Length,
             Path.GetFileNameWithoutExtension(path), game.Name, CaptureMediaKind.Video,
+            InputOverlay: _inputs.CreateTrack(settings, segments[^1].EndedAt - duration, duration),
             AudioContinuity: session.Continuity.Summarize(segments[^1].EndedAt - duration, segments[^1].EndedAt));
         await _library.WriteMetadataAsync(clip, root, cancellationToken).ConfigureAwait(false);
         return clip;
