@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Flashback.Core.Models;
+using Flashback.Infrastructure.Media;
 
 namespace Flashback.App.Services;
 
@@ -18,7 +19,7 @@ internal sealed class InputOverlayRecorder : IDisposable
         .ToDictionary(key => key.VirtualKey!.Value, key => key.Id);
 
     private readonly object _gate = new();
-    private readonly List<(DateTimeOffset At, string KeyId, bool Pressed)> _cues = [];
+    private readonly List<InputOverlayEvent> _cues = [];
     private readonly HashSet<string> _held = new(StringComparer.OrdinalIgnoreCase);
     private TimeSpan _retention;
     private Thread? _thread;
@@ -75,9 +76,9 @@ internal sealed class InputOverlayRecorder : IDisposable
                 return;
             }
 
-            _cues.Add((at, keyId, pressed));
+            _cues.Add(new InputOverlayEvent(keyId, at, pressed));
             var oldest = at - _retention;
-            var expired = _cues.FindIndex(cue => cue.At >= oldest);
+            var expired = _cues.FindIndex(cue => cue.Timestamp >= oldest);
             _cues.RemoveRange(0, expired < 0 ? _cues.Count : expired);
         }
     }
@@ -98,7 +99,7 @@ internal sealed class InputOverlayRecorder : IDisposable
         lock (_gate)
         {
             var heldAtStart = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var (at, keyId, pressed) in _cues)
+            foreach (var (keyId, at, pressed) in _cues)
             {
                 if (at < clipStart)
                 {
