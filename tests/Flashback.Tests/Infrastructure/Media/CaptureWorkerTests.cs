@@ -8,6 +8,20 @@ namespace Flashback.Tests.Infrastructure.Media;
 public class CaptureWorkerTests
 {
     [Fact]
+    public void TheStartTellsTheWorkerAndTheProbeFromTheProgram()
+    {
+        string[] worker = ["--capture-worker", "--pipe", "p", "--session-id", "s"];
+        string[] probe = [Av1ProbeEntrypoint.ProbeArgument, "DISPLAY1"];
+        string[] startup = ["--start-minimized", "--startup"];
+
+        Assert.True(CaptureWorkerEntrypoint.IsWorkerMode(worker));
+        Assert.False(Av1ProbeEntrypoint.IsProbeMode(worker));
+        Assert.True(Av1ProbeEntrypoint.IsProbeMode(probe));
+        Assert.False(CaptureWorkerEntrypoint.IsWorkerMode(probe));
+        Assert.False(CaptureWorkerEntrypoint.IsWorkerMode(startup) || Av1ProbeEntrypoint.IsProbeMode(startup));
+    }
+
+    [Fact]
     public async Task WorkerProvesItselfAndRecordsSegmentsOverThePipe()
     {
         using var self = Process.GetCurrentProcess();
