@@ -127,8 +127,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private string _selectedVoiceMicrophoneDeviceId = RecordingSettings.AnyVoiceMicrophoneDeviceId;
     private bool _refreshingAudioDevices;
     private bool _refreshingDisplays;
-    private readonly Dictionary<string, string> _knownDisplayNames;
-    private readonly Dictionary<string, string> _knownAudioDeviceNames;
+    private readonly Dictionary<string, string> _knownDisplayNames = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _knownAudioDeviceNames = new(StringComparer.OrdinalIgnoreCase);
     private SmartClipLengthSettings _smartClipLengths = new();
     private GameProfileSet _gameProfiles = new();
     private CloudClipAudience _cloudDefaultAudience = CloudClipAudience.Friends;
@@ -312,6 +312,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             OnPropertyChanged(nameof(LibraryFilterAnnouncement));
         };
         ClipDurations = NormalizeClipDurations(ClipDurationOptionPolicy.PickerDurationsSeconds);
+        ClipDurationOptions = ClipDurations.Select(seconds => new SettingOption<int>(seconds, FormatReplayLengthLong(seconds))).ToArray();
+        ReplayLengthOptions = ClipDurations.Select(seconds => new SettingOption<int>(seconds, FormatReplayLengthCompact(seconds))).ToArray();
         // The view mode starts from the default preference until settings are applied.
         _libraryViewMode = LibraryViewModeDisplay.FromSettings(false);
         _videoCodecOptions = new ObservableCollection<SettingOption<CaptureVideoCodecPreference>>(
@@ -365,6 +367,21 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             new(LibrarySortOrder.HighestResolution, "Highest resolution first"),
             new(LibrarySortOrder.LargestFirst, "Largest file first")
         ];
+        InputOverlayPresets =
+        [
+            new(InputOverlayPreset.Fps, "FPS"),
+            new(InputOverlayPreset.BattleRoyale, "Battle royale"),
+            new(InputOverlayPreset.Moba, "MOBA"),
+            new(InputOverlayPreset.Custom, "Custom")
+        ];
+        InputOverlayStyles =
+        [
+            new(InputOverlayStyle.Pulse, "Pulse"),
+            new(InputOverlayStyle.Minimal, "Minimal"),
+            new(InputOverlayStyle.HighContrast, "High contrast"),
+            new(InputOverlayStyle.Neon, "Neon"),
+            new(InputOverlayStyle.FullRow, "Full row")
+        ];
         // Custom is never offered as a picker preset, so it can only arise from individual edits.
         Presets = RecordingPresetDefinition.All
             .Where(definition => definition.Id != RecordingPreset.Custom)
@@ -399,6 +416,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // forceControlRefresh pushes every value to the bound controls even when it equals the
         // current field value.
         ApplySettings(_settings, forceControlRefresh: true);
+        // The keys the custom overlay can show, one list a keyboard row (mouse buttons last),
+        // ticked as the applied settings choose.
+        var overlayKeys = InputOverlayLayout.ParseKeys(_inputOverlayKeys);
+        OverlayKeyOption[] OverlayKeyRow(int row) => InputOverlayLayout.Keys
+            .Where(key => key.Row == row)
+            .Select(key => new OverlayKeyOption(key, overlayKeys.Contains(key.Id), this))
+            .ToArray();
+        InputOverlayNumberKeys = OverlayKeyRow(0);
+        InputOverlayTopKeys = OverlayKeyRow(1);
+        InputOverlayHomeKeys = OverlayKeyRow(2);
+        InputOverlayBottomKeys = OverlayKeyRow(3);
+        InputOverlayModifierKeys = OverlayKeyRow(4);
+        InputOverlayMouseKeys = OverlayKeyRow(5);
         // The folder monitor is created after settings are applied, so it watches the configured
         // capture folder.
         _libraryFolderMonitor = CreateLibraryFolderMonitor();
@@ -468,24 +498,24 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     internal int LibraryReconciliationWorkerStartCount =>
         Volatile.Read(ref _libraryReconciliationWorkerStartCount);
 
-    public ObservableCollection<string> GameFilters { get; }
+    public ObservableCollection<string> GameFilters { get; } = [];
 
-    public ObservableCollection<GamePoster> GamePosters { get; }
+    public ObservableCollection<GamePoster> GamePosters { get; } = [];
 
     /// <summary>
     /// Posters show only when there are more than two entries.
     /// </summary>
     public bool HasGamePosters => GamePosters.Count > 2;
 
-    public IReadOnlyList<string> MediaFilters { get; }
+    public IReadOnlyList<string> MediaFilters { get; } = [AllMediaFilter, VideoMediaFilter, ScreenshotMediaFilter];
 
-    public ObservableCollection<AudioDeviceOption> Displays { get; }
+    public ObservableCollection<AudioDeviceOption> Displays { get; } = [];
 
-    public ObservableCollection<AudioDeviceOption> Microphones { get; }
+    public ObservableCollection<AudioDeviceOption> Microphones { get; } = [];
 
-    public ObservableCollection<AudioDeviceOption> AudioOutputDevices { get; }
+    public ObservableCollection<AudioDeviceOption> AudioOutputDevices { get; } = [];
 
-    public ObservableCollection<AudioDeviceOption> VoiceMicrophones { get; }
+    public ObservableCollection<AudioDeviceOption> VoiceMicrophones { get; } = [];
 
     public IReadOnlyList<RecordingPresetDefinition> Presets { get; }
 
