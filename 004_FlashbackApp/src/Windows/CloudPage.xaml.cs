@@ -36,17 +36,10 @@ public partial class CloudPage : UserControl
         Cloud = window.Cloud;
         WindowSettings = windowSettings;
         InitializeComponent();
-        // The page answers for the person what the cloud asks: copying a link, opening a page,
-        // and accepting updated Terms before an action the server refused for them.
+        // The page answers for the person what the cloud asks: copying a link and opening a page.
+        // The window answers the updated Terms (MainWindow.ConfirmCloudTermsAsync).
         Cloud.CopyText = ClipboardText.Set;
         Cloud.OpenWebLink = window.OpenTrustedWebLink;
-        Cloud.ConfirmTermsAsync = () => Task.FromResult(!window.IsDisposed && FlashbackDialog.ShowAgreement(
-            window,
-            "Updated Terms",
-            "Flashback Cloud's Terms and Privacy Notice have changed.",
-            "Read them at https://clips.example/terms and https://clips.example/privacy. Profiles, friends and sharing wait until you accept.",
-            "I agree to the updated Terms and Privacy Notice.",
-            "Accept"));
         // Keyboard shortcuts work in all three layouts. Shift-click range selection is wired to
         // the list layout only.
         CloudClipList.PreviewKeyDown += OnCloudClipListKeyDown;
