@@ -13,8 +13,6 @@ public sealed record CloudClipChoice(object Value, string Label, int? Count = nu
     /// <summary>What the drop shows: "Valorant (12)", or the bare label without a count.</summary>
     public string Text => Count is { } count ? $"{Label} ({count:N0})" : Label;
 
-    public bool HasIcon => !string.IsNullOrEmpty(IconGlyph);
-
     public override string ToString() => Text;
 }
 

@@ -103,9 +103,6 @@ public sealed class CloudClipRow : ObservableObject
     public bool IsLinkCopied => _isLinkCopied;
     public string CopyLinkText => _isLinkCopied ? CloudViewModel.LinkCopiedText : "Copy link";
 
-    /// <summary>Why this row's audience can't change, or null when it can.</summary>
-    public string? LockReason => AudienceLockReason(_clip, _abilities.AudienceControls);
-
     /// <summary>Shows the "copied" state and returns the mark that may clear it again.</summary>
     public int MarkLinkCopied()
     {

@@ -22,8 +22,6 @@ public sealed record CloudPlanOption(
     string? Note = null,
     string? Detail = null)
 {
-    public bool IsCurrent => Action == CloudPlanAction.Current;
-
     /// <summary>Whether pressing the card does anything at all.</summary>
     public bool IsActionable => Action is not (CloudPlanAction.Current or CloudPlanAction.None or CloudPlanAction.Closed);
 
@@ -34,8 +32,4 @@ public sealed record CloudPlanOption(
 
     /// <summary>The card sends the member to the billing pages rather than changing the plan here.</summary>
     public bool OpensBilling => Action == CloudPlanAction.Billing;
-
-    public bool HasNote => !string.IsNullOrEmpty(Note);
-    public bool HasDetail => !string.IsNullOrEmpty(Detail);
-    public string SpecsText => string.Join(" · ", Specs);
 }
