@@ -177,18 +177,20 @@ public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
                          ?? FormsScreen.PrimaryScreen
                          ?? throw new InvalidOperationException("No display is connected.");
             var root = ClipRoot(settings);
-            var path = UniquePath(
+            var destination = Path.Combine(
                 ClipOrganization.GetCaptureDirectory(root, settings, game, createdAt),
-                ClipNaming.FormatFileName(settings.ScreenshotFileNameTemplate, game, createdAt, TimeSpan.Zero),
-                ".png");
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                ClipNaming.FormatFileName(settings.ScreenshotFileNameTemplate, game, createdAt, TimeSpan.Zero) + ".png");
+            Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+            var working = ExportDestination.CreateWorkingFilePath(destination, "screenshot");
             await Task.Run(() =>
             {
                 using var bitmap = new Drawing.Bitmap(screen.Bounds.Width, screen.Bounds.Height);
                 using (var graphics = Drawing.Graphics.FromImage(bitmap))
                     graphics.CopyFromScreen(screen.Bounds.Location, Drawing.Point.Empty, screen.Bounds.Size);
-                bitmap.Save(path, Drawing.Imaging.ImageFormat.Png);
+                bitmap.Save(working, Drawing.Imaging.ImageFormat.Png);
             }, cancellationToken).ConfigureAwait(false);
+            // A name already taken gets " (2)", " (3)"...
+            var path = ExportDestination.MoveIntoPlace(working, destination, replaceExisting: false);
 
             var shot = new ClipItem(
                 Path.GetFileNameWithoutExtension(path), path, createdAt, TimeSpan.Zero, new FileInfo(path).Length,
@@ -465,11 +467,11 @@ public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
         var total = lengths.Aggregate(TimeSpan.Zero, (sum, part) => sum + part);
         var duration = total < length ? total : length;
         var root = ClipRoot(settings);
-        var path = UniquePath(
+        var destination = Path.Combine(
             ClipOrganization.GetCaptureDirectory(root, settings, game, createdAt),
-            ClipNaming.FormatFileName(settings.ClipFileNameTemplate, game, createdAt, duration),
-            ".mp4");
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            ClipNaming.FormatFileName(settings.ClipFileNameTemplate, game, createdAt, duration) + ".mp4");
+        Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+        string path;
         Directory.CreateDirectory(_paths.TemporaryWorkDirectory);
         // A working folder of 32 hexadecimal characters, which the start sweeps when a save left it.
         var work = Path.Combine(_paths.TemporaryWorkDirectory, Guid.NewGuid().ToString("N"));
@@ -477,7 +479,7 @@ public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
         try
         {
             var skip = (total - duration).TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture);
-            var arguments = new List<string> { "-hide_banner", "-loglevel", "error", "-y" };
+            var arguments = new List<string> { "-loglevel", "error", "-y" };
             void AddInput(string name, IEnumerable<string> lines)
             {
                 var list = Path.Combine(work, name);
@@ -524,8 +526,11 @@ public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
             var joined = Path.Combine(work, "replay.mp4");
             arguments.AddRange(["-t", duration.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture),
                 "-map_metadata", "-1", "-movflags", "+faststart", joined]);
-            await MediaTool.RunAsync(_ffmpegPath, arguments, cancellationToken).ConfigureAwait(false);
-            File.Move(joined, path);
+            var outcome = await FfmpegProcess.RunAsync(_ffmpegPath, arguments, Timeout.InfiniteTimeSpan, cancellationToken).ConfigureAwait(false);
+            if (outcome.ExitCode != 0)
+                throw new IOException("ffmpeg failed: " + outcome.LastError);
+            // A name already taken gets " (2)", " (3)"...
+            path = ExportDestination.MoveIntoPlace(joined, destination, replaceExisting: false);
         }
         finally
         {
@@ -553,17 +558,6 @@ public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
 
     private string ClipRoot(RecordingSettings settings) =>
         Path.GetFullPath(string.IsNullOrWhiteSpace(settings.ClipDirectory) ? _paths.DefaultClipDirectory : settings.ClipDirectory);
-
-    /// <summary>
-    /// The file name in the folder, numbered " (2)", " (3)"... when taken.
-    /// </summary>
-    internal static string UniquePath(string directory, string name, string extension)
-    {
-        var path = Path.Combine(directory, name + extension);
-        for (var number = 2; File.Exists(path); number++)
-            path = Path.Combine(directory, $"{name} ({number}){extension}");
-        return path;
-    }
 
     private static void DeleteSegmentFiles(RecordingSegment segment)
     {

@@ -3,7 +3,9 @@ using System.Diagnostics;
 namespace Flashback.App.Services;
 
 /// <summary>
-/// Runs ffmpeg or ffprobe, the outside programs Flashback hands media work to.
+/// Runs ffprobe, which reads a clip's streams and frame times for its capture health. ffmpeg itself
+/// runs through <see cref="Flashback.Infrastructure.Media.FfmpegProcess"/>, whose ffmpeg-only
+/// options ffprobe refuses.
 /// </summary>
 internal static class MediaTool
 {

@@ -166,7 +166,7 @@ public sealed partial class MainWindowViewModel
         await _settingsSaveLock.WaitAsync();
         try
         {
-            var updated = mutate(_settings) with { SchemaVersion = 22 };
+            var updated = mutate(_settings) with { SchemaVersion = RecordingSettings.CurrentSchemaVersion };
             await _settingsStore.SaveAsync(updated);
             _settings = updated;
             NotifyStorageUsageChanged();
