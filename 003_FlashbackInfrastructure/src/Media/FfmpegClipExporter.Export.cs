@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
-using System.Text.RegularExpressions;
 using Flashback.Core.Models;
 
 namespace Flashback.Infrastructure.Media;
@@ -33,7 +32,7 @@ public sealed partial class FfmpegClipExporter
             "video-length",
             path,
             async () => Mp4VideoIndex.TryReadMovieDuration(path)
-                ?? (await ProbeAsync(path, cancellationToken).ConfigureAwait(false)).Duration,
+                ?? (await ProbeAsync(path, cancellationToken).ConfigureAwait(false))?.Duration,
             length => length is not null);
 
     /// <summary>
@@ -64,11 +63,11 @@ public sealed partial class FfmpegClipExporter
         }
 
         var length = end - start;
-        var (_, width, height) = await ProbeAsync(sourcePath, cancellationToken).ConfigureAwait(false);
+        var source = await ProbeAsync(sourcePath, cancellationToken).ConfigureAwait(false);
         string? subtitlePath = null;
-        if (inputOverlay is { IsUsable: true } && width > 0 && height > 0)
+        if (inputOverlay is { IsUsable: true } && source is { Width: > 0, Height: > 0 })
         {
-            var script = CreateOverlaySubtitle(inputOverlay, start, length, (double)width / height);
+            var script = CreateOverlaySubtitle(inputOverlay, start, length, (double)source.Width / source.Height);
             if (script.Length > 0)
             {
                 subtitlePath = Path.Combine(Path.GetTempPath(), "flashback-overlay-" + Guid.NewGuid().ToString("N") + ".ass");
@@ -81,7 +80,7 @@ public sealed partial class FfmpegClipExporter
         {
             var arguments = new List<string>
             {
-                "-hide_banner", "-nostdin", "-loglevel", "error", "-y",
+                "-loglevel", "error", "-y",
                 "-ss", Seconds(start), "-i", sourcePath, "-t", Seconds(length),
                 "-map", "0:v:0", "-map", "0:a?",
             };
@@ -100,7 +99,19 @@ public sealed partial class FfmpegClipExporter
             }
 
             arguments.AddRange(["-movflags", "+faststart", "-progress", "pipe:1", "-f", "mp4", workingPath]);
-            await RunAsync(arguments, length, progress, cancellationToken).ConfigureAwait(false);
+            var outcome = await FfmpegProcess.RunAsync(_ffmpegPath, arguments, Timeout.InfiniteTimeSpan, cancellationToken, line =>
+            {
+                if (progress is not null && line.StartsWith("out_time_us=", StringComparison.Ordinal)
+                    && long.TryParse(line.AsSpan("out_time_us=".Length), CultureInfo.InvariantCulture, out var microseconds))
+                {
+                    progress.Report(Math.Clamp(microseconds * 10.0 / length.Ticks, 0, 1));
+                }
+            }).ConfigureAwait(false);
+            if (outcome.ExitCode != 0)
+            {
+                throw new IOException("ffmpeg could not export the clip: " + outcome.LastError);
+            }
+
             progress?.Report(1);
             return ExportDestination.MoveIntoPlace(workingPath, destination, replaceExisting);
         }
@@ -190,66 +201,10 @@ public sealed partial class FfmpegClipExporter
         Mp4VideoIndex.TryRead(path) is { } index
         && index.Frames.Any(frame => frame.Sync && Math.Abs((frame.Time - start).TotalMilliseconds) < 1);
 
-    /// <summary>The duration and first video stream size ffmpeg reports for a file; unknown parts are null or zero.</summary>
-    private async Task<(TimeSpan? Duration, int Width, int Height)> ProbeAsync(string path, CancellationToken cancellationToken)
-    {
-        var output = await RunForTextAsync(["-hide_banner", "-nostdin", "-i", path], cancellationToken).ConfigureAwait(false);
-        TimeSpan? duration = DurationPattern().Match(output) is { Success: true } match
-            && TimeSpan.TryParse(match.Groups["value"].Value, CultureInfo.InvariantCulture, out var parsed)
-                ? parsed
-                : null;
-        var size = VideoSizePattern().Match(output);
-        return size.Success
-            ? (duration, int.Parse(size.Groups["width"].Value, CultureInfo.InvariantCulture), int.Parse(size.Groups["height"].Value, CultureInfo.InvariantCulture))
-            : (duration, 0, 0);
-    }
-
-    private async Task<string> RunForTextAsync(IEnumerable<string> arguments, CancellationToken cancellationToken)
-    {
-        using var process = Start(arguments, redirectOutput: false);
-        var error = process.StandardError.ReadToEndAsync(cancellationToken);
-        await WaitForExitSafelyAsync(process, cancellationToken).ConfigureAwait(false);
-        return await error.ConfigureAwait(false);
-    }
-
-    private async Task RunAsync(IEnumerable<string> arguments, TimeSpan length, IProgress<double>? progress, CancellationToken cancellationToken)
-    {
-        using var process = Start(arguments, redirectOutput: true);
-        var error = process.StandardError.ReadToEndAsync(cancellationToken);
-        var output = Task.Run(async () =>
-        {
-            while (await process.StandardOutput.ReadLineAsync(cancellationToken).ConfigureAwait(false) is { } line)
-            {
-                if (progress is not null && line.StartsWith("out_time_us=", StringComparison.Ordinal)
-                    && long.TryParse(line.AsSpan("out_time_us=".Length), CultureInfo.InvariantCulture, out var microseconds))
-                {
-                    progress.Report(Math.Clamp(microseconds * 10.0 / length.Ticks, 0, 1));
-                }
-            }
-        }, cancellationToken);
-        await WaitForExitSafelyAsync(process, cancellationToken).ConfigureAwait(false);
-        await output.ConfigureAwait(false);
-        var message = (await error.ConfigureAwait(false)).Trim();
-        if (process.ExitCode != 0)
-        {
-            throw new IOException("ffmpeg could not export the clip" + (message.Length > 0 ? ": " + message.Split('\n')[^1].Trim() : "."));
-        }
-    }
-
-    private Process Start(IEnumerable<string> arguments, bool redirectOutput)
-    {
-        var startInfo = new ProcessStartInfo(_ffmpegPath)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardError = true,
-            RedirectStandardOutput = redirectOutput,
-        };
-        foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
-        var process = Process.Start(startInfo) ?? throw new IOException("ffmpeg could not be started.");
-        ChildProcessContainment.Contain(process);
-        return process;
-    }
+    /// <summary>What ffmpeg reads of a file: its length and first video stream; null when it reads no length.</summary>
+    private async Task<EditorClipInspection?> ProbeAsync(string path, CancellationToken cancellationToken) =>
+        EditorClipInspection.Parse(path, (await FfmpegProcess.RunAsync(_ffmpegPath, ["-i", path], TimeSpan.FromSeconds(30), cancellationToken)
+            .ConfigureAwait(false)).Errors, requireVideo: false);
 
     private static string Seconds(TimeSpan time) => time.TotalSeconds.ToString("0.000", CultureInfo.InvariantCulture);
 
@@ -265,10 +220,4 @@ public sealed partial class FfmpegClipExporter
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
-
-    [GeneratedRegex(@"Duration: (?<value>\d+:\d{2}:\d{2}(\.\d+)?)")]
-    private static partial Regex DurationPattern();
-
-    [GeneratedRegex(@"Stream #\d+:\d+.*?: Video: .*?, (?<width>\d{2,5})x(?<height>\d{2,5})")]
-    private static partial Regex VideoSizePattern();
 }
