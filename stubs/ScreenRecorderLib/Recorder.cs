@@ -24,11 +24,8 @@ public sealed class Recorder : IDisposable
 
     private Recorder(RecorderOptions options) => _options = options;
 
-    public event EventHandler<RecordingStatusEventArgs>? OnStatusChanged;
     public event EventHandler<RecordingCompleteEventArgs>? OnRecordingComplete;
     public event EventHandler<RecordingFailedEventArgs>? OnRecordingFailed;
-
-    public RecorderStatus Status { get; private set; } = RecorderStatus.Idle;
 
     /// <summary>Frames encoded so far in the current recording.</summary>
     public long CurrentFrameNumber => Interlocked.Read(ref _frames);
@@ -36,7 +33,7 @@ public sealed class Recorder : IDisposable
     public static Recorder CreateRecorder(RecorderOptions options) =>
         new(options ?? throw new ArgumentNullException(nameof(options)));
 
-    public static string FfmpegPath =>
+    private static string FfmpegPath =>
         Environment.GetEnvironmentVariable("FLASHBACK_FFMPEG") is { Length: > 0 } path ? path : "ffmpeg";
 
     /// <summary>Starts recording into <paramref name="path"/> (an MP4 file).</summary>
@@ -86,7 +83,6 @@ public sealed class Recorder : IDisposable
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             _process = process;
-            SetStatus(RecorderStatus.Recording);
         }
     }
 
@@ -101,7 +97,6 @@ public sealed class Recorder : IDisposable
             _stopRequested = true;
         }
 
-        SetStatus(RecorderStatus.Finishing);
         try
         {
             process.StandardInput.Write('q');
@@ -139,11 +134,11 @@ public sealed class Recorder : IDisposable
             int width = GetSystemMetrics(78), height = GetSystemMetrics(79);
             if (width > 0 && height > 0)
             {
-                return [new RecordableDisplay(StandInDisplayName, "Desktop", width, height, true)];
+                return [new RecordableDisplay(StandInDisplayName, width, height, true)];
             }
         }
 
-        return [new RecordableDisplay(StandInDisplayName, "Stand-in display", 1920, 1080, true)];
+        return [new RecordableDisplay(StandInDisplayName, 1920, 1080, true)];
     }
 
     /// <summary>The stand-in encodes on the CPU: a software adapter.</summary>
@@ -215,15 +210,13 @@ public sealed class Recorder : IDisposable
         process.WaitForExit();
         var exitCode = process.ExitCode;
         process.Dispose();
-        SetStatus(RecorderStatus.Idle);
         if (requested && exitCode == 0 && path is not null && File.Exists(path))
         {
-            OnRecordingComplete?.Invoke(this, new RecordingCompleteEventArgs(path, CurrentFrameNumber));
+            OnRecordingComplete?.Invoke(this, new RecordingCompleteEventArgs(CurrentFrameNumber));
         }
         else
         {
-            OnRecordingFailed?.Invoke(this, new RecordingFailedEventArgs(
-                _lastError ?? $"The encoder stopped with code {exitCode}.", path));
+            OnRecordingFailed?.Invoke(this, new RecordingFailedEventArgs(_lastError ?? $"The encoder stopped with code {exitCode}."));
         }
     }
 
@@ -240,12 +233,6 @@ public sealed class Recorder : IDisposable
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
-    }
-
-    private void SetStatus(RecorderStatus status)
-    {
-        Status = status;
-        OnStatusChanged?.Invoke(this, new RecordingStatusEventArgs(status));
     }
 
     [DllImport("user32.dll")]

@@ -90,28 +90,14 @@ public sealed class EncodeAdapterInfo
 }
 
 /// <summary>A display the recorder can capture.</summary>
-public sealed record RecordableDisplay(string DeviceName, string FriendlyName, int Width, int Height, bool IsPrimary);
+public sealed record RecordableDisplay(string DeviceName, int Width, int Height, bool IsPrimary);
 
-public enum RecorderStatus
+public sealed class RecordingCompleteEventArgs(long frameCount) : EventArgs
 {
-    Idle,
-    Recording,
-    Finishing
-}
-
-public sealed class RecordingStatusEventArgs(RecorderStatus status) : EventArgs
-{
-    public RecorderStatus Status { get; } = status;
-}
-
-public sealed class RecordingCompleteEventArgs(string filePath, long frameCount) : EventArgs
-{
-    public string FilePath { get; } = filePath;
     public long FrameCount { get; } = frameCount;
 }
 
-public sealed class RecordingFailedEventArgs(string error, string? filePath) : EventArgs
+public sealed class RecordingFailedEventArgs(string error) : EventArgs
 {
     public string Error { get; } = error;
-    public string? FilePath { get; } = filePath;
 }

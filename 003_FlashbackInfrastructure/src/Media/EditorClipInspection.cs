@@ -27,8 +27,6 @@ public sealed partial record EditorClipInspection(
 {
     public bool HasAudio => AudioStreams > 0;
 
-    public bool IsAv1 => string.Equals(VideoCodec, "av1", StringComparison.OrdinalIgnoreCase);
-
     /// <summary>
     /// Reads the header FFmpeg prints for its input. Returns null when the log shows no readable
     /// video stream or no length.

@@ -33,8 +33,6 @@ public sealed record EditorPlaybackMedia(string Path, double OffsetSeconds, Edit
     internal static string PreviewDirectory { get; set; } =
         System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Flashback", "EditorPreviews");
 
-    public bool IsPreviewCopy => !string.Equals(Path, Inspection.Path, StringComparison.OrdinalIgnoreCase);
-
     /// <summary>Reads a clip's length and streams; a file read before and unchanged since is not read again.</summary>
     public static Task<EditorClipInspection> InspectAsync(string ffmpegPath, string path, CancellationToken cancellationToken)
     {

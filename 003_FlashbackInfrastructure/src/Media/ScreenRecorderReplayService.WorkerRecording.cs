@@ -103,9 +103,6 @@ public sealed partial class ScreenRecorderReplayService
             return recording;
         }
 
-        public void SetVolume(CaptureWorkerVolumeRequest request) =>
-            _volume.Set(request.SystemAudioVolumePercent, request.MicrophoneVolumePercent);
-
         /// <summary>Closes the current segment and starts recording the next at <paramref name="nextPath"/>.</summary>
         public async Task<CaptureWorkerRotationResult> RotateAsync(string nextPath, CancellationToken cancellationToken)
         {
