@@ -1,5 +1,4 @@
 using Flashback.Core.Models;
-using ScreenRecorderLib;
 
 namespace Flashback.Infrastructure.Media;
 
@@ -45,10 +44,7 @@ public sealed partial class ScreenRecorderReplayService
     /// <exception cref="InvalidOperationException">The display is not connected.</exception>
     public static (int Width, int Height) ResolveCaptureOutputSize(string? displayDeviceName, OutputResolution resolution)
     {
-        var displays = Recorder.GetDisplays();
-        var display = string.IsNullOrWhiteSpace(displayDeviceName)
-            ? displays.FirstOrDefault(candidate => candidate.IsPrimary) ?? displays.FirstOrDefault()
-            : displays.FirstOrDefault(candidate => string.Equals(candidate.DeviceName, displayDeviceName.Trim(), StringComparison.OrdinalIgnoreCase));
+        var display = ScreenRecorderDisplayResolver.Find(displayDeviceName);
         if (display is null || display.Width <= 0 || display.Height <= 0)
         {
             throw new InvalidOperationException("The display to record is not connected.");
