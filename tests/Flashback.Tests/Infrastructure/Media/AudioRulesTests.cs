@@ -85,7 +85,6 @@ public class AudioRulesTests
             _ => (short)random.Next(-5000, 5000)), 4_800));
     }
 
-    /// <summary>A 48 kHz 16-bit track of <paramref name="frames"/> frames, the same on both channels.</summary>
     [Fact]
     public void SavedMicrophoneTrackIsJoinedOnTheSegmentsTimelineAndCleanedAtItsStrength()
     {
@@ -124,6 +123,7 @@ public class AudioRulesTests
             Enumerable.Range(0, bytes.Length / 2).Select(frame => BitConverter.ToInt16(bytes, frame * 2)));
     }
 
+    /// <summary>A 48 kHz 16-bit stereo track of <paramref name="frames"/> frames, the same on both channels.</summary>
     private static string Write(string path, int frames, Func<int, short> sample)
     {
         using var writer = new WaveFileWriter(path, new WaveFormat(Rate, 16, 2));
