@@ -6,13 +6,14 @@ namespace FlashBack.My
 {
 	/// <summary>
 	/// The program's start, as a VB Windows Forms application: frmMain is the main form, and the
-	/// program ends when it closes.
+	/// program ends when it closes. Only one copy runs at a time (as frmMain says): a second start
+	/// hands over to the running one and ends.
 	/// </summary>
 	internal class MyApplication : WindowsFormsApplicationBase
 	{
 		public MyApplication() : base(AuthenticationMode.Windows)
 		{
-			IsSingleInstance = false;
+			IsSingleInstance = true;
 			EnableVisualStyles = true;
 			ShutdownStyle = ShutdownMode.AfterMainFormCloses;
 		}
