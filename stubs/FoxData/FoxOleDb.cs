@@ -11,13 +11,10 @@ namespace FlashBack
 {
 	public sealed class OleDbConnection
 	{
+		// Tables are addressed by full path, so the connection string (its Data Source) is not needed.
 		public OleDbConnection(string connectionString)
 		{
-			ConnectionString = connectionString;
 		}
-
-		// Tables are addressed by full path, so the Data Source is kept but not needed.
-		public string ConnectionString { get; }
 
 		public ConnectionState State { get; private set; } = ConnectionState.Closed;
 

@@ -1,6 +1,6 @@
 // STAND-IN (part of the Visual FoxPro OLE DB provider's replacement, see FoxOleDb.cs): runs the
-// statement shapes the program sends, with FoxPro's literals .T. .F. .NULL. [text] 'text' "text"
-// {^yyyy-MM-dd} and numbers:
+// statement shapes the program sends, with FoxPro's literals .T. .F. .NULL. [text] {^yyyy-MM-dd}
+// and numbers:
 //   select * from <table>
 //   insert into <table> (col, ...) values (literal, ...)
 //   delete from <table>
@@ -109,7 +109,7 @@ namespace FlashBack
 			return values;
 		}
 
-		// Splits at separators that are outside [..], '..', "..", {..}.
+		// Splits at separators that are outside [..] and {..}.
 		private static List<string> SplitTopLevel(string text, char separator)
 		{
 			var parts = new List<string>();
@@ -128,10 +128,6 @@ namespace FlashBack
 				else if (c == '[' || c == '{')
 				{
 					close = c == '[' ? ']' : '}';
-				}
-				else if (c == '\'' || c == '"')
-				{
-					close = c;
 				}
 				else if (c == separator)
 				{
@@ -154,12 +150,11 @@ namespace FlashBack
 			{
 				return upper == ".T.";
 			}
-			if (upper == ".NULL." || upper == "{}" || upper == "{^}")
+			if (upper == ".NULL.")
 			{
 				return null;
 			}
-			if (literal.Length >= 2 && ((literal[0] == '[' && literal[literal.Length - 1] == ']') ||
-				(literal[0] == '\'' && literal[literal.Length - 1] == '\'') || (literal[0] == '"' && literal[literal.Length - 1] == '"')))
+			if (literal.Length >= 2 && literal[0] == '[' && literal[literal.Length - 1] == ']')
 			{
 				return literal.Substring(1, literal.Length - 2);
 			}
