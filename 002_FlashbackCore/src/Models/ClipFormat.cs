@@ -88,10 +88,6 @@ public sealed partial record CaptureHealthCache(
         return cadence;
     }
 
-    /// <summary>
-    /// Null means not measured and passes; a value must be finite and within (0, 1000], so 0 fails
-    /// and 1000 passes.
-    /// </summary>
     private static bool IsValidReport(CaptureHealthReport? report) =>
         report is { Summary: not null, Metrics: { } metrics } &&
         report.Score is null or (>= 0 and <= 100) &&
@@ -106,6 +102,10 @@ public sealed partial record CaptureHealthCache(
         IsNonNegative(metrics.AudioDuration) &&
         IsNonNegative(metrics.AudioVideoTimelineDifference);
 
+    /// <summary>
+    /// Null means not measured and passes; a value must be finite and within (0, 1000], so 0 fails
+    /// and 1000 passes.
+    /// </summary>
     private static bool IsValidRate(double? value) =>
         value is null || (value is > 0 and <= 1_000 && double.IsFinite(value.Value));
 
