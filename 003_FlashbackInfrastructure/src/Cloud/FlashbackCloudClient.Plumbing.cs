@@ -282,14 +282,5 @@ public sealed partial class FlashbackCloudClient
     internal static bool ShouldDiscardSessionAfterRefreshFailure(HttpStatusCode statusCode) =>
         statusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden;
 
-    private static void TryDelete(string path)
-    {
-        try
-        {
-            File.Delete(path);
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-        }
-    }
+    private static void TryDelete(string path) => PreparedCloudMedia.TryDelete(path);
 }

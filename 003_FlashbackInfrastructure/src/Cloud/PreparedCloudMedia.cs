@@ -37,7 +37,7 @@ internal sealed record PreparedCloudMedia(
         }
     }
 
-    private static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try
         {
