@@ -418,19 +418,15 @@ public sealed partial class LocalClipLibrary : IClipLibrary, IDisposable
 
         if (name.Length == 0)
             return "Enter a name.";
-        if (name.Length > 120)
-            return "Use a name of 120 characters or fewer.";
-        if (name.Any(character => character < 32 || "<>:\"/\\|?*".Contains(character)))
+        if (name.Length > ClipNaming.MaximumNameLength)
+            return $"Use a name of {ClipNaming.MaximumNameLength} characters or fewer.";
+        if (name.Any(ClipNaming.IsInvalidFileNameCharacter))
             return "A name can't contain < > : \" / \\ | ? * or control characters.";
         // Names starting with a dot are hidden from the library, and Windows drops a trailing dot.
         if (name.StartsWith('.') || name.EndsWith('.'))
             return "A name can't start or end with a dot.";
-        string device = name.Split('.')[0].TrimEnd().ToUpperInvariant();
-        if (device is "CON" or "PRN" or "AUX" or "NUL"
-            || (device.Length == 4 && (device.StartsWith("COM") || device.StartsWith("LPT")) && device[3] is >= '1' and <= '9'))
-        {
+        if (ClipNaming.IsReservedDeviceName(name))
             return "That name is reserved by Windows.";
-        }
 
         if (fileExists is not null && Path.GetDirectoryName(path) is { Length: > 0 } directory)
         {
