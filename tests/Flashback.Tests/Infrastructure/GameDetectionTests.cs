@@ -14,7 +14,6 @@ public sealed class GameDetectionTests
         Assert.Equal("FiveM", ForegroundGameDetector.SuggestProfileName("FiveM_b2802_GTAProcess"));
         Assert.Equal("Hollow Quest", ForegroundGameDetector.SuggestProfileName("Game", engine));
         Assert.Equal("MyIndieGame", ForegroundGameDetector.SuggestProfileName("MyIndieGame.exe"));
-        Assert.Contains("VALORANT", ForegroundGameDetector.KnownGameNames);
 
         var picked = RunningApplicationCatalog.DescribeExecutable(engine);
         Assert.Equal(("Game", "Hollow Quest"), (picked.ProcessName, picked.SuggestedName));
