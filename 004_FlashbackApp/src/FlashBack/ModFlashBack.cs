@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Globalization;
-using System.Text;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
