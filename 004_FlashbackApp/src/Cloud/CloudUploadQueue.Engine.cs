@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using Flashback.App.Windows;
 using Flashback.Core.Models;
 using Flashback.Infrastructure.Cloud;
 
@@ -106,7 +107,7 @@ internal sealed class CloudUploadQueue : IDisposable
         ArgumentNullException.ThrowIfNull(item);
         lock (_lock)
         {
-            if (_items.Any(queued => SamePath(queued.Path, item.Path)))
+            if (_items.Any(queued => InstallPaths.SamePath(queued.Path, item.Path)))
             {
                 return false;
             }
@@ -218,7 +219,7 @@ internal sealed class CloudUploadQueue : IDisposable
             return Hold(item, CloudUploadPauseReason.OtherAccountUpload, now);
         }
 
-        var resumes = pending is not null && item.Started && SamePath(pending.SourcePath, item.Path);
+        var resumes = pending is not null && item.Started && InstallPaths.SamePath(pending.SourcePath, item.Path);
         if (pending is not null && !resumes)
         {
             // Someone's own paused upload waits for them on the Cloud page; it isn't overtaken.
@@ -470,7 +471,7 @@ internal sealed class CloudUploadQueue : IDisposable
     {
         lock (_lock)
         {
-            var index = _items.FindIndex(queued => SamePath(queued.Path, old.Path));
+            var index = _items.FindIndex(queued => InstallPaths.SamePath(queued.Path, old.Path));
             if (index < 0)
             {
                 return;
@@ -485,16 +486,12 @@ internal sealed class CloudUploadQueue : IDisposable
     {
         lock (_lock)
         {
-            _items.RemoveAll(queued => SamePath(queued.Path, item.Path));
+            _items.RemoveAll(queued => InstallPaths.SamePath(queued.Path, item.Path));
             Save();
         }
 
         Changed?.Invoke(this, EventArgs.Empty);
     }
-
-    private static bool SamePath(string? left, string? right) =>
-        left is not null && right is not null && string.Equals(
-            Path.GetFullPath(left), Path.GetFullPath(right), StringComparison.OrdinalIgnoreCase);
 
     private static List<CloudUploadQueueItem> Load(string file)
     {

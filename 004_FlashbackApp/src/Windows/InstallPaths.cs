@@ -1,8 +1,8 @@
 namespace Flashback.App.Windows;
 
 /// <summary>
-/// Path comparisons for install folders: full paths without a trailing separator, compared
-/// without regard to case as Windows does.
+/// Path comparisons for install folders and queued captures: full paths without a trailing
+/// separator, compared without regard to case as Windows does.
 /// </summary>
 internal static class InstallPaths
 {
