@@ -810,11 +810,10 @@ public partial class MainWindow
 
         try
         {
-            var tagged = clip with { Tags = ClipTags.Parse(text).Tags };
-            await _clipLibrary.WriteMetadataAsync(tagged, GetClipRoot());
-            await RetryLibraryLoadAsync(showLoadingState: false);
+            await _viewModel.SetClipTagsAsync(clip, ClipTags.Parse(text).Tags);
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException
+            or ArgumentException)
         {
             ShowActionError("The tags could not be saved.", exception);
         }
