@@ -302,6 +302,8 @@ public partial class MainWindow
 
         var leavingEditor = PageTabs.SelectedIndex == 3;
         PageTabs.SelectedIndex = index;
+        // The social sections load while the Cloud page is shown.
+        Cloud.SetSocialPageOpen(index == 2);
         if (leavingEditor)
         {
             SuspendEditorPreview();
