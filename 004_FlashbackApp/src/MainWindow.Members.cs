@@ -148,6 +148,10 @@ public partial class MainWindow
         _releaseWindow = releaseWindow;
 
         InitializeComponent();
+        // While a shortcut is recorded (the shortcuts are let go meanwhile), keys Windows or
+        // another app holds are refused.
+        ReplayShortcutEditor.IsShortcutAvailable = _hotkeys.IsAvailable;
+        ScreenshotShortcutEditor.IsShortcutAvailable = _hotkeys.IsAvailable;
         // The frame's outline is drawn against the window's own background, which follows the theme.
         SetResourceReference(WindowEdgeBrushProperty, "CanvasBrush");
         ((TabItem)PageTabs.Items[2]).Content = new CloudPage(this, _viewModel);
@@ -179,6 +183,7 @@ public partial class MainWindow
         Cloud.LocalClipResolver = FindLocalCloudCopy;
         Cloud.ConfirmTermsAsync = ConfirmCloudTermsAsync;
         Cloud.PropertyChanged += OnCloudPropertyChanged;
+        RemoteImageLoader.Shared.GateLinkRefused += OnRemoteImageGateLinkRefused;
         Microsoft.Win32.SystemEvents.TimeChanged += OnSystemTimeChanged;
         if (Application.Current is { } application)
         {
@@ -249,6 +254,16 @@ public partial class MainWindow
             _viewModel.SetCloudAudienceChoices(policy, account);
         }
     }
+
+    /// <summary>A feed or search poster whose link the Cloud refused is shown again from a fresh card.</summary>
+    private void OnRemoteImageGateLinkRefused(object? sender, string url) =>
+        Dispatcher.BeginInvoke(new Action(() =>
+        {
+            if (!_disposed)
+            {
+                _ = Cloud.Social.RefreshRefusedPosterAsync(url);
+            }
+        }));
 
     private void OnSessionEnding(object? sender, SessionEndingCancelEventArgs e)
     {
@@ -531,6 +546,7 @@ public partial class MainWindow
         Editor.Montage.PropertyChanged -= OnMontageStatePropertyChanged;
         Microsoft.Win32.SystemEvents.TimeChanged -= OnSystemTimeChanged;
         Cloud.PropertyChanged -= OnCloudPropertyChanged;
+        RemoteImageLoader.Shared.GateLinkRefused -= OnRemoteImageGateLinkRefused;
         Cloud.ConfirmTermsAsync = null;
         if (_observedMontageClip is not null)
         {
