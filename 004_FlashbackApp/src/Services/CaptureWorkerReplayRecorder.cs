@@ -513,7 +513,11 @@ public sealed partial class CaptureWorkerReplayRecorder : IReplayRecorder
             if (tracks.Count > 0)
             {
                 var inputs = string.Concat(tracks.Select((_, index) => $"[{index + 1}:a]"));
-                arguments.AddRange(["-filter_complex", $"{inputs}amix=inputs={tracks.Count}:duration=first:normalize=0[mix]", "-map", "[mix]"]);
+                // System audio and microphone are folded to stereo, summed and kept from clipping.
+                var mix = tracks.Count == 2
+                    ? AudioMixFilter.Build("[1:a]", "[2:a]", "replay")
+                    : $"{inputs}amix=inputs={tracks.Count}:duration=first:normalize=0";
+                arguments.AddRange(["-filter_complex", mix + "[mix]", "-map", "[mix]"]);
                 if (settings.SeparateAudioTracks)
                 {
                     for (var index = 0; index < tracks.Count; index++)
